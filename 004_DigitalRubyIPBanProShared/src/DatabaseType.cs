@@ -1,0 +1,10 @@
+namespace DigitalRuby.IPBanProShared
+{
+    public enum DatabaseType
+    {
+        SqlServer = 1,
+        PostgreSql,
+        MySql,
+        Sqlite
+    }
+}
