@@ -24,8 +24,8 @@ namespace AspNetCore
         public override async Task ExecuteAsync()
         {
     string[] tabs = this.GetHighlightsForMainMenu();
-    var cssFile = Path.Combine(AppContext.BaseDirectory, "custom.css");
-    var jsFile = Path.Combine(AppContext.BaseDirectory, "custom.js");
+    var cssFile = System.IO.Path.Combine(AppContext.BaseDirectory, "custom.css");
+    var jsFile = System.IO.Path.Combine(AppContext.BaseDirectory, "custom.js");
     bool isLoggedIn = (this.User.Identity.IsAuthenticated && (this.User.Identity as ClaimsIdentity)?.Claims?.FirstOrDefault(c => c.Value == "Administrator") != null);
     bool isHomePage = (this.Context.Request.Path == "/");
     bool lessFeatures = ViewBag.IsPersonalEdition != null && (bool)ViewBag.IsPersonalEdition;

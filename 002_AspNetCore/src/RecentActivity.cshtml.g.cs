@@ -21,7 +21,6 @@ namespace AspNetCore
 #line default
 #line hidden
 #line 3 "/Views/_ViewImports.cshtml"
-    using DigitalRuby.IPBanProWebAdminShared;
 
 #line default
 #line hidden

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 
 using DigitalRuby.IPBanProSDK;
 using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProWebAdmin.Models;
 using DigitalRuby.IPBanProWebAdmin;
 
 namespace AspNetCore

@@ -54,7 +54,7 @@ namespace DigitalRuby.IPBanProShared
                     break;
 
                 case "mysql":
-                    options.UseMySql(connectionString + ";Max Pool Size=1024;");
+                    options.UseMySql(connectionString + ";Max Pool Size=1024;", ServerVersion.AutoDetect(connectionString));
                     break;
 
                 case "postgres":

@@ -55,7 +55,7 @@ namespace DigitalRuby.IPBanProShared
                     break;
 
                 case DatabaseType.MySql:
-                    builder.UseMySql(connectionString);
+                    builder.UseMySql(connectionString, ServerVersion.AutoDetect(connectionString));
                     break;
 
                 case DatabaseType.Sqlite:

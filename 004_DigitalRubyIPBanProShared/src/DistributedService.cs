@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProSDK;
+using IPAddress = System.Net.IPAddress;
 
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;

@@ -31,7 +31,7 @@ namespace DigitalRuby.IPBanProShared
         /// <param name="value">Value</param>
         /// <param name="cacheParameters">Optional params for custom expires</param>
         /// <param name="cancelToken">Cancel token</param>
-        Task SetAsync<T>(string key, T value, CacheParameters cacheParameters = null, CancellationToken cancelToken = default) where T : class;
+        Task SetAsync<T>(string key, T value, CacheParameters cacheParameters = default, CancellationToken cancelToken = default) where T : class;
 
         /// <summary>
         /// Remove cached item
@@ -49,7 +49,7 @@ namespace DigitalRuby.IPBanProShared
         /// <param name="cacheParameters">Cache parameters, may be null to use defaults. Expiration and sliding expiration when used with the GetOrAdd can allow for rate limiting code.</param>
         /// <param name="cancelToken">Cancel token</param>
         /// <returns>Task of new amount that was atomically incremented</returns>
-        Task<long> IncrementAsync(string key, long amount = 1L, CacheParameters cacheParameters = null, CancellationToken cancelToken = default);
+        Task<long> IncrementAsync(string key, long amount = 1L, CacheParameters cacheParameters = default, CancellationToken cancelToken = default);
 
         /// <summary>
         /// Atomically get or add the cache value. Any caller will receive the same value, atomically. Implementers must ensure this.
@@ -62,7 +62,7 @@ namespace DigitalRuby.IPBanProShared
         /// <param name="cacheParameters">Cache parameters, may be null to use defaults. Expiration and sliding expiration when used with the IncrementAsync can allow for rate limiting code.</param>
         /// <param name="cancelToken">Cancellation token</param>
         /// <returns>Cached item or null if it could not be acquired or added</returns>
-        Task<DistributedCacheItem<T>> GetOrAddAsync<T>(string key, TimeSpan lockTime, TimeSpan retryTime, Func<Task<T>> func, CacheParameters cacheParameters = null, CancellationToken cancelToken = default) where T : class;
+        Task<DistributedCacheItem<T>> GetOrAddAsync<T>(string key, TimeSpan lockTime, TimeSpan retryTime, Func<Task<T>> func, CacheParameters cacheParameters = default, CancellationToken cancelToken = default) where T : class;
     }
 
     /// <summary>

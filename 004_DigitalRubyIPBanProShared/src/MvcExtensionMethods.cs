@@ -198,7 +198,7 @@ namespace DigitalRuby.IPBanProShared
         /// flags whose form key "Path.FlagName" arrived with more than one value. For example, a
         /// current value of 1 plus a form key for flag 4 that has two values gives 5.
         /// </summary>
-        public static bool SetEnumFlagsPropertyValue<TModel, TEnum>(TModel model, Expression<Func<TModel, TEnum>> expression, IEnumerable<KeyValuePair<string, StringValues>> keyValuePairs)
+        public static bool SetEnumFlagsPropertyValue<TModel, TEnum>(this TModel model, Expression<Func<TModel, TEnum>> expression, IEnumerable<KeyValuePair<string, StringValues>> keyValuePairs)
             where TEnum : Enum
         {
             Type ty = typeof(TEnum);

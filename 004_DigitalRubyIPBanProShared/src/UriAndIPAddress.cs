@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Http;
 
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProSDK;
+using IPAddress = System.Net.IPAddress;
 
 namespace DigitalRuby.IPBanProShared
 {

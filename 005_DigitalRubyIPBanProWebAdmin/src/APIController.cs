@@ -27,7 +27,7 @@ namespace DigitalRuby.IPBanProWebAdmin
     /// API controller
     /// </summary>
     [Authorize, APIControllerExceptionAttribute, Produces("application/json")]
-    [RateLimit(maxCount: 100, periodMilliseconds: 1000)]
+    [RateLimit(publicWindowSeconds: 1, publicCount: 100, privateWindowSeconds: 1, privateCount: 100)]
     public class APIController : Controller
     {
         private readonly IServiceProviderSingleton provider;

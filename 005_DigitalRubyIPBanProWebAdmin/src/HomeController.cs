@@ -23,7 +23,7 @@ namespace DigitalRuby.IPBanProWebAdmin
     /// Every action requires an authenticated user unless marked AllowAnonymous; the rate limit
     /// applies per the attribute's own rules, 100 requests per 1000 ms.
     /// </summary>
-    [RateLimit(countPerPeriod: 100, millisecondsPeriod: 1000)]
+    [RateLimit(publicWindowSeconds: 1, publicCount: 100, privateWindowSeconds: 1, privateCount: 100)]
     [Authorize]
     public class HomeController : ViewController
     {
@@ -153,13 +153,13 @@ namespace DigitalRuby.IPBanProWebAdmin
             string path = Path.Combine(AppContext.BaseDirectory, "creds.txt");
             // A missing file reports the same generic failure as a bad password, so the response
             // does not reveal the setup state.
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
             {
                 login.Error = true;
                 login.Message = IPBanResources.LoginFailed;
                 return View("Login", login);
             }
-            string[] lines = File.ReadAllLines(path);
+            string[] lines = System.IO.File.ReadAllLines(path);
             // Fewer than two lines means no usable credential; extra lines are ignored.
             if (lines.Length < 2)
             {

@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProSDK;
+using IPAddress = System.Net.IPAddress;
 using DigitalRuby.IPBanProShared;
 using DigitalRuby.IPBanShared;
 
@@ -79,7 +80,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             {
                 e.AbsoluteExpirationRelativeToNow = oneMinute;
 
-                using IPBanProWebAdminDB db = serviceProvider.GetIPBanProWebAdminDB(read: true);
+                using IPBanProWebAdminDB db = serviceProvider.GetIPBanProWebAdminDB(readOnly: true);
                 Settings currentSettings = IPBanProWebAdminDB.CurrentSettings;
                 List<string> blockedIpAddresses = await db.GetBlackListedIPAddresses(currentSettings.MaxActiveBlacklistedIPAddresses);
                 Message message = new Message

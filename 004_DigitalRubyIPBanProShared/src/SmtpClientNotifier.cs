@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+using DigitalRuby.IPBanCore;
+using DigitalRuby.IPBanProSDK;
+
+namespace DigitalRuby.IPBanProShared
+{
+    public class SmtpClientNotifier : INotifier
+    {
+        public bool EnableSsl { get; set; }
+        public string FromAddress { get; set; }
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public SecureString Password { get; set; }
+        public string UserName { get; set; }
+        public bool CanSendNotifications => throw new NotImplementedException();
+        public Task SendNotificationAsync(Notification notification) => throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DigitalRuby.IPBanCore
+{
+    public class EventViewerExpressionGroup
+    {
+        public List<EventViewerExpression> Expressions { get; set; }
+        public string ExpressionsText { get; set; }
+        public void SetExpressionsFromExpressionsText() => throw new NotImplementedException();
+        public string ToStringXml() => throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DigitalRuby.IPBanCore
+{
+    public static class IPBanPlugin
+    {
+        public static void IPBanLoginFailed(string source, string userName, string remoteIpAddress) => throw new NotImplementedException();
+        public static void IPBanLoginSucceeded(string source, string userName, string remoteIpAddress) => throw new NotImplementedException();
+    }
+}
