@@ -1,30 +1,17 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
+using Microsoft.Extensions.Hosting;
 
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// Service provider that lives for the whole app and is registered as a hosted service
+    /// </summary>
     public interface IServiceProviderSingleton : IServiceProvider, IHostedService
     {
+        /// <summary>
+        /// The app's root service provider
+        /// </summary>
         IServiceProvider ServiceProvider { get; }
     }
 }

@@ -1,32 +1,29 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
-
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// A group of web socket messages that clients can subscribe to
+    /// </summary>
     public class WebSocketMessageGroup
     {
-        public WebSocketMessageGroup(int id, string name) => throw new NotImplementedException();
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="id">Group id</param>
+        /// <param name="name">Group name</param>
+        public WebSocketMessageGroup(int id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        /// <summary>
+        /// Group id
+        /// </summary>
         public int Id { get; }
+
+        /// <summary>
+        /// Group name
+        /// </summary>
         public string Name { get; }
     }
 }

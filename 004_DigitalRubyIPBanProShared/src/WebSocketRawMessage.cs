@@ -1,32 +1,35 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
 using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
-using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProSDK;
 
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// A message as it goes on the wire: one binary frame holding the serialized message. The
+    /// receiving side reads binary frames back through the same serializer.
+    /// </summary>
     public class WebSocketRawMessage
     {
-        public WebSocketRawMessage(Message message, ISerializer serializer) => throw new NotImplementedException();
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="message">Message</param>
+        /// <param name="serializer">Serializer</param>
+        public WebSocketRawMessage(Message message, ISerializer serializer)
+        {
+            Data = serializer.Serialize(message);
+            MessageType = WebSocketMessageType.Binary;
+        }
+
+        /// <summary>
+        /// Frame bytes
+        /// </summary>
         public ReadOnlyMemory<byte> Data { get; }
+
+        /// <summary>
+        /// Frame type
+        /// </summary>
         public WebSocketMessageType MessageType { get; }
     }
 }

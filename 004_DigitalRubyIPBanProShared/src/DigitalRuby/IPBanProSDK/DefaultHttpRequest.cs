@@ -1,32 +1,26 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Http request captured from an http context
+    /// </summary>
     public class DefaultHttpRequest : IHttpRequest
     {
+        /// <inheritdoc />
         public Uri Uri { get; set; }
+
+        /// <inheritdoc />
         public IPEndPoint RemoteEndPoint { get; set; }
+
+        /// <inheritdoc />
         public IPEndPoint LocalEndPoint { get; set; }
+
+        /// <summary>
+        /// Items copied from the http context
+        /// </summary>
         public IDictionary<object, object> Items { get; } = new Dictionary<object, object>();
     }
 }

@@ -1,31 +1,26 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// What a web socket handler knows about the http request that opened the socket
+    /// </summary>
     public interface IHttpRequest
     {
+        /// <summary>
+        /// Request uri
+        /// </summary>
         Uri Uri { get; }
+
+        /// <summary>
+        /// Remote end point
+        /// </summary>
         IPEndPoint RemoteEndPoint { get; }
+
+        /// <summary>
+        /// Local end point
+        /// </summary>
         IPEndPoint LocalEndPoint { get; }
     }
 }

@@ -1,29 +1,16 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Something messages can be queued to for sending, i.e. a web socket connection or server
+    /// </summary>
     public interface IQueueMessage
     {
+        /// <summary>
+        /// Queue a message for sending - non-blocking
+        /// </summary>
+        /// <param name="message">Message</param>
+        /// <param name="groupId">Group id, greater than zero to only reach subscribers of that group</param>
+        /// <returns>True if queued, false otherwise</returns>
         bool QueueMessage(Message message, int groupId = 0);
     }
 }

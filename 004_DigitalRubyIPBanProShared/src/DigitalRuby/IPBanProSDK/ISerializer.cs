@@ -1,30 +1,30 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Turns objects into bytes and back
+    /// </summary>
     public interface ISerializer
     {
+        /// <summary>
+        /// Description of the format, announced to each web socket client when it connects
+        /// </summary>
         string Description { get; }
+
+        /// <summary>
+        /// Serialize an object
+        /// </summary>
+        /// <param name="obj">Object</param>
+        /// <returns>Bytes</returns>
+        byte[] Serialize(object obj);
+
+        /// <summary>
+        /// Deserialize an object
+        /// </summary>
+        /// <param name="data">Bytes</param>
+        /// <param name="type">Type to read</param>
+        /// <returns>Object</returns>
         object Deserialize(byte[] data, Type type);
     }
 }

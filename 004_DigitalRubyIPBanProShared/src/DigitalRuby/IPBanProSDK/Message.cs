@@ -1,33 +1,43 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// A message sent over a web socket. After a trip through the serializer, a structured
+    /// <see cref="Data"/> arrives as a JSON object that can be indexed by key, a string stays a string.
+    /// </summary>
     public class Message
     {
-        public static Type Type => throw new NotImplementedException();
+        /// <summary>
+        /// The type handed to the serializer to read a message back
+        /// </summary>
+        public static Type Type { get; } = typeof(Message);
+
+        /// <summary>
+        /// Message name, tells the receiver how to handle the message, i.e. push_config or ack
+        /// </summary>
         public string Name { get; set; }
+
+        /// <summary>
+        /// Message id, when set the receiver answers with an ack message carrying the same id
+        /// </summary>
         public string Id { get; set; }
+
+        /// <summary>
+        /// Message data
+        /// </summary>
         public object Data { get; set; }
+
+        /// <summary>
+        /// Extra named parameters, i.e. the action name of a pushed action
+        /// </summary>
         public IEnumerable<KeyValuePair<string, object>> Parameters { get; set; }
+
+        /// <summary>
+        /// To string
+        /// </summary>
+        /// <returns>Name and id</returns>
+        public override string ToString() => "Name: " + Name + ", Id: " + Id;
     }
 }
