@@ -1,20 +1,18 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace DigitalRuby.IPBanCore
 {
+    /// <summary>
+    /// Dns lookups
+    /// </summary>
     public interface IDnsLookup
     {
+        /// <summary>
+        /// Get the host entry of a host name or ip address
+        /// </summary>
+        /// <param name="hostNameOrAddress">Host name or ip address</param>
+        /// <returns>Host entry</returns>
         Task<IPHostEntry> GetHostEntryAsync(string hostNameOrAddress);
     }
 }

@@ -1,20 +1,18 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace DigitalRuby.IPBanCore
 {
+    /// <summary>
+    /// Makes http requests
+    /// </summary>
     public interface IHttpRequestMaker
     {
+        /// <summary>
+        /// Make a GET request
+        /// </summary>
+        /// <param name="uri">Uri</param>
+        /// <returns>Response body</returns>
         Task<byte[]> MakeRequestAsync(Uri uri);
     }
 }

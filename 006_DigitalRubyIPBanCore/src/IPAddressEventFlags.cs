@@ -1,17 +1,32 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace DigitalRuby.IPBanCore
 {
-    public enum IPAddressEventFlags { FailedLogin = 1, SuccessfulLogin = 2, Blocked = 4, Unblocked = 8 }
+    /// <summary>
+    /// Which ip address events send a notification; the default settings (11) notify failed logins, successful logins
+    /// and bans
+    /// </summary>
+    [Flags]
+    public enum IPAddressEventFlags
+    {
+        /// <summary>
+        /// Failed login
+        /// </summary>
+        FailedLogin = 1,
+
+        /// <summary>
+        /// Successful login
+        /// </summary>
+        SuccessfulLogin = 2,
+
+        /// <summary>
+        /// Ip address unbanned
+        /// </summary>
+        Unblocked = 4,
+
+        /// <summary>
+        /// Ip address banned
+        /// </summary>
+        Blocked = 8
+    }
 }

@@ -1,17 +1,33 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace DigitalRuby.IPBanCore
 {
-    public enum IPAddressEventType { Blocked, Unblocked, FailedLogin, SuccessfulLogin, Attempt }
+    /// <summary>
+    /// Kind of event about an ip address, sent from the blocking service to the web admin
+    /// </summary>
+    public enum IPAddressEventType
+    {
+        /// <summary>
+        /// A failed login from the ip address
+        /// </summary>
+        FailedLogin,
+
+        /// <summary>
+        /// A successful login from the ip address
+        /// </summary>
+        SuccessfulLogin,
+
+        /// <summary>
+        /// The ip address was banned
+        /// </summary>
+        Blocked,
+
+        /// <summary>
+        /// The ip address was unbanned
+        /// </summary>
+        Unblocked,
+
+        /// <summary>
+        /// The ip address attempted a connection (e.g. a request from a blocked country)
+        /// </summary>
+        Attempt
+    }
 }

@@ -1,20 +1,22 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace DigitalRuby.IPBanCore
 {
+    /// <summary>
+    /// Detects whether the code runs inside a unit test host
+    /// </summary>
     public static class UnitTestDetector
     {
-        public static bool Running => throw new NotImplementedException();
+        /// <summary>
+        /// True if an xunit or test host assembly is loaded in the process
+        /// </summary>
+        public static bool Running { get; } = AppDomain.CurrentDomain.GetAssemblies().Any(a =>
+        {
+            string name = a.GetName().Name ?? string.Empty;
+            return name.StartsWith("xunit", StringComparison.OrdinalIgnoreCase) ||
+                name.StartsWith("testhost", StringComparison.OrdinalIgnoreCase) ||
+                name.StartsWith("Microsoft.TestPlatform", StringComparison.OrdinalIgnoreCase);
+        });
     }
 }
