@@ -104,10 +104,11 @@ namespace DigitalRuby.IPBanProShared
                 }
             }
             var config = new ConfigurationBuilder().AddJsonFile(configurationFile).Build();
-            // Arguments match a constructor shaped like (options, DatabaseType, bool...), so T
-            // must expose one; the null is passed for the first parameter and readOnly is false so
+            // Arguments match a constructor shaped like (options, DatabaseType, readOnly, migrate), so T
+            // must expose one; the type follows the provider ConfigureOptions picks, and readOnly is false so
             // migrations can write.
-            var dbContext = Activator.CreateInstance(typeof(T), null, ConfigureDB(config, "Data Source=tmpdb.sqlite"), false) as T;
+            DatabaseType dbType = (config["DatabaseProvider"] ?? "sqlite").ToLowerInvariant() switch { "sqlserver" => DatabaseType.SqlServer, "mysql" => DatabaseType.MySql, "postgres" => DatabaseType.PostgreSql, _ => DatabaseType.Sqlite };
+            var dbContext = Activator.CreateInstance(typeof(T), ConfigureDB(config, "Data Source=tmpdb.sqlite"), dbType, false, false) as T;
             return dbContext;
         }
     }

@@ -471,7 +471,7 @@ namespace DigitalRuby.IPBanProWebAdmin
 
             using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true);
             var countryGroupsBanned = await db.BlacklistedIPAddresses
-                .Where(b => (machine == 0 || b.MachineId == machine) && b.CreatedAt >= cutoff)
+                .Where(b => b.CreatedAt >= cutoff) // one ban list for every machine
                 .OrderByDescending(b => b.CreatedAt)
                 .Take(maxCount)
                 .GroupBy(b => b.IPAddress.Country, b => b)
@@ -519,7 +519,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                 model.Machine = await db.Machines.FirstOrDefaultAsync(m => m.Id == machine);
             }
             model.BlacklistedIPAddresses = await db.BlacklistedIPAddresses
-            .Where(b => (machine == 0 || b.MachineId == machine) && b.CreatedAt >= cutoff)
+            .Where(b => b.CreatedAt >= cutoff)
             .OrderByDescending(b => b.CreatedAt)
             .Take(maxCount)
             .Include(b => b.IPAddress)

@@ -1,31 +1,16 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProSDK;
-using DigitalRuby.IPBanProShared;
 
 namespace DigitalRuby.IPBanProWebAdmin
 {
+    /// <summary>
+    /// Told when the web admin's settings change (on start-up and after each saved change)
+    /// </summary>
     public interface ISettingsChangedListener
     {
+        /// <summary>
+        /// Settings changed
+        /// </summary>
+        /// <param name="newSettings">The new settings</param>
         void SettingsChanged(Settings newSettings);
     }
 }

@@ -1,30 +1,18 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Base of the models the pages and the API bind: a message to show and whether it is an error
+    /// </summary>
     public class BaseModel
     {
+        /// <summary>
+        /// Message to show above the page, null for none
+        /// </summary>
         public string Message { get; set; }
+
+        /// <summary>
+        /// True if Message describes an error
+        /// </summary>
         public bool Error { get; set; }
     }
 }

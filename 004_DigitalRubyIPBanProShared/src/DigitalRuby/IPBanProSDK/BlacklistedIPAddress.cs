@@ -1,33 +1,31 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// A banned ip address (table BlacklistedIPAddresses). The ban list is one list for every
+    /// machine, with at most one row per address.
+    /// </summary>
     public class BlacklistedIPAddress
     {
+        /// <summary>
+        /// Id
+        /// </summary>
         public long Id { get; set; }
+
+        /// <summary>
+        /// Id of the banned ip address
+        /// </summary>
         public long IPAddressId { get; set; }
+
+        /// <summary>
+        /// The banned ip address
+        /// </summary>
         public IPAddress IPAddress { get; set; }
-        public long MachineId { get; set; }
+
+        /// <summary>
+        /// When the address was last banned (UTC)
+        /// </summary>
         public DateTime CreatedAt { get; set; }
     }
 }

@@ -1,31 +1,23 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Bans and failed logins of one country
+    /// </summary>
     public class CountrySummaryModel
     {
+        /// <summary>
+        /// Country
+        /// </summary>
         public string Country { get; set; }
+
+        /// <summary>
+        /// Count of banned ip addresses
+        /// </summary>
         public int BannedIPAddressCount { get; set; }
+
+        /// <summary>
+        /// Count of failed logins
+        /// </summary>
         public int FailedLoginCount { get; set; }
     }
 }

@@ -1,35 +1,46 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// An ip address seen in an event, with where it is (table IPAddresses). "?" marks a field
+    /// not looked up yet, "??" one the lookup left empty.
+    /// </summary>
     public class IPAddress
     {
+        /// <summary>
+        /// Id
+        /// </summary>
         public long Id { get; set; }
+
+        /// <summary>
+        /// The address as text, one row per address
+        /// </summary>
         public string IPString { get; set; }
+
+        /// <summary>
+        /// Host name or provider
+        /// </summary>
         public string HostName { get; set; }
+
+        /// <summary>
+        /// City
+        /// </summary>
         public string City { get; set; }
+
+        /// <summary>
+        /// Region
+        /// </summary>
         public string Region { get; set; }
+
+        /// <summary>
+        /// Country
+        /// </summary>
         public string Country { get; set; }
+
+        /// <summary>
+        /// When the address was last seen (UTC)
+        /// </summary>
         public DateTime UpdatedAt { get; set; }
     }
 }

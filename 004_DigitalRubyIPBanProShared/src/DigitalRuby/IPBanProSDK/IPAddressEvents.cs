@@ -1,32 +1,30 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Everything stored for one ip address
+    /// </summary>
     public class IPAddressEvents
     {
+        /// <summary>
+        /// The ip address
+        /// </summary>
         public IPAddress IPAddress { get; set; }
+
+        /// <summary>
+        /// Its failed logins, null if the address is not stored
+        /// </summary>
         public List<FailedLoginAttempt> FailedLoginAttempts { get; set; }
+
+        /// <summary>
+        /// Its successful logins, null if the address is not stored
+        /// </summary>
         public List<SuccessLoginAttempt> SuccessLoginAttempts { get; set; }
+
+        /// <summary>
+        /// Its ban, null if the address is not stored
+        /// </summary>
         public List<BlacklistedIPAddress> BlacklistedIPAddresses { get; set; }
     }
 }

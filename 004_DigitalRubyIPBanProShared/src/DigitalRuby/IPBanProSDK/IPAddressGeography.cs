@@ -1,32 +1,28 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Location and provider of an ip address
+    /// </summary>
     public class IPAddressGeography
     {
+        /// <summary>
+        /// City
+        /// </summary>
         public string City { get; set; }
+
+        /// <summary>
+        /// Region
+        /// </summary>
         public string Region { get; set; }
+
+        /// <summary>
+        /// Country
+        /// </summary>
         public string Country { get; set; }
+
+        /// <summary>
+        /// Internet service provider
+        /// </summary>
         public string ISP { get; set; }
     }
 }

@@ -1,29 +1,34 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
+using System.ComponentModel;
 
 using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
-    public class LocalizedDisplayNameAttribute : System.ComponentModel.DisplayNameAttribute
+    /// <summary>
+    /// Display name taken from IPBanResources. On a SettingsUpdateModel property it also marks an
+    /// appSettings key to add to the config when absent.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+    public class LocalizedDisplayNameAttribute : DisplayNameAttribute
     {
-        public LocalizedDisplayNameAttribute(string resourceKey) => throw new NotImplementedException();
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="resourceKey">Name of the resource in IPBanResources</param>
+        public LocalizedDisplayNameAttribute(string resourceKey) : base(resourceKey)
+        {
+            ResourceKey = resourceKey;
+        }
+
+        /// <summary>
+        /// Name of the resource in IPBanResources
+        /// </summary>
+        public string ResourceKey { get; }
+
+        /// <summary>
+        /// The resource text in the current UI culture, or the resource key if there is none
+        /// </summary>
+        public override string DisplayName => IPBanResources.ResourceManager.GetString(ResourceKey, IPBanResources.Culture) ?? ResourceKey;
     }
 }

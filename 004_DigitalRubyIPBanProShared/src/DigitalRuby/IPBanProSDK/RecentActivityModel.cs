@@ -1,33 +1,35 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Recent bans and logins, for all machines or one
+    /// </summary>
     public class RecentActivityModel
     {
+        /// <summary>
+        /// The machine the activity is limited to, null for all machines
+        /// </summary>
         public Machine Machine { get; set; }
+
+        /// <summary>
+        /// Counts and the per-country summary
+        /// </summary>
         public RecentActivitySummaryModel Summary { get; set; }
+
+        /// <summary>
+        /// Recently banned ip addresses, newest first
+        /// </summary>
         public List<BlacklistedIPAddress> BlacklistedIPAddresses { get; set; }
+
+        /// <summary>
+        /// Recent failed logins, newest first
+        /// </summary>
         public List<FailedLoginAttempt> FailedLoginAttempts { get; set; }
+
+        /// <summary>
+        /// Recent successful logins, newest first
+        /// </summary>
         public List<SuccessLoginAttempt> SuccessLoginAttempts { get; set; }
     }
 }

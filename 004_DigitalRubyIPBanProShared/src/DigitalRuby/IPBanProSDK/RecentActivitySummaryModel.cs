@@ -1,32 +1,30 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Summary of the recent activity
+    /// </summary>
     public class RecentActivitySummaryModel
     {
+        /// <summary>
+        /// Bans and failed logins per country
+        /// </summary>
         public List<CountrySummaryModel> CountrySummaries { get; set; }
+
+        /// <summary>
+        /// Count of recently banned ip addresses
+        /// </summary>
         public int SumRecentBannedIPAddresses { get; set; }
+
+        /// <summary>
+        /// Count of recent failed logins
+        /// </summary>
         public int SumRecentFailedLogins { get; set; }
+
+        /// <summary>
+        /// Count of recent successful logins
+        /// </summary>
         public int SumRecentSuccessfulLogins { get; set; }
     }
 }

@@ -1,36 +1,50 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// A successful login a machine reported (table SuccessLoginAttempts)
+    /// </summary>
     public class SuccessLoginAttempt
     {
+        /// <summary>
+        /// Id
+        /// </summary>
         public long Id { get; set; }
+
+        /// <summary>
+        /// Id of the ip address the login came from
+        /// </summary>
         public long IPAddressId { get; set; }
+
+        /// <summary>
+        /// The ip address the login came from
+        /// </summary>
         public IPAddress IPAddress { get; set; }
+
+        /// <summary>
+        /// Id of the machine that reported the login
+        /// </summary>
         public long MachineId { get; set; }
+
+        /// <summary>
+        /// The machine that reported the login
+        /// </summary>
         public Machine Machine { get; set; }
+
+        /// <summary>
+        /// When the login happened (UTC)
+        /// </summary>
         public DateTime CreatedAt { get; set; }
+
+        /// <summary>
+        /// What was logged into, e.g. SSH or RDP
+        /// </summary>
         public string Source { get; set; }
+
+        /// <summary>
+        /// User name tried
+        /// </summary>
         public string UserName { get; set; }
     }
 }

@@ -1,29 +1,24 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Result of an operation that succeeded. Given as route values, it passes its message to the
+    /// page redirected to.
+    /// </summary>
+    /// <typeparam name="T">Type of message</typeparam>
     public class SuccessResult<T>
     {
-        public SuccessResult(T result) => throw new NotImplementedException();
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="message">Message</param>
+        public SuccessResult(T message)
+        {
+            Message = message;
+        }
+
+        /// <summary>
+        /// Message
+        /// </summary>
+        public T Message { get; }
     }
 }
