@@ -1,32 +1,23 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
-
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// A message kept in a message queue until its destination acks it
+    /// </summary>
     public class DurableMessage
     {
+        /// <summary>
+        /// Key, "action|guid"
+        /// </summary>
         public string Key { get; set; }
+
+        /// <summary>
+        /// Destination uri
+        /// </summary>
         public string Destination { get; set; }
+
+        /// <summary>
+        /// Message data
+        /// </summary>
         public object Message { get; set; }
     }
 }

@@ -1,30 +1,29 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
 
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// Handles ip address events reported by machines or made in the web admin
+    /// </summary>
     public interface IIPAddressEventHandler
     {
+        /// <summary>
+        /// Handle an ip address event
+        /// </summary>
+        /// <param name="ipAddress">Ip address</param>
+        /// <param name="machineGuid">Machine guid</param>
+        /// <param name="source">Source, i.e. SSH</param>
+        /// <param name="userName">User name</param>
+        /// <param name="userNameMatch">Whether the user name matched a user name filter</param>
+        /// <param name="osName">OS name</param>
+        /// <param name="osVersion">OS version</param>
+        /// <param name="type">Event type</param>
+        /// <param name="timestamp">Timestamp</param>
+        /// <param name="message">Message or null for none</param>
+        /// <returns>Task</returns>
         Task HandleIPAddressEvent(System.Net.IPAddress ipAddress, string machineGuid, string source, string userName, bool userNameMatch,
             string osName, string osVersion, IPAddressEventType type, DateTime timestamp, string message = null);
     }

@@ -1,31 +1,18 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
-
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// An e-mail address of a whois response
+    /// </summary>
     public class WhoisEmailAddress
     {
+        /// <summary>
+        /// Field name before the address, i.e. OrgAbuseEmail
+        /// </summary>
         public string Prefix { get; set; }
+
+        /// <summary>
+        /// E-mail address
+        /// </summary>
         public string Address { get; set; }
     }
 }

@@ -1,26 +1,19 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
-    public class BannedIPAddress { }
+    /// <summary>
+    /// An ip address on the naughty list, banned by many machines. Equal by address, so two fetched lists can be compared.
+    /// </summary>
+    public class BannedIPAddress
+    {
+        /// <summary>
+        /// Ip address
+        /// </summary>
+        public string IPAddress { get; set; }
+
+        /// <inheritdoc />
+        public override bool Equals(object obj) => obj is BannedIPAddress other && other.IPAddress == IPAddress;
+
+        /// <inheritdoc />
+        public override int GetHashCode() => IPAddress?.GetHashCode() ?? 0;
+    }
 }

@@ -1,32 +1,28 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// A country's name in one language
+    /// </summary>
     public class IPAddressCountryName
     {
+        /// <summary>
+        /// Country id
+        /// </summary>
         public int Id { get; set; }
+
+        /// <summary>
+        /// Country code, i.e. US
+        /// </summary>
         public string CountryCode { get; set; }
+
+        /// <summary>
+        /// Country name
+        /// </summary>
         public string Name { get; set; }
+
+        /// <summary>
+        /// Language code of the name, i.e. en
+        /// </summary>
         public string LanguageCode { get; set; }
     }
 }

@@ -1,31 +1,25 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
 
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Countries matching a query
+    /// </summary>
     public class IPAddressCountryNamesListModel
     {
+        /// <summary>
+        /// Language code of the query
+        /// </summary>
         public string LanguageCode { get; set; }
+
+        /// <summary>
+        /// Normalized query
+        /// </summary>
         public string Query { get; set; }
+
+        /// <summary>
+        /// Matching countries, sorted by name
+        /// </summary>
         public List<IPAddressCountryName> Names { get; set; }
     }
 }

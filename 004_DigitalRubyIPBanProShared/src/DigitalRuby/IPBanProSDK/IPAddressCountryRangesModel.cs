@@ -1,29 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-
 namespace DigitalRuby.IPBanProSDK
 {
+    /// <summary>
+    /// Ip address ranges of a country
+    /// </summary>
     public class IPAddressCountryRangesModel
     {
+        /// <summary>
+        /// Country ranges
+        /// </summary>
         public IPAddressCountryRanges CountryRanges { get; set; }
     }
 }
