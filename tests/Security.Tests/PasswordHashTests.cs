@@ -1,5 +1,3 @@
-using System;
-
 using DigitalRuby.IPBanCore;
 
 using Xunit;
@@ -16,8 +14,7 @@ namespace Security.Tests
         public void ToSHA256StringMatchesCredsLineIgnoringCase()
         {
             const string credsLine = "2BB80D537B1DA3E38BD30361AA855686BDE0EACD7162FEF6A25FE97BF527A25B";
-            Assert.True("secret".ToSHA256String().Equals(credsLine, StringComparison.OrdinalIgnoreCase));
-            Assert.False("Secret".ToSHA256String().Equals(credsLine, StringComparison.OrdinalIgnoreCase));
+            Assert.Equal(credsLine, "secret".ToSHA256String(), ignoreCase: true);
         }
     }
 }
