@@ -69,7 +69,7 @@ def recent_ban_list(data):
     # each reported address once, last reported first
     by_ip = reports_by_address(data)
     ips = sorted(by_ip, key=lambda ip: (by_ip[ip]["time"], ip), reverse=True)
-    return {"RecentBannedIPAddresses": [{"IPAddress": ip, "Timestamp": by_ip[ip]["time"]} for ip in ips]}
+    return {"RecentBannedIPAddresses": [{"IPAddress": ip} for ip in ips]}
 
 
 def geography(data, ip):

@@ -81,6 +81,9 @@ namespace DigitalRuby.IPBanProWebAdmin
             services.AddSingleton((provider) => new NotifyIPAddressHandler(Services));
             services.AddSingleton<IIPAddressEventHandler>((provider) => provider.GetRequiredService<NotifyIPAddressHandler>());
             services.AddSingleton<ICountryPicker>(new CountryPickerService());
+            IPBanProAPI.BaseUrl = State.Configuration["CloudApiUrl"];
+            services.AddSingleton<IIPAddressLookup>(new IPBanProIPAddressLookup(() => IPBanProWebAdminDB.CurrentSettings));
+            services.AddSingleton<IDnsLookup, DefaultDnsLookup>();
 
             services.AddSingletonHostedServiceTypes<UserSettingsService>();
 

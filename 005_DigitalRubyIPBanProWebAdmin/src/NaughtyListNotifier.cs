@@ -39,7 +39,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             BannedIPAddressesModel model = await api.GetNaughtyListAsync();
 
             // only send recent items down to the client, to save bandwidth
-            model.BannedIPAddresses = model.BannedIPAddresses.Take(settings.RecentListCount).ToList();
+            model.BannedIPAddresses = model.BannedIPAddresses.Take(settings.NaughtyListCount).ToList();
             // Count reflects the trimmed list, not the full list from the API.
             Count = model.BannedIPAddresses.Count;
 
@@ -97,9 +97,9 @@ namespace DigitalRuby.IPBanProWebAdmin
                 using var db = Provider.GetIPBanProWebAdminDB(true, false);
                 settings = db.Settings.First();
             }
-            // Without both API keys or a positive recent count nothing is fetched and false is
+            // Without both API keys or a positive naughty list count nothing is fetched and false is
             // returned.
-            if (string.IsNullOrWhiteSpace(settings.PublicAPIKey) || string.IsNullOrWhiteSpace(settings.PrivateAPIKey) || settings.RecentListCount <= 0)
+            if (string.IsNullOrWhiteSpace(settings.PublicAPIKey) || string.IsNullOrWhiteSpace(settings.PrivateAPIKey) || settings.NaughtyListCount <= 0)
             {
                 return false;
             }
