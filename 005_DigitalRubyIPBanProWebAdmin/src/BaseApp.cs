@@ -80,6 +80,10 @@ namespace DigitalRuby.IPBanProWebAdmin
             services.AddSingleton<IIPAddressEventHandler>((provider) => provider.GetRequiredService<LocalDatabaseIPAddressHandler>());
             services.AddSingleton((provider) => new NotifyIPAddressHandler(Services));
             services.AddSingleton<IIPAddressEventHandler>((provider) => provider.GetRequiredService<NotifyIPAddressHandler>());
+            services.AddSingleton<SmtpSettingsNotifier>();
+            services.AddSingleton<INotifier>((provider) => provider.GetRequiredService<SmtpSettingsNotifier>());
+            services.AddSingleton<ISettingsChangedListener>((provider) => provider.GetRequiredService<SmtpSettingsNotifier>());
+            services.AddSingleton<IWhoisQuery>(new DefaultWhoisQuery(State.Configuration["WhoisServer"]));
             services.AddSingleton<ICountryPicker>(new CountryPickerService());
             IPBanProAPI.BaseUrl = State.Configuration["CloudApiUrl"];
             services.AddSingleton<IIPAddressLookup>(new IPBanProIPAddressLookup(() => IPBanProWebAdminDB.CurrentSettings));
