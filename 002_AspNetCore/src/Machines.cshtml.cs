@@ -103,7 +103,7 @@ namespace AspNetCore
                     WriteLiteral("                    <td class=\"center\">");
                     // Returning false from the confirm dialog cancels navigation, so nothing is
                     // deleted unless the user accepts.
-                    Write(Html.ActionLink(IPBanResources.Delete, "Machine", new { machineId = m.Id, delete = true }, new { onclick = confirm }));
+                    Write(Html.ActionLink(IPBanResources.Delete, "Machine", new { id = m.Id, delete = true }, new { onclick = confirm }));
                     WriteLiteral("</td>\r\n");
                 }
                 WriteLiteral("            </tr>\r\n");

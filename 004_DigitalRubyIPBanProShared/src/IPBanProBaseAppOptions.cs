@@ -1,32 +1,34 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
 
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// Options an app sets before AppMain runs it
+    /// </summary>
     public class IPBanProBaseAppOptions
     {
+        /// <summary>
+        /// True to refuse to start when no server url (--urls or --server.urls) is given
+        /// </summary>
         public bool RequireServerUrl { get; set; }
+
+        /// <summary>
+        /// Raised once the server listens on its url
+        /// </summary>
         public event Action<IPBanProBaseApp> Running;
+
+        /// <summary>
+        /// Called when the app has shut down
+        /// </summary>
         public Action<IPBanProBaseApp> Stopped { get; set; }
+
+        /// <summary>
+        /// Raise the Running event
+        /// </summary>
+        /// <param name="app">App that is running</param>
+        internal void OnRunning(IPBanProBaseApp app)
+        {
+            Running?.Invoke(app);
+        }
     }
 }

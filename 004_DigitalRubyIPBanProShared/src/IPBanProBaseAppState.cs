@@ -1,31 +1,20 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
 
 namespace DigitalRuby.IPBanProShared
 {
+    /// <summary>
+    /// What an app learns while AppMain starts it
+    /// </summary>
     public class IPBanProBaseAppState
     {
-        public IConfiguration Configuration { get; }
-        public string ServerUrl { get; }
+        /// <summary>
+        /// The configuration: appsettings.json beside the program, environment variables and the command line
+        /// </summary>
+        public IConfiguration Configuration { get; internal set; }
+
+        /// <summary>
+        /// The url the server listens on, or null if none was given
+        /// </summary>
+        public string ServerUrl { get; internal set; }
     }
 }

@@ -224,7 +224,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                     model.Machine = m;
                 }
                 return m;
-            });
+            }, success: (obj) => this.RequestIsJson() ? Json(obj) : View(obj));
         }
 
         /// <summary>

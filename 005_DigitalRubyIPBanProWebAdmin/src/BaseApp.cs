@@ -89,8 +89,6 @@ namespace DigitalRuby.IPBanProWebAdmin
             services.AddSingleton<IIPAddressLookup>(new IPBanProIPAddressLookup(() => IPBanProWebAdminDB.CurrentSettings));
             services.AddSingleton<IDnsLookup, DefaultDnsLookup>();
 
-            services.AddSingletonHostedServiceTypes<UserSettingsService>();
-
             services.AddSingletonHostedServiceTypes<IPBanProDBService>();
             services.AddSingletonHostedServiceTypes<CountryPickerServiceAutoUpdate>();
             services.AddSingletonHostedServiceTypes<BlacklistedCountryNotifier>(typeof(ISettingsChangedListener), typeof(IIPAddressEventHandler));

@@ -175,8 +175,8 @@ namespace DigitalRuby.IPBanProWebAdmin
             using IPBanProWebAdminDB db = serviceProvider.GetIPBanProWebAdminDB();
             // Each heartbeat field is read by key and converted with ?.ToString(), so a field the
             // agent omits or sends as null reaches UpsertMachine as null instead of throwing.
-            await db.UpsertMachine(data["LocalIPAddress"]?.ToString(), data["RemoteIPAddress"]?.ToString(), data["FQDN"]?.ToString(),
-                data["MachineGuid"]?.ToString(), data["Version"]?.ToString(), data["OSName"]?.ToString(), data["OSVersion"]?.ToString(), data["Status"]?.ToString());
+            await db.UpsertMachine(data["LocalIPAddressString"]?.ToString(), data["RemoteIPAddressString"]?.ToString(), data["FQDN"]?.ToString(),
+                data["MachineGuid"]?.ToString(), data["Version"]?.ToString(), data["OSName"]?.ToString(), data["OSVersion"]?.ToString(), data["UrlType"]?.ToString());
         }
     }
 }
