@@ -179,9 +179,9 @@ namespace DigitalRuby.IPBanProWebAdmin
             else
             {
                 await SignInInternal(login.UserName, "Administrator", login.RememberMe);
-                // The success is reported with the client address taken from the forwarded header
-                // mode, which relies on the proxy setting that header.
-                IPBanPlugin.IPBanLoginSucceeded(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.ForwardedHeader).ToString());
+                // The success is reported with the client address a proxy forwards, as the failed
+                // logins here and in BasicAuthenticationHandler are.
+                IPBanPlugin.IPBanLoginSucceeded(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.Forwarded).ToString());
                 // Same local-url rule as the GET Login; anything else goes to the root.
                 if (string.IsNullOrWhiteSpace(login.ReturnUrl) || !Url.IsLocalUrl(login.ReturnUrl))
                 {
@@ -192,7 +192,7 @@ namespace DigitalRuby.IPBanProWebAdmin
 
             // Reached only on a bad user name or password; blank input and file problems return
             // earlier without this failure report.
-            IPBanPlugin.IPBanLoginFailed(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.ForwardedHeader).ToString());
+            IPBanPlugin.IPBanLoginFailed(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.Forwarded).ToString());
             return View("Login", login);
         }
 
