@@ -54,13 +54,14 @@ namespace DigitalRuby.IPBanProShared
         public IPBanProBaseAppState State { get; } = new IPBanProBaseAppState();
 
         /// <summary>
-        /// Register services: MVC with the views, authentication, the memory cache and the service provider singleton
+        /// Register services: MVC with the views, authentication, the memory and response caches and the service provider singleton
         /// </summary>
         /// <param name="services">Services</param>
         protected virtual void OnConfigureServices(IServiceCollection services)
         {
             services.AddSingleton<IServiceProviderSingleton>(this.services);
             services.AddMemoryCache();
+            services.AddResponseCaching();
             services.AddControllersWithViews().AddApplicationParts();
             services.AddAuthorization();
             services.AddAuthentication()
@@ -102,6 +103,8 @@ namespace DigitalRuby.IPBanProShared
             app.UseRouting();
             app.UseAuthentication();
             app.UseAuthorization();
+            // after authorization, so that only a caller let in gets a cached response
+            app.UseResponseCaching();
         }
 
         /// <summary>

@@ -232,7 +232,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// </summary>
         /// <param name="machineGuid">Machine GUID</param>
         /// <returns>Task</returns>
-        [HttpDelete]
+        [HttpDelete("/api/Machine")]
         public async Task<IActionResult> Machine(string machineGuid)
         {
             using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB();
