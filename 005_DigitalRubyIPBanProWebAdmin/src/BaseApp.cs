@@ -94,8 +94,6 @@ namespace DigitalRuby.IPBanProWebAdmin
             services.AddSingletonHostedServiceTypes<BlacklistedCountryNotifier>(typeof(ISettingsChangedListener), typeof(IIPAddressEventHandler));
             services.AddSingletonHostedServiceTypes<NaughtyListNotifier>(typeof(ISettingsChangedListener));
             services.AddSingletonHostedServiceTypes<RecentBannedListNotifier>(typeof(ISettingsChangedListener));
-            // no e-mail notifier is written yet: MachineMonitorService gets none and lookups of INotifier find nothing
-            services.AddSingleton<INotifier>((provider) => null);
             services.AddSingletonHostedServiceTypes<MachineMonitorService>();
 
             services.AddAuthentication("Windows");
