@@ -1,21 +1,18 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace DigitalRuby.IPBanCore
 {
+    /// <summary>
+    /// One event viewer expression: an XPath into the event and a regex its value must match
+    /// </summary>
     public class EventViewerExpression
     {
+        /// <summary>
+        /// XPath
+        /// </summary>
         public string XPath { get; set; }
+
+        /// <summary>
+        /// Regex, blank for any value
+        /// </summary>
         public string Regex { get; set; }
     }
 }

@@ -1,20 +1,15 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace DigitalRuby.IPBanCore
 {
+    /// <summary>
+    /// The groups of an ExpressionsToBlock or ExpressionsToNotify section of the config
+    /// </summary>
     public class EventViewerExpressions
     {
-        public List<EventViewerExpressionGroup> Groups { get; set; }
+        /// <summary>
+        /// Groups
+        /// </summary>
+        public List<EventViewerExpressionGroup> Groups { get; set; } = new List<EventViewerExpressionGroup>();
     }
 }

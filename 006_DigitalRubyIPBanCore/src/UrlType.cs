@@ -1,17 +1,33 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace DigitalRuby.IPBanCore
 {
-    public enum UrlType { Start, Check, Update }
+    /// <summary>
+    /// Kinds of call the service makes to the url its config names for each (appSettings GetUrl + name)
+    /// </summary>
+    public enum UrlType
+    {
+        /// <summary>
+        /// The service started
+        /// </summary>
+        Start,
+
+        /// <summary>
+        /// One update cycle ran
+        /// </summary>
+        Update,
+
+        /// <summary>
+        /// The service stopped
+        /// </summary>
+        Stop,
+
+        /// <summary>
+        /// Fetch the config, run with each update
+        /// </summary>
+        Config,
+
+        /// <summary>
+        /// Check-in outside the cycle, for derived services; the service itself does not make it
+        /// </summary>
+        Check
+    }
 }
