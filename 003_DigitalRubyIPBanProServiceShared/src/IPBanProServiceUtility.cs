@@ -1,31 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Security;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-
-using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProSDK;
-using DigitalRuby.IPBanProShared;
 
 namespace DigitalRuby.IPBanProServiceShared
 {
+    /// <summary>
+    /// Files of the service
+    /// </summary>
     public static class IPBanProServiceUtility
     {
-        public static string MachineGuidFileName => throw new NotImplementedException();
+        /// <summary>
+        /// File beside the program that keeps the machine's id across runs
+        /// </summary>
+        public static string MachineGuidFileName { get; } = Path.Combine(AppContext.BaseDirectory, "machineguid.txt");
     }
 }
