@@ -12,6 +12,7 @@ using DigitalRuby.IPBanProServiceShared;
 using DigitalRuby.IPBanProShared;
 
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
