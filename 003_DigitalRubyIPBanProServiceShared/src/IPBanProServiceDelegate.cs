@@ -180,33 +180,34 @@ namespace DigitalRuby.IPBanProServiceShared
             Logger.Info("Connected to web admin websocket {0}", uri);
 
             // ask for the blacklists, then send again what the last connection did not get acked
-            using CancellationTokenSource linkToken = CancellationTokenSource.CreateLinkedTokenSource(token);
-            await Send(socket, new Message { Name = "subscribe", Data = new { Id = 2000 } }, linkToken.Token);
+            using CancellationTokenSource sendToken = CancellationTokenSource.CreateLinkedTokenSource(token);
+            using CancellationTokenSource receiveToken = new CancellationTokenSource();
+            await Send(socket, new Message { Name = "subscribe", Data = new { Id = 2000 } }, sendToken.Token);
             foreach (string id in unacked.Keys.ToArray())
             {
                 if (unacked.TryRemove(id, out Message message))
                 {
-                    await Send(socket, message, linkToken.Token);
+                    await Send(socket, message, sendToken.Token);
                 }
             }
-            Task receive = ReceiveLoop(socket, linkToken.Token);
-            Task send = SendLoop(socket, linkToken.Token);
+            Task receive = ReceiveLoop(socket, receiveToken.Token);
+            Task send = SendLoop(socket, sendToken.Token);
             await Task.WhenAny(receive, send);
-            linkToken.Cancel();
+            sendToken.Cancel();
             try
             {
+                // on stop, close the link properly: the receive loop ends with the web admin's close answer
+                if (socket.State == WebSocketState.Open || socket.State == WebSocketState.CloseReceived)
+                {
+                    using CancellationTokenSource closeToken = new CancellationTokenSource(TimeSpan.FromSeconds(2.0));
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, closeToken.Token);
+                }
+                await Task.WhenAny(receive, Task.Delay(TimeSpan.FromSeconds(2.0)));
+                receiveToken.Cancel();
                 await Task.WhenAll(receive, send);
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex is OperationCanceledException || ex is WebSocketException)
             {
-            }
-            catch (WebSocketException)
-            {
-            }
-            if (socket.State == WebSocketState.Open || socket.State == WebSocketState.CloseReceived)
-            {
-                using CancellationTokenSource closeToken = new CancellationTokenSource(TimeSpan.FromSeconds(2.0));
-                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, closeToken.Token);
             }
             Logger.Info("Disconnected from web admin websocket {0}", uri);
         }
