@@ -21,7 +21,7 @@ namespace DigitalRuby.IPBanProShared
     {
         /// <summary>
         /// Preserved files are staged in this fixed temp folder between PrepareForUpdate and
-        /// CopyFilesToDestination. CopyFilesToDestination deletes the folder when it finishes.
+        /// CopyFilesToDestination. CopyFilesToDestination deletes the folder when it finishes, an uninstall too.
         /// </summary>
         private readonly string preserveTempPath = Path.Combine(OSUtility.Instance.TempFolder, "ipban_preserve");
 
@@ -696,6 +696,7 @@ namespace DigitalRuby.IPBanProShared
             if (Uninstall)
             {
                 Console.WriteLine("Service uninstalled");
+                IPBanCore.ExtensionMethods.DirectoryDeleteWithRetry(preserveTempPath, 200, retryCount);
                 return true;
             }
             return false;
@@ -917,7 +918,7 @@ namespace DigitalRuby.IPBanProShared
                 return;
             }
 
-            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create);
             string shortcutExt = (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".url" : ".desktop");
             string shortcutPath = Path.Combine(desktopPath, fileName + shortcutExt);
 
@@ -1011,7 +1012,8 @@ namespace DigitalRuby.IPBanProShared
             {
                 Console.WriteLine("Deleting service {0}...", serviceName);
                 string path = "/lib/systemd/system/" + serviceName + ".service";
-                // The unit file is removed before daemon-reload so systemd drops the unit.
+                // The unit is disabled and its file removed before daemon-reload so systemd drops the unit.
+                OSUtility.Instance.StartProcessAndWait("/bin/bash", "-c \"sudo systemctl disable " + serviceName + "\"");
                 IPBanCore.ExtensionMethods.FileDeleteWithRetry(path, retryMilliseconds, retryCount);
                 OSUtility.Instance.StartProcessAndWait("/bin/bash", "-c \"sudo systemctl daemon-reload\"");
             }
