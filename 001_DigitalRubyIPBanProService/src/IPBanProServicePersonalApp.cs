@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -32,9 +33,13 @@ namespace DigitalRuby.IPBanProService
                     PreserveFiles = new string[] { "appsettings.json", "creds.txt", "*.sqlite", "custom.css", "custom.js" }
                 };
                 // The shortcut is created only after the installer run completes, and uses the
-                // same server URL the installer was given.
+                // same server URL the installer was given; not after help, an update (which is given
+                // no URL) or an uninstall.
                 await installer.Run(args);
-                IPBanProInstallerBase.CreateUrlShortcutOnDesktop("IPBanPersonal", installer.ServerUrl);
+                if (!installer.Uninstall && !installer.UpdateOnly && !args.Intersect(new[] { "help", "-help", "-h" }, StringComparer.OrdinalIgnoreCase).Any())
+                {
+                    IPBanProInstallerBase.CreateUrlShortcutOnDesktop("IPBanPersonal", installer.ServerUrl);
+                }
             }
             else
             {

@@ -186,7 +186,7 @@ namespace DigitalRuby.IPBanProShared
                         }
                     }                    
                 }
-                else
+                else if (File.Exists(Path.Combine(rootDir, file)))
                 {
                     yield return Path.Combine(rootDir, file);
                 }
