@@ -616,13 +616,14 @@ namespace DigitalRuby.IPBanProShared
         {
             string serviceFullPath = GetServiceFullPath();
             // The unit is written with the quoted executable path, quoted arguments and
-            // Restart=on-failure. daemon-reload must run before enable/start so systemd reads the
+            // Restart=on-failure; KillMode=process, so a stop ends only the main process and not the
+            // software update installer it started. daemon-reload must run before enable/start so systemd reads the
             // new or changed unit. The status call only prints the result.
             string serviceFile = @"/lib/systemd/system/" + ServiceName + ".service";
             string serviceArgs = FormatServiceArguments(false);
             Console.WriteLine("Creating Linux service {0} at {1}...", ServiceName, serviceFullPath);
             string serviceDetail = "[Unit]\r\nDescription=" + ServiceName + " - " + ServiceDescription + "\r\nAfter=network.target\r\n\r\n" +
-                "[Service]\r\nExecStart=\"" + serviceFullPath + "\"" + serviceArgs + "\r\nRestart=on-failure\r\n\r\n" +
+                "[Service]\r\nExecStart=\"" + serviceFullPath + "\"" + serviceArgs + "\r\nRestart=on-failure\r\nKillMode=process\r\n\r\n" +
                 "[Install]\r\nWantedBy=multi-user.target";
             IPBanCore.ExtensionMethods.FileWriteAllTextWithRetry(serviceFile, serviceDetail, retryMilliseconds, retryCount);
             OSUtility.Instance.StartProcessAndWait("/bin/bash", "-c \"sudo systemctl daemon-reload\"");

@@ -167,6 +167,11 @@ namespace DigitalRuby.IPBanProShared.Services
             string executable = Process.GetCurrentProcess().MainModule.FileName;
             string executableFile = Path.GetFileName(executable);
             string tempExecutableFile = Path.Combine(UpdateDirectory, executableFile);
+            if (!OSUtility.Instance.IsWindows)
+            {
+                // extraction drops the execute bit; the installer's copy keeps the one set here
+                File.SetUnixFileMode(tempExecutableFile, File.GetUnixFileMode(tempExecutableFile) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+            }
             string tempExecutableDirectory = AppContext.BaseDirectory.TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
             string args = "-install -update \"-d=" + tempExecutableDirectory + "\" \"-lockfile=" + executable + "\"";
             Logger.Warn("Running process {0} {1}", tempExecutableFile, args);
