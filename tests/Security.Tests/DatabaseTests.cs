@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+using DigitalRuby.IPBanCore;
+using DigitalRuby.IPBanProSDK;
+using DigitalRuby.IPBanProShared;
+using DigitalRuby.IPBanProWebAdmin;
+
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The web admin database on a fresh SQLite file, set up as BaseApp does: factory from configuration,
+    /// migrate, seed. SetupInitialDatabase reads DigitalRuby.IPBan.dll.config beside the program.
+    /// </summary>
+    [Collection("App")]
+    public sealed class DatabaseTests : IDisposable
+    {
+        private const string serverUrl = "http://127.0.0.1:52664";
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "DatabaseTests-" + Guid.NewGuid().ToString("N"));
+        private readonly string configFile = Path.Combine(AppContext.BaseDirectory, "DigitalRuby.IPBan.dll.config");
+        private readonly bool wroteConfigFile;
+        private readonly ServiceProviderSingleton provider = new ServiceProviderSingleton();
+
+        public DatabaseTests()
+        {
+            Directory.CreateDirectory(folder);
+            if (!File.Exists(configFile))
+            {
+                File.WriteAllText(configFile, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"Whitelist\" value=\"\" />" +
+                    "<add key=\"GetUrlStart\" value=\"\" /><add key=\"GetUrlUpdate\" value=\"\" /></appSettings></configuration>");
+                wroteConfigFile = true;
+            }
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["DatabaseProvider"] = "sqlite",
+                ["ConnectionStrings:sqlite"] = "Data Source=" + Path.Combine(folder, "IPBanProWebAdmin.sqlite"),
+                ["DeleteDataOlderThan"] = "2.00:00:00"
+            }).Build();
+            var services = new ServiceCollection();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddSingleton<IServiceProviderSingleton>(provider);
+            services.AddSingleton<UserSettingsService>();
+            services.AddSingleton<WebSocketServer>();
+            typeof(ServiceProviderSingleton).GetProperty(nameof(provider.ServiceProvider)).SetValue(provider, services.BuildServiceProvider());
+            IPBanProWebAdminDBExtensions.DatabaseFactory = DbContextFactory<IPBanProWebAdminDB>.CreateFromConfiguration(configuration, "Data Source=unused.sqlite");
+            using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false, true);
+            db.SetupInitialDatabase(serverUrl);
+        }
+
+        public void Dispose()
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, true);
+            if (wroteConfigFile)
+            {
+                File.Delete(configFile);
+            }
+        }
+
+        [Fact]
+        public void FreshDatabaseMigratesAndSeedsSettingsOnce()
+        {
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false, true))
+            {
+                Assert.Equal(new[] { "20191009014254_InitialCreate" }, db.Database.GetAppliedMigrations());
+                db.SetupInitialDatabase(serverUrl);
+            }
+            using IPBanProWebAdminDB readDb = provider.GetIPBanProWebAdminDB(true);
+            Settings settings = Assert.Single(readDb.Settings);
+            Assert.Equal(serverUrl, settings.BaseUrl);
+            Assert.Contains(serverUrl + "/api/ClientStart", settings.ConfigXml);
+            Assert.Equal(settings.Id, IPBanProWebAdminDB.CurrentSettings.Id);
+            Assert.Equal("[IPBAN] IP Address 198.51.100.7 Was FailedLogin on Machine host.local", Notification.FormatTemplate(settings.SmtpSubjectTemplate,
+                "host.local", "root", "127.0.0.1", "198.51.100.7", "?", "?", "?", "?", IPAddressEventType.FailedLogin));
+        }
+
+        [Fact]
+        public async Task MachineAndIPAddressEventsRoundTrip()
+        {
+            var handler = new LocalDatabaseIPAddressHandler(provider);
+            var ip = System.Net.IPAddress.Parse("198.51.100.7");
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB())
+            {
+                Machine machine = await db.UpsertMachine("127.0.0.1", null, "host.local", "guid-1", "1.0", "Linux", "6.1", "Running");
+                machine.Alias = "web 1";
+                await db.SaveChangesAsync();
+                await db.UpsertMachine("127.0.0.1", "127.0.0.2", "host.local", "guid-1", "1.1", "Linux", "6.1", "Update");
+            }
+            await handler.HandleIPAddressEvent(ip, "guid-1", "SSH", "root", false, "Linux", "6.1", IPAddressEventType.FailedLogin, IPBanService.UtcNow);
+            await handler.HandleIPAddressEvent(ip, "guid-1", "SSH", "root", false, "Linux", "6.1", IPAddressEventType.Blocked, IPBanService.UtcNow);
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true))
+            {
+                Machine machine = Assert.Single(db.Machines);
+                Assert.Equal(("web 1", "1.1", "127.0.0.2"), (machine.Alias, machine.Version, machine.RemoteIPAddress));
+                FailedLoginAttempt fail = Assert.Single(db.FailedLoginAttempts.Include(f => f.IPAddress));
+                Assert.Equal(("198.51.100.7", machine.Id, "root"), (fail.IPAddress.IPString, fail.MachineId, fail.UserName));
+                Assert.Equal(new[] { "198.51.100.7" }, await db.GetBlackListedIPAddresses(null));
+            }
+            await handler.HandleIPAddressEvent(ip, null, null, null, false, null, null, IPAddressEventType.Unblocked, IPBanService.UtcNow);
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true))
+            {
+                Assert.Empty(await db.GetBlackListedIPAddresses(null));
+                Assert.Single(db.FailedLoginAttempts);
+            }
+        }
+
+        [Fact]
+        public async Task RemoveOldDataDeletesOnlyRowsOlderThanCutoff()
+        {
+            DateTime now = IPBanService.UtcNow;
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB())
+            {
+                await db.UpsertMachine("127.0.0.1", null, "host.local", "guid-1", "1.0", "Linux", "6.1", null);
+                await db.AddFailedLoginAttempt("guid-1", "198.51.100.1", "root", "SSH", now.AddDays(-3.0));
+                await db.AddFailedLoginAttempt("guid-1", "198.51.100.1", "root", "SSH", now.AddDays(-1.0));
+                await db.AddSuccessLoginAttempt("guid-1", "198.51.100.2", "admin", "SSH", now.AddDays(-3.0));
+                await db.UpsertBlackListedIPAddress("198.51.100.1");
+                (await db.UpsertBlackListedIPAddress("198.51.100.2")).CreatedAt = now.AddDays(-3.0);
+                await db.SaveChangesAsync();
+            }
+            using (var service = new IPBanProDBService(provider))
+            {
+                await service.Update();
+            }
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true))
+            {
+                Assert.Equal(now.AddDays(-1.0), Assert.Single(db.FailedLoginAttempts).CreatedAt);
+                Assert.Empty(db.SuccessLoginAttempts);
+                Assert.Equal(new[] { "198.51.100.1" }, await db.GetBlackListedIPAddresses(10));
+                Assert.Equal(2, db.IPAddresses.Count());
+            }
+        }
+    }
+}
