@@ -139,6 +139,8 @@ namespace DigitalRuby.IPBanProWebAdmin
             // An address can be on the block list only once.
             builder.Entity<BlacklistedIPAddress>().HasIndex(e => e.IPAddressId).IsUnique();
             builder.Entity<Settings>().Property(m => m.Id).HasIdentityAnnotation();
+            // every text column is non-nullable, as in InitialCreate
+            foreach (var property in builder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()).Where(p => p.ClrType == typeof(string))) { property.IsNullable = false; }
         }
 
         public IPBanProWebAdminDB(DbContextOptions options, DatabaseType dbType, bool readOnly = false, bool migrate = false)

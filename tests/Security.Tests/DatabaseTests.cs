@@ -10,6 +10,9 @@ using DigitalRuby.IPBanProShared;
 using DigitalRuby.IPBanProWebAdmin;
 
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -83,6 +86,19 @@ namespace Security.Tests
                 "host.local", "root", "127.0.0.1", "198.51.100.7", "?", "?", "?", "?", IPAddressEventType.FailedLogin));
         }
 
+        /// <summary>
+        /// The entities and OnModelCreating describe the tables of InitialCreate, so the next migration would change nothing.
+        /// </summary>
+        [Fact]
+        public void EntitiesMatchTheMigration()
+        {
+            using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true);
+            var migrations = db.GetService<IMigrationsAssembly>();
+            Migration migration = migrations.CreateMigration(migrations.Migrations.Single().Value, db.Database.ProviderName);
+            IModel target = db.GetService<IModelRuntimeInitializer>().Initialize(migration.TargetModel, true, null);
+            Assert.Empty(db.GetService<IMigrationsModelDiffer>().GetDifferences(target.GetRelationalModel(), db.GetService<IDesignTimeModel>().Model.GetRelationalModel()));
+        }
+
         [Fact]
         public async Task MachineAndIPAddressEventsRoundTrip()
         {
@@ -127,9 +143,11 @@ namespace Security.Tests
                 (await db.UpsertBlackListedIPAddress("198.51.100.2")).CreatedAt = now.AddDays(-3.0);
                 await db.SaveChangesAsync();
             }
-            using (var service = new IPBanProDBService(provider))
+            using (var service = new IPBanProDBService(provider) { RequireManualUpdate = true })
             {
+                await service.StartAsync();
                 await service.Update();
+                await service.StopAsync();
             }
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true))
             {
