@@ -22,26 +22,18 @@ namespace Security.Tests
 {
     /// <summary>
     /// The web admin database on a fresh SQLite file, set up as BaseApp does: factory from configuration,
-    /// migrate, seed. SetupInitialDatabase reads DigitalRuby.IPBan.dll.config beside the program.
+    /// migrate, seed. SetupInitialDatabase reads the shipped DigitalRuby.IPBan.dll.config beside the program.
     /// </summary>
     [Collection("App")]
     public sealed class DatabaseTests : IDisposable
     {
         private const string serverUrl = "http://127.0.0.1:52664";
         private readonly string folder = Path.Combine(Path.GetTempPath(), "DatabaseTests-" + Guid.NewGuid().ToString("N"));
-        private readonly string configFile = Path.Combine(AppContext.BaseDirectory, "DigitalRuby.IPBan.dll.config");
-        private readonly bool wroteConfigFile;
         private readonly ServiceProviderSingleton provider = new ServiceProviderSingleton();
 
         public DatabaseTests()
         {
             Directory.CreateDirectory(folder);
-            if (!File.Exists(configFile))
-            {
-                File.WriteAllText(configFile, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"Whitelist\" value=\"\" />" +
-                    "<add key=\"GetUrlStart\" value=\"\" /><add key=\"GetUrlUpdate\" value=\"\" /></appSettings></configuration>");
-                wroteConfigFile = true;
-            }
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["DatabaseProvider"] = "sqlite",
@@ -63,10 +55,6 @@ namespace Security.Tests
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(folder, true);
-            if (wroteConfigFile)
-            {
-                File.Delete(configFile);
-            }
         }
 
         [Fact]
