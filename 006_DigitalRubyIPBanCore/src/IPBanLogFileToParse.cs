@@ -20,12 +20,12 @@ namespace DigitalRuby.IPBanCore
         public string PathAndMask { get; set; }
 
         /// <summary>
-        /// Regex of a failed login line, named groups ipaddress, username and source
+        /// Regex of a failed login line, named groups ipaddress, username, source and timestamp (the line's time)
         /// </summary>
         public string FailedLoginRegex { get; set; }
 
         /// <summary>
-        /// Regex of a successful login line, named groups ipaddress, username and source
+        /// Regex of a successful login line, named groups ipaddress, username, source and timestamp (the line's time)
         /// </summary>
         public string SuccessfulLoginRegex { get; set; }
 

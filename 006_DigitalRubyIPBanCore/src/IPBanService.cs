@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -33,6 +34,7 @@ namespace DigitalRuby.IPBanCore
             public DateTime LastCountedFailedLogin;
             public int BanCount;
             public DateTime? BanEndTime;
+            public DateTime LastSeen;
         }
 
         /// <summary>
@@ -491,9 +493,11 @@ namespace DigitalRuby.IPBanCore
             return (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString();
         }
 
-        private static bool TryMatch(Regex regex, string line, string defaultSource, out string ipAddress, out string source, out string userName)
+        private static bool TryMatch(Regex regex, string line, string defaultSource, out string ipAddress, out string source, out string userName,
+            out DateTime timestamp)
         {
             ipAddress = source = userName = null;
+            timestamp = UtcNow;
             Match match = regex?.Match(line);
             if (match == null || !match.Success)
             {
@@ -502,6 +506,12 @@ namespace DigitalRuby.IPBanCore
             ipAddress = NormalizeIPAddress(match.Groups["ipaddress"].Value);
             source = match.Groups["source"].Success ? match.Groups["source"].Value.Trim() : defaultSource;
             userName = match.Groups["username"].Success ? match.Groups["username"].Value.Trim() : null;
+            if (match.Groups["timestamp"].Success && DateTime.TryParse(match.Groups["timestamp"].Value, CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime lineTime))
+            {
+                // the time the line was written, so that lines read in one cycle keep their spacing
+                timestamp = lineTime;
+            }
             return ipAddress != null;
         }
 
@@ -511,18 +521,21 @@ namespace DigitalRuby.IPBanCore
             {
                 return;
             }
-            if (TryMatch(parser.FailedLoginRegex, line, parser.LogFile.Source, out string ip, out string source, out string userName))
+            if (TryMatch(parser.FailedLoginRegex, line, parser.LogFile.Source, out string ip, out string source, out string userName, out DateTime timestamp))
             {
-                HandleFailedLogin(ip, source, userName);
+                HandleFailedLogin(ip, source, userName, timestamp);
             }
-            else if (TryMatch(parser.SuccessfulLoginRegex, line, parser.LogFile.Source, out ip, out source, out userName))
+            else if (TryMatch(parser.SuccessfulLoginRegex, line, parser.LogFile.Source, out ip, out source, out userName, out timestamp))
             {
                 Logger.Info("Successful login from {0}, source {1}, user {2}", ip, source, userName);
-                reports.Add(new Report { Type = IPAddressEventType.SuccessfulLogin, IPAddress = ip, Source = source, UserName = userName, Timestamp = UtcNow });
+                reports.Add(new Report { Type = IPAddressEventType.SuccessfulLogin, IPAddress = ip, Source = source, UserName = userName, Timestamp = timestamp });
             }
         }
 
-        private void HandleFailedLogin(string ip, string source, string userName)
+        /// <summary>
+        /// Count a failed login; the count and the times between failed logins go by the lines' times
+        /// </summary>
+        private void HandleFailedLogin(string ip, string source, string userName, DateTime timestamp)
         {
             if (Config.IsWhitelisted(ip))
             {
@@ -530,24 +543,25 @@ namespace DigitalRuby.IPBanCore
                 return;
             }
             DateTime now = UtcNow;
-            reports.Add(new Report { Type = IPAddressEventType.FailedLogin, IPAddress = ip, Source = source, UserName = userName, Timestamp = now });
+            reports.Add(new Report { Type = IPAddressEventType.FailedLogin, IPAddress = ip, Source = source, UserName = userName, Timestamp = timestamp });
             if (!addresses.TryGetValue(ip, out AddressState state))
             {
                 addresses[ip] = state = new AddressState();
             }
+            state.LastSeen = now;
             if (state.BanEndTime != null)
             {
                 return;
             }
-            if (now - state.LastFailedLogin > Config.ExpireTime)
+            if (timestamp - state.LastFailedLogin > Config.ExpireTime)
             {
                 state.FailedLoginCount = 0;
             }
-            state.LastFailedLogin = now;
-            if (state.FailedLoginCount == 0 || now - state.LastCountedFailedLogin >= Config.MinimumTimeBetweenFailedLoginAttempts)
+            state.LastFailedLogin = timestamp;
+            if (state.FailedLoginCount == 0 || timestamp - state.LastCountedFailedLogin >= Config.MinimumTimeBetweenFailedLoginAttempts)
             {
                 state.FailedLoginCount++;
-                state.LastCountedFailedLogin = now;
+                state.LastCountedFailedLogin = timestamp;
             }
             Logger.Info("Failed login {0} of {1} from {2}, source {3}, user {4}", state.FailedLoginCount, Config.FailedLoginAttemptsBeforeBan, ip, source, userName);
             if (state.FailedLoginCount >= Config.FailedLoginAttemptsBeforeBan || Config.IsBlacklisted(ip))
@@ -557,7 +571,7 @@ namespace DigitalRuby.IPBanCore
                 state.FailedLoginCount = 0;
                 state.BanEndTime = now + banTime;
                 Logger.Warn("Banning {0} for {1}, source {2}, user {3}", ip, banTime, source, userName);
-                reports.Add(new Report { Type = IPAddressEventType.Blocked, IPAddress = ip, Source = source, UserName = userName, Timestamp = now });
+                reports.Add(new Report { Type = IPAddressEventType.Blocked, IPAddress = ip, Source = source, UserName = userName, Timestamp = timestamp });
                 UpdateBanRule();
             }
         }
@@ -575,7 +589,7 @@ namespace DigitalRuby.IPBanCore
                     changed = true;
                     reports.Add(new Report { Type = IPAddressEventType.Unblocked, IPAddress = kv.Key, Timestamp = now });
                 }
-                if (kv.Value.BanEndTime == null && now - kv.Value.LastFailedLogin > Config.ExpireTime)
+                if (kv.Value.BanEndTime == null && now - kv.Value.LastSeen > Config.ExpireTime)
                 {
                     // failed logins and past bans are forgotten after the expire time
                     addresses.Remove(kv.Key);

@@ -72,7 +72,7 @@ namespace Security.Tests
                 Assert.Equal("Basic dGVzdDp0ZXN0", authorization);
                 Assert.Contains(received, m => m.Name == "subscribe");
 
-                File.AppendAllText(log, IPBanServiceTests.FailedLine("192.0.2.40") + IPBanServiceTests.FailedLine("192.0.2.40"));
+                File.AppendAllText(log, IPBanServiceTests.FailedLine("192.0.2.40", DateTime.UtcNow) + IPBanServiceTests.FailedLine("192.0.2.40", DateTime.UtcNow));
                 Func<Message, IPAddressEventType?> eventType = m => m.Name == "push_ipaddress_event" ? Enum.Parse<IPAddressEventType>(((JObject)m.Data)["Type"].ToString()) : null;
                 Func<Message, bool> isBan = m => eventType(m) == IPAddressEventType.Blocked;
                 Assert.True(await IPBanServiceTests.WaitFor(() => received.Any(isBan)));

@@ -75,7 +75,7 @@ namespace Security.Tests
             return config;
         }
 
-        internal static string FailedLine(string ip) => "2024-01-01T00:00:00.000Z ipban failed login, ip address: " + ip + ", source: SSH, user: root\n";
+        internal static string FailedLine(string ip, DateTime time) => time.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + " ipban failed login, ip address: " + ip + ", source: SSH, user: root\n";
 
         private async Task StartService(string logFile, params (string key, string value)[] settings)
         {
@@ -120,7 +120,7 @@ namespace Security.Tests
         {
             string log = Path.Combine(folder, "auth.log");
             await StartService(log, ("FailedLoginAttemptsBeforeBan", "1"), ("Whitelist", "192.0.2.20?2024-01-01T00:00:00.000Z?Whitelisted from Web Admin"));
-            File.AppendAllText(log, FailedLine("192.0.2.20") + FailedLine("192.0.2.20") + FailedLine("192.0.2.21"));
+            File.AppendAllText(log, FailedLine("192.0.2.20", DateTime.UtcNow) + FailedLine("192.0.2.20", DateTime.UtcNow) + FailedLine("192.0.2.21", DateTime.UtcNow));
 
             Assert.True(await WaitFor(() => service.Firewall.IsIPAddressBlocked("192.0.2.21", out _)));
             Assert.False(service.Firewall.IsIPAddressBlocked("192.0.2.20", out _));
@@ -135,11 +135,28 @@ namespace Security.Tests
         {
             string log = Path.Combine(folder, "auth.log");
             await StartService(log, ("FailedLoginAttemptsBeforeBan", "1"), ("BanTime", "00:00:00:00.300"));
-            File.AppendAllText(log, FailedLine("192.0.2.30"));
+            File.AppendAllText(log, FailedLine("192.0.2.30", DateTime.UtcNow));
 
             Assert.True(await WaitFor(() => recorder.Reports.Contains("banned 192.0.2.30")));
             Assert.True(await WaitFor(() => recorder.Reports.Contains("unbanned 192.0.2.30")));
             Assert.False(service.Firewall.IsIPAddressBlocked("192.0.2.30", out _));
+        }
+
+        /// <summary>
+        /// Failed logins closer than MinimumTimeBetweenFailedLoginAttempts count once, by the times the lines carry,
+        /// also when one cycle reads them all.
+        /// </summary>
+        [Fact]
+        public async Task MinimumTimeBetweenFailedLoginsGoesByLineTimes()
+        {
+            string log = Path.Combine(folder, "auth.log");
+            await StartService(log, ("FailedLoginAttemptsBeforeBan", "2"), ("MinimumTimeBetweenFailedLoginAttempts", "00:00:00:01"));
+            DateTime time = DateTime.UtcNow;
+            File.AppendAllText(log, FailedLine("192.0.2.50", time) + FailedLine("192.0.2.50", time.AddSeconds(0.5)) +
+                FailedLine("192.0.2.51", time) + FailedLine("192.0.2.51", time.AddSeconds(2.0)));
+
+            Assert.True(await WaitFor(() => service.Firewall.IsIPAddressBlocked("192.0.2.51", out _)));
+            Assert.False(service.Firewall.IsIPAddressBlocked("192.0.2.50", out _));
         }
     }
 }
