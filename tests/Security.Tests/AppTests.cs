@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+using DigitalRuby.IPBanCore;
+using DigitalRuby.IPBanProService;
+
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The program as Main starts it (web admin and blocking service), started once for the test run on a free loopback
+    /// port, with a creds.txt and a new database beside the program. Tests that use it belong to the "App" collection.
+    /// </summary>
+    public static class TestApp
+    {
+        /// <summary>
+        /// User name in creds.txt
+        /// </summary>
+        public const string UserName = "admin";
+
+        /// <summary>
+        /// Password whose SHA-256 hex is in creds.txt
+        /// </summary>
+        public const string Password = "test-password";
+
+        private static readonly Lazy<Task<string>> start = new(StartAsync);
+
+        /// <summary>
+        /// Start the program once and get its url
+        /// </summary>
+        public static Task<string> UrlAsync() => start.Value;
+
+        private static async Task<string> StartAsync()
+        {
+            string dir = AppContext.BaseDirectory;
+            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { UserName, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Password))) });
+            foreach (string file in Directory.GetFiles(dir, "IPBanProWebAdmin.sqlite*"))
+            {
+                File.Delete(file);
+            }
+            using TcpListener listener = new(IPAddress.Loopback, 0);
+            listener.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Task main = Task.Run(() => IPBanProServicePersonalApp.Main(new[] { "--urls", url }));
+            using HttpClient client = new();
+            for (DateTime end = DateTime.UtcNow.AddSeconds(90); ; await Task.Delay(200))
+            {
+                if (main.IsCompleted)
+                {
+                    await main;
+                    throw new InvalidOperationException("The program ended");
+                }
+                try
+                {
+                    await client.GetAsync(url + "/api/Status");
+                    return url;
+                }
+                catch (HttpRequestException) when (DateTime.UtcNow < end)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// A client like a browser that follows no redirects, optionally with the Basic header of a password
+        /// </summary>
+        public static HttpClient Client(string url, string basicPassword = null)
+        {
+            HttpClient client = new(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
+            if (basicPassword != null)
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + basicPassword)));
+            }
+            return client;
+        }
+
+        /// <summary>
+        /// Post the login form
+        /// </summary>
+        public static Task<HttpResponseMessage> LoginAsync(HttpClient client, string userName, string password, string returnUrl = null, string forwardedFor = null)
+        {
+            HttpRequestMessage request = new(HttpMethod.Post, "/Login")
+            {
+                Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["UserName"] = userName, ["Password"] = password, ["ReturnUrl"] = returnUrl ?? string.Empty })
+            };
+            if (forwardedFor != null)
+            {
+                request.Headers.Add("X-Forwarded-For", forwardedFor);
+            }
+            return client.SendAsync(request);
+        }
+
+        /// <summary>
+        /// A client signed in on the login page
+        /// </summary>
+        public static async Task<HttpClient> SignInAsync()
+        {
+            HttpClient client = Client(await UrlAsync());
+            Assert.Equal(HttpStatusCode.Redirect, (await LoginAsync(client, UserName, Password)).StatusCode);
+            return client;
+        }
+
+        /// <summary>
+        /// Text as a page shows it
+        /// </summary>
+        public static string Html(string text) => HtmlEncoder.Default.Encode(text);
+    }
+
+    [Collection("App")]
+    public class AppTests
+    {
+        [Fact]
+        public async Task SignInChecksCredsFile()
+        {
+            using HttpClient client = TestApp.Client(await TestApp.UrlAsync());
+            HttpResponseMessage response = await client.GetAsync("/Machines");
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.StartsWith("/Login", response.Headers.Location.PathAndQuery);
+
+            string page = await (await TestApp.LoginAsync(client, TestApp.UserName, " ")).Content.ReadAsStringAsync();
+            Assert.Contains(TestApp.Html(IPBanResources.UsernameOrPasswordIsBlank), page);
+            page = await (await TestApp.LoginAsync(client, TestApp.UserName, "wrong")).Content.ReadAsStringAsync();
+            Assert.Contains(TestApp.Html(IPBanResources.LoginFailed), page);
+            Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Machines")).StatusCode);
+
+            response = await TestApp.LoginAsync(client, TestApp.UserName, TestApp.Password, "/Machines");
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.Equal("/Machines", response.Headers.Location.OriginalString);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Machines")).StatusCode);
+        }
+
+        [Fact]
+        public async Task ApiTakesOnlyTheBasicHeaderOfCredsFile()
+        {
+            string url = await TestApp.UrlAsync();
+            using HttpClient anonymous = TestApp.Client(url);
+            using HttpClient wrong = TestApp.Client(url, "wrong");
+            using HttpClient api = TestApp.Client(url, TestApp.Password);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/Machines")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await wrong.GetAsync("/api/Machines")).StatusCode);
+            HttpResponseMessage response = await api.GetAsync("/api/Machines");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(JsonValueKind.Array, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("machines").ValueKind);
+        }
+
+        [Fact]
+        public async Task PagesRenderAndMachineEditSaves()
+        {
+            using HttpClient api = TestApp.Client(await TestApp.UrlAsync(), TestApp.Password);
+            string guid = Guid.NewGuid().ToString("N");
+            Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/api/ClientStart?ip=127.0.0.2&remoteIp=127.0.0.3&fqdn=pages-test&guid=" + guid +
+                "&version=1.0&osname=Linux&osversion=6")).StatusCode);
+            string id = JsonDocument.Parse(await api.GetStringAsync("/api/Machines")).RootElement.GetProperty("machines").EnumerateArray()
+                .First(m => m.GetProperty("machineGuid").GetString() == guid).GetProperty("id").ToString();
+
+            using HttpClient browser = await TestApp.SignInAsync();
+            Assert.Contains(TestApp.Html(IPBanResources.RecentFailedLogins), await browser.GetStringAsync("/"));
+            Assert.Contains("pages-test", await browser.GetStringAsync("/Machines"));
+            Assert.Contains(guid, await browser.GetStringAsync("/Machine/" + id));
+
+            string configXml = "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"BanTime\" value=\"00:02:00:00\" /></appSettings></configuration>";
+            HttpResponseMessage response = await browser.PostAsync("/Machine/" + id, new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["Machine.Id"] = id,
+                ["Machine.MachineWhitelist"] = "127.0.0.9",
+                ["Machine.EmailAddresses"] = "ops@example.org",
+                ["Machine.ConfigXml"] = configXml,
+                ["Machine.Notes"] = "edited by test"
+            }));
+            Assert.Contains(TestApp.Html(IPBanResources.Success), await response.Content.ReadAsStringAsync());
+            JsonElement machine = JsonDocument.Parse(await api.GetStringAsync("/api/Machine/" + id)).RootElement.GetProperty("machine");
+            Assert.Equal("edited by test", machine.GetProperty("notes").GetString());
+            Assert.Equal(configXml, machine.GetProperty("configXml").GetString());
+        }
+    }
+}
