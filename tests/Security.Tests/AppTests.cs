@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProService;
+using DigitalRuby.IPBanProServiceShared;
 
 using Xunit;
 
@@ -45,7 +46,7 @@ namespace Security.Tests
         private static async Task<string> StartAsync()
         {
             string dir = AppContext.BaseDirectory;
-            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { UserName, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Password))) });
+            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { UserName, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Password))).ToLowerInvariant() });
             foreach (string file in Directory.GetFiles(dir, "IPBanProWebAdmin.sqlite*"))
             {
                 File.Delete(file);
@@ -117,6 +118,17 @@ namespace Security.Tests
         /// Text as a page shows it
         /// </summary>
         public static string Html(string text) => HtmlEncoder.Default.Encode(text);
+
+        /// <summary>
+        /// Poll until a condition holds, for at most 90 seconds
+        /// </summary>
+        public static async Task WaitAsync(Func<Task<bool>> condition)
+        {
+            for (DateTime end = DateTime.UtcNow.AddSeconds(90); !await condition(); await Task.Delay(500))
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+            }
+        }
     }
 
     [Collection("App")]
@@ -184,6 +196,31 @@ namespace Security.Tests
             JsonElement machine = JsonDocument.Parse(await api.GetStringAsync("/api/Machine/" + id)).RootElement.GetProperty("machine");
             Assert.Equal("edited by test", machine.GetProperty("notes").GetString());
             Assert.Equal(configXml, machine.GetProperty("configXml").GetString());
+        }
+
+        [Fact]
+        public async Task BlockingServiceReportsItsHeartbeat()
+        {
+            using HttpClient api = TestApp.Client(await TestApp.UrlAsync(), TestApp.Password);
+            await TestApp.WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
+                (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
+        }
+
+        [Fact]
+        public async Task FailedSignInsEndAsBanInRecentActivity()
+        {
+            const string ip = "198.51.100.23";
+            using HttpClient api = TestApp.Client(await TestApp.UrlAsync(), TestApp.Password);
+            using HttpClient browser = await TestApp.SignInAsync();
+            using HttpClient attacker = TestApp.Client(await TestApp.UrlAsync());
+            for (int i = 0; i < 5; i++)
+            {
+                await TestApp.LoginAsync(attacker, TestApp.UserName, "guess" + i, forwardedFor: ip);
+                await Task.Delay(1100);
+            }
+            await TestApp.WaitAsync(async () => JsonDocument.Parse(await api.GetStringAsync("/api/RecentActivity")).RootElement
+                .GetProperty("blacklistedIPAddresses").ToString().Contains(ip));
+            Assert.Contains(ip, await browser.GetStringAsync("/"));
         }
     }
 }
