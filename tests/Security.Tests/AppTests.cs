@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -13,7 +14,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProService;
 using DigitalRuby.IPBanProServiceShared;
 
 using Xunit;
@@ -21,8 +21,68 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The program as Main starts it (web admin and blocking service), started once for the test run on a free loopback
-    /// port, with a creds.txt and a new database beside the program. Tests that use it belong to the "App" collection.
+    /// The program (web admin and blocking service) started as its own process on a free loopback port, with a creds.txt
+    /// and a new database beside it, for the tests of one class; they belong to the "App" collection.
+    /// </summary>
+    public sealed class AppFixture : IAsyncLifetime
+    {
+        private Process process;
+
+        /// <summary>
+        /// The program's url
+        /// </summary>
+        public string Url { get; private set; }
+
+        /// <inheritdoc />
+        public async Task InitializeAsync()
+        {
+            string dir = AppContext.BaseDirectory;
+            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { TestApp.UserName, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(TestApp.Password))).ToLowerInvariant() });
+            foreach (string file in Directory.GetFiles(dir, "IPBanProWebAdmin.sqlite*"))
+            {
+                File.Delete(file);
+            }
+            using TcpListener listener = new(IPAddress.Loopback, 0);
+            listener.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { Path.Combine(dir, "DigitalRuby.IPBanProService.dll"), "--urls", Url })
+            {
+                info.ArgumentList.Add(arg);
+            }
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            using HttpClient client = new();
+            for (DateTime end = DateTime.UtcNow.AddSeconds(90); ; await Task.Delay(200))
+            {
+                Assert.False(process.HasExited, "The program ended");
+                try
+                {
+                    await client.GetAsync(Url + "/api/Status");
+                    return;
+                }
+                catch (HttpRequestException) when (DateTime.UtcNow < end)
+                {
+                }
+            }
+        }
+
+        /// <inheritdoc />
+        public Task DisposeAsync()
+        {
+            process.Kill(true);
+            process.WaitForExit(10000);
+            process.Dispose();
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// What the tests of the running program share
     /// </summary>
     public static class TestApp
     {
@@ -35,45 +95,6 @@ namespace Security.Tests
         /// Password whose SHA-256 hex is in creds.txt
         /// </summary>
         public const string Password = "test-password";
-
-        private static readonly Lazy<Task<string>> start = new(StartAsync);
-
-        /// <summary>
-        /// Start the program once and get its url
-        /// </summary>
-        public static Task<string> UrlAsync() => start.Value;
-
-        private static async Task<string> StartAsync()
-        {
-            string dir = AppContext.BaseDirectory;
-            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { UserName, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Password))).ToLowerInvariant() });
-            foreach (string file in Directory.GetFiles(dir, "IPBanProWebAdmin.sqlite*"))
-            {
-                File.Delete(file);
-            }
-            using TcpListener listener = new(IPAddress.Loopback, 0);
-            listener.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Task main = Task.Run(() => IPBanProServicePersonalApp.Main(new[] { "--urls", url }));
-            using HttpClient client = new();
-            for (DateTime end = DateTime.UtcNow.AddSeconds(90); ; await Task.Delay(200))
-            {
-                if (main.IsCompleted)
-                {
-                    await main;
-                    throw new InvalidOperationException("The program ended");
-                }
-                try
-                {
-                    await client.GetAsync(url + "/api/Status");
-                    return url;
-                }
-                catch (HttpRequestException) when (DateTime.UtcNow < end)
-                {
-                }
-            }
-        }
 
         /// <summary>
         /// A client like a browser that follows no redirects, optionally with the Basic header of a password
@@ -107,9 +128,9 @@ namespace Security.Tests
         /// <summary>
         /// A client signed in on the login page
         /// </summary>
-        public static async Task<HttpClient> SignInAsync()
+        public static async Task<HttpClient> SignInAsync(string url)
         {
-            HttpClient client = Client(await UrlAsync());
+            HttpClient client = Client(url);
             Assert.Equal(HttpStatusCode.Redirect, (await LoginAsync(client, UserName, Password)).StatusCode);
             return client;
         }
@@ -132,12 +153,19 @@ namespace Security.Tests
     }
 
     [Collection("App")]
-    public class AppTests
+    public class AppTests : IClassFixture<AppFixture>
     {
+        private readonly string url;
+
+        public AppTests(AppFixture app)
+        {
+            url = app.Url;
+        }
+
         [Fact]
         public async Task SignInChecksCredsFile()
         {
-            using HttpClient client = TestApp.Client(await TestApp.UrlAsync());
+            using HttpClient client = TestApp.Client(url);
             HttpResponseMessage response = await client.GetAsync("/Machines");
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             Assert.StartsWith("/Login", response.Headers.Location.PathAndQuery);
@@ -157,7 +185,6 @@ namespace Security.Tests
         [Fact]
         public async Task ApiTakesOnlyTheBasicHeaderOfCredsFile()
         {
-            string url = await TestApp.UrlAsync();
             using HttpClient anonymous = TestApp.Client(url);
             using HttpClient wrong = TestApp.Client(url, "wrong");
             using HttpClient api = TestApp.Client(url, TestApp.Password);
@@ -171,14 +198,14 @@ namespace Security.Tests
         [Fact]
         public async Task PagesRenderAndMachineEditSaves()
         {
-            using HttpClient api = TestApp.Client(await TestApp.UrlAsync(), TestApp.Password);
+            using HttpClient api = TestApp.Client(url, TestApp.Password);
             string guid = Guid.NewGuid().ToString("N");
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/api/ClientStart?ip=127.0.0.2&remoteIp=127.0.0.3&fqdn=pages-test&guid=" + guid +
                 "&version=1.0&osname=Linux&osversion=6")).StatusCode);
             string id = JsonDocument.Parse(await api.GetStringAsync("/api/Machines")).RootElement.GetProperty("machines").EnumerateArray()
                 .First(m => m.GetProperty("machineGuid").GetString() == guid).GetProperty("id").ToString();
 
-            using HttpClient browser = await TestApp.SignInAsync();
+            using HttpClient browser = await TestApp.SignInAsync(url);
             Assert.Contains(TestApp.Html(IPBanResources.RecentFailedLogins), await browser.GetStringAsync("/"));
             Assert.Contains("pages-test", await browser.GetStringAsync("/Machines"));
             Assert.Contains(guid, await browser.GetStringAsync("/Machine/" + id));
@@ -201,7 +228,7 @@ namespace Security.Tests
         [Fact]
         public async Task BlockingServiceReportsItsHeartbeat()
         {
-            using HttpClient api = TestApp.Client(await TestApp.UrlAsync(), TestApp.Password);
+            using HttpClient api = TestApp.Client(url, TestApp.Password);
             await TestApp.WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
                 (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
         }
@@ -210,9 +237,9 @@ namespace Security.Tests
         public async Task FailedSignInsEndAsBanInRecentActivity()
         {
             const string ip = "198.51.100.23";
-            using HttpClient api = TestApp.Client(await TestApp.UrlAsync(), TestApp.Password);
-            using HttpClient browser = await TestApp.SignInAsync();
-            using HttpClient attacker = TestApp.Client(await TestApp.UrlAsync());
+            using HttpClient api = TestApp.Client(url, TestApp.Password);
+            using HttpClient browser = await TestApp.SignInAsync(url);
+            using HttpClient attacker = TestApp.Client(url);
             for (int i = 0; i < 5; i++)
             {
                 await TestApp.LoginAsync(attacker, TestApp.UserName, "guess" + i, forwardedFor: ip);
