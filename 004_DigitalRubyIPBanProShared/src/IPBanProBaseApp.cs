@@ -18,6 +18,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 using DigitalRuby.IPBanCore;
+using DigitalRuby.IPBanProShared.Services;
 
 namespace DigitalRuby.IPBanProShared
 {
@@ -62,6 +63,8 @@ namespace DigitalRuby.IPBanProShared
             services.AddSingleton<IServiceProviderSingleton>(this.services);
             services.AddMemoryCache();
             services.AddResponseCaching();
+            // installs a software update the app has downloaded once its status is READY
+            services.AddSingletonHostedServiceTypes<SoftwareUpdateService>();
             services.AddControllersWithViews().AddApplicationParts();
             services.AddAuthorization();
             services.AddAuthentication()
