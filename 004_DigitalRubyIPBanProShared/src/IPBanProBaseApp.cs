@@ -119,7 +119,7 @@ namespace DigitalRuby.IPBanProShared
         }
 
         /// <summary>
-        /// Called when the host has stopped
+        /// Called when the host shuts down
         /// </summary>
         protected virtual void OnStopped()
         {
@@ -180,7 +180,9 @@ namespace DigitalRuby.IPBanProShared
             OnConfigure(host);
             OnMapEndPoints(host);
             host.Lifetime.ApplicationStarted.Register(() => OnRunning(host));
-            host.Lifetime.ApplicationStopped.Register(() =>
+            // on the way down, before the server waits for open requests: a websocket request stays open until the app
+            // closes it, and the server would wait for it until its shutdown timeout
+            host.Lifetime.ApplicationStopping.Register(() =>
             {
                 try
                 {

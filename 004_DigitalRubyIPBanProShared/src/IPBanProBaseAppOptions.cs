@@ -18,7 +18,7 @@ namespace DigitalRuby.IPBanProShared
         public event Action<IPBanProBaseApp> Running;
 
         /// <summary>
-        /// Called when the app has shut down
+        /// Called when the app shuts down
         /// </summary>
         public Action<IPBanProBaseApp> Stopped { get; set; }
 

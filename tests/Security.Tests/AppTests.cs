@@ -71,13 +71,23 @@ namespace Security.Tests
             }
         }
 
-        /// <inheritdoc />
-        public Task DisposeAsync()
+        /// <summary>
+        /// Stop the program as a service manager does; it must shut down (the blocking service and its websocket with it)
+        /// well within the host's shutdown timeout
+        /// </summary>
+        public async Task DisposeAsync()
         {
-            process.Kill(true);
-            process.WaitForExit(10000);
+            using (Process kill = Process.Start("kill", "-TERM " + process.Id))
+            {
+                await kill.WaitForExitAsync();
+            }
+            bool exited = process.WaitForExit(15000);
+            if (!exited)
+            {
+                process.Kill(true);
+            }
             process.Dispose();
-            return Task.CompletedTask;
+            Assert.True(exited, "The program did not stop");
         }
     }
 
