@@ -39,6 +39,8 @@ namespace DigitalRuby.IPBanProWebAdmin
                     string sql = @"DELETE FROM ""BlacklistedIPAddresses"" WHERE ""CreatedAt"" < {0};
 DELETE FROM ""FailedLoginAttempts"" WHERE ""CreatedAt"" < {0};
 DELETE FROM ""SuccessLoginAttempts"" WHERE ""CreatedAt"" < {0};";
+                    // MySQL and MariaDB quote names with back ticks
+                    sql = (db.DbType == DatabaseType.MySql ? sql.Replace('"', '`') : sql);
                     await db.Database.ExecuteSqlRawAsync(sql, cutoff);
                 }
             }

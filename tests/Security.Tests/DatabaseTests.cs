@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -21,8 +22,10 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The web admin database on a fresh SQLite file, set up as BaseApp does: factory from configuration,
-    /// migrate, seed. SetupInitialDatabase reads the shipped DigitalRuby.IPBan.dll.config beside the program.
+    /// The web admin database on each engine, set up as BaseApp does: factory from configuration, migrate, seed.
+    /// SQLite gets a fresh file; PostgreSQL and MariaDB (the servers .ci/run starts, connection strings in
+    /// IPBAN_TEST_POSTGRES and IPBAN_TEST_MYSQL) a fresh database per test, dropped after it.
+    /// SetupInitialDatabase reads the shipped DigitalRuby.IPBan.dll.config beside the program.
     /// </summary>
     [Collection("App")]
     public sealed class DatabaseTests : IDisposable
@@ -30,14 +33,29 @@ namespace Security.Tests
         private const string serverUrl = "http://127.0.0.1:52664";
         private readonly string folder = Path.Combine(Path.GetTempPath(), "DatabaseTests-" + Guid.NewGuid().ToString("N"));
         private readonly ServiceProviderSingleton provider = new ServiceProviderSingleton();
+        private bool serverDatabase;
 
-        public DatabaseTests()
+        public static TheoryData<string> Engines => new TheoryData<string> { "sqlite", "postgres", "mysql" };
+
+        private void Open(string engine)
         {
+            string connectionString = engine switch
+            {
+                "postgres" => Environment.GetEnvironmentVariable("IPBAN_TEST_POSTGRES") ?? "Host=127.0.0.1;Port=5432;Database=ipban;Username=ipban;Password=ipban",
+                "mysql" => Environment.GetEnvironmentVariable("IPBAN_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3306;Database=ipban;User=ipban;Password=ipban",
+                _ => "Data Source=" + Path.Combine(folder, "IPBanProWebAdmin.sqlite")
+            };
+            if (engine != "sqlite")
+            {
+                var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+                builder["Database"] += "_test_" + Guid.NewGuid().ToString("N");
+                connectionString = builder.ConnectionString;
+            }
             Directory.CreateDirectory(folder);
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
-                ["DatabaseProvider"] = "sqlite",
-                ["ConnectionStrings:sqlite"] = "Data Source=" + Path.Combine(folder, "IPBanProWebAdmin.sqlite"),
+                ["DatabaseProvider"] = engine,
+                ["ConnectionStrings:" + engine] = connectionString,
                 ["DeleteDataOlderThan"] = "2.00:00:00"
             }).Build();
             var services = new ServiceCollection();
@@ -47,19 +65,26 @@ namespace Security.Tests
             services.AddSingleton<WebSocketServer>();
             typeof(ServiceProviderSingleton).GetProperty(nameof(provider.ServiceProvider)).SetValue(provider, services.BuildServiceProvider());
             IPBanProWebAdminDBExtensions.DatabaseFactory = DbContextFactory<IPBanProWebAdminDB>.CreateFromConfiguration(configuration, "Data Source=unused.sqlite");
+            serverDatabase = engine != "sqlite";
             using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false, true);
             db.SetupInitialDatabase(serverUrl);
         }
 
         public void Dispose()
         {
+            if (serverDatabase)
+            {
+                using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false);
+                db.Database.EnsureDeleted();
+            }
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(folder, true);
         }
 
-        [Fact]
-        public void FreshDatabaseMigratesAndSeedsSettingsOnce()
+        [Theory, MemberData(nameof(Engines))]
+        public void FreshDatabaseMigratesAndSeedsSettingsOnce(string engine)
         {
+            Open(engine);
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false, true))
             {
                 Assert.Equal(new[] { "20191009014254_InitialCreate" }, db.Database.GetAppliedMigrations());
@@ -80,6 +105,7 @@ namespace Security.Tests
         [Fact]
         public void EntitiesMatchTheMigration()
         {
+            Open("sqlite");
             using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true);
             var migrations = db.GetService<IMigrationsAssembly>();
             Migration migration = migrations.CreateMigration(migrations.Migrations.Single().Value, db.Database.ProviderName);
@@ -87,9 +113,10 @@ namespace Security.Tests
             Assert.Empty(db.GetService<IMigrationsModelDiffer>().GetDifferences(target.GetRelationalModel(), db.GetService<IDesignTimeModel>().Model.GetRelationalModel()));
         }
 
-        [Fact]
-        public async Task MachineAndIPAddressEventsRoundTrip()
+        [Theory, MemberData(nameof(Engines))]
+        public async Task MachineAndIPAddressEventsRoundTrip(string engine)
         {
+            Open(engine);
             var handler = new LocalDatabaseIPAddressHandler(provider);
             var ip = System.Net.IPAddress.Parse("198.51.100.7");
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB())
@@ -117,9 +144,10 @@ namespace Security.Tests
             }
         }
 
-        [Fact]
-        public async Task RemoveOldDataDeletesOnlyRowsOlderThanCutoff()
+        [Theory, MemberData(nameof(Engines))]
+        public async Task RemoveOldDataDeletesOnlyRowsOlderThanCutoff(string engine)
         {
+            Open(engine);
             DateTime now = IPBanService.UtcNow;
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB())
             {
@@ -139,7 +167,7 @@ namespace Security.Tests
             }
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true))
             {
-                Assert.Equal(now.AddDays(-1.0), Assert.Single(db.FailedLoginAttempts).CreatedAt);
+                Assert.Equal(now.AddDays(-1.0), Assert.Single(db.FailedLoginAttempts).CreatedAt, TimeSpan.FromMilliseconds(1.0));
                 Assert.Empty(db.SuccessLoginAttempts);
                 Assert.Equal(new[] { "198.51.100.1" }, await db.GetBlackListedIPAddresses(10));
                 Assert.Equal(2, db.IPAddresses.Count());
