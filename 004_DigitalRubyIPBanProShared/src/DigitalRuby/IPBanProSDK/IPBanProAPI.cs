@@ -27,16 +27,19 @@ namespace DigitalRuby.IPBanProSDK
         /// </summary>
         public static string BaseUrl { get; set; }
 
-        private readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30.0) };
+        /// <summary>
+        /// Shared by all instances, so a request already sent goes on when its instance is disposed
+        /// </summary>
+        private static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30.0) };
         private string publicKey;
         private string privateKey;
 
         /// <summary>
-        /// Dispose of the http client
+        /// Forget the key pair; requests already sent go on
         /// </summary>
         public void Dispose()
         {
-            client.Dispose();
+            publicKey = privateKey = null;
         }
 
         /// <summary>
