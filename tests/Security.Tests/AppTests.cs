@@ -46,16 +46,8 @@ namespace Security.Tests
             listener.Start();
             Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in new[] { Path.Combine(dir, "DigitalRuby.IPBanProService.dll"), "--urls", Url })
-            {
-                info.ArgumentList.Add(arg);
-            }
-            process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            // the url as the installed service gets it
+            process = Start("--server.urls", Url);
             using HttpClient client = new();
             for (DateTime end = DateTime.UtcNow.AddSeconds(90); ; await Task.Delay(200))
             {
@@ -69,6 +61,25 @@ namespace Security.Tests
                 {
                 }
             }
+        }
+
+        /// <summary>
+        /// Start the program beside the tests with these arguments
+        /// </summary>
+        public static Process Start(params string[] args)
+        {
+            ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "DigitalRuby.IPBanProService.dll"));
+            foreach (string arg in args)
+            {
+                info.ArgumentList.Add(arg);
+            }
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
         }
 
         /// <summary>
@@ -170,6 +181,18 @@ namespace Security.Tests
         public AppTests(AppFixture app)
         {
             url = app.Url;
+        }
+
+        [Fact]
+        public void WebAdminRefusesToStartWithoutUrl()
+        {
+            using Process process = AppFixture.Start();
+            bool exited = process.WaitForExit(60000);
+            if (!exited)
+            {
+                process.Kill(true);
+            }
+            Assert.True(exited && process.ExitCode != 0);
         }
 
         [Fact]
