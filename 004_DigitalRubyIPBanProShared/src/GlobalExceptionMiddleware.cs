@@ -65,8 +65,9 @@ namespace DigitalRuby.IPBanProShared
             {
                 // do nothing, client disconnected or timed out
             }
-            catch (Exception ex)
+            catch (Exception ex) when (context.Items[globalExceptionItemKey] is not false)
             {
+                // a context that disabled the handler (a view) leaves its error to the host, which answers 500
                 await HandleException(context, ex, true);
             }
         }
