@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+using DigitalRuby.IPBanProSDK;
+using DigitalRuby.IPBanProShared;
+
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+using Xunit;
+
+namespace Security.Tests
+{
+    public class DistributedServiceTests
+    {
+        /// <summary>
+        /// The caller's link between members: the project's websocket framing, one socket per link
+        /// </summary>
+        private sealed class Link : IDistributedServiceClient
+        {
+            private readonly WebSocketServerConnection connection;
+            private readonly CancellationTokenSource cancel = new();
+
+            public Link(WebSocket socket, ISerializer serializer, Uri uri, IPEndPoint remoteEndPoint)
+            {
+                connection = new WebSocketServerConnection(new DefaultServerClientWebSocket(socket), serializer, new TaskCompletionSource<object>(),
+                    uri, remoteEndPoint, null, null, 1024, 1 << 20);
+            }
+
+            public Uri Uri => connection.Uri;
+            public IPEndPoint RemoteEndPoint => connection.RemoteEndPoint;
+            public Task Closed => connection.Completion.Task;
+
+            public bool QueueMessage(Message message, int groupId = 0) => connection.QueueMessage(message, groupId);
+
+            public Task Accept(Func<IQueueMessage, Message, Task> messageHandler)
+            {
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            await connection.SendAsync(cancel.Token);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                });
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        while (!cancel.IsCancellationRequested)
+                        {
+                            Message message = await connection.ReceiveAsync(cancel.Token);
+                            if (message != null)
+                            {
+                                await messageHandler(this, message);
+                            }
+                        }
+                    }
+                    catch
+                    {
+                    }
+                    connection.Completion.TrySetResult(null);
+                });
+                return Task.CompletedTask;
+            }
+
+            public void Reject() => Dispose();
+
+            public void Dispose()
+            {
+                cancel.Cancel();
+                connection.Dispose();
+                connection.Completion.TrySetResult(null);
+            }
+        }
+
+        private sealed class LinkFactory : IDistributedServiceClientConnectionFactory
+        {
+            public ConcurrentBag<Link> Links { get; } = new();
+
+            public async Task<IDistributedServiceClient> CreateClient(Uri sourceUri, Uri destUri, IPEndPoint destEndPoint, ISerializer serializer,
+                Func<IQueueMessage, Message, Task> messageHandler, TimeSpan reconnectInterval)
+            {
+                ClientWebSocket socket = new();
+                using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(10));
+                await socket.ConnectAsync(new Uri(destUri, "?from=" + Uri.EscapeDataString(sourceUri.ToString())), timeout.Token);
+                Link link = new(socket, serializer, destUri, destEndPoint);
+                Links.Add(link);
+                await link.Accept(messageHandler);
+                return link;
+            }
+        }
+
+        private sealed class MemoryQueue : IMessageQueue
+        {
+            private readonly ConcurrentDictionary<string, DurableMessage> messages = new();
+            private readonly ConcurrentDictionary<string, Dictionary<string, object>> metadata = new();
+
+            public void AppendMessage(string key, object message, string destination, DateTime timestamp = default, DateTime expires = default) =>
+                messages[key] = new DurableMessage { Key = key, Message = message, Destination = destination };
+            public bool RemoveMessage(string id) => messages.TryRemove(id, out _);
+            public IReadOnlyCollection<DurableMessage> GetMessages(string destination = null, DateTime timestamp = default) =>
+                messages.Values.Where(m => destination is null || m.Destination == destination).ToArray();
+            public int DeleteDestination(string destination) =>
+                messages.Values.Where(m => m.Destination == destination).Count(m => messages.TryRemove(m.Key, out _));
+            public IEnumerable<KeyValuePair<string, int>> GetDestinations() =>
+                messages.Values.GroupBy(m => m.Destination).Select(g => new KeyValuePair<string, int>(g.Key, g.Count())).ToArray();
+            public int GetCount() => messages.Count;
+            public void SetDestinationMetadata(string destination, Dictionary<string, object> metadata) => this.metadata[destination] = metadata;
+            public Dictionary<string, object> GetDestinationMetadata(string destination) => metadata.GetValueOrDefault(destination);
+            public IEnumerable<KeyValuePair<string, Dictionary<string, object>>> GetDestinationMetadatas() => metadata.ToArray();
+        }
+
+        private sealed class ActionData : IQueueActionDataSource
+        {
+            public object GetData() => "now";
+        }
+
+        private static async Task<WebApplication> StartMemberHostAsync(Func<DistributedService> service, LinkFactory links)
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            WebApplication app = builder.Build();
+            app.UseWebSockets();
+            app.Run(async context =>
+            {
+                Uri.TryCreate(context.Request.Query["from"].ToString(), UriKind.Absolute, out Uri from);
+                Link link = new(await context.WebSockets.AcceptWebSocketAsync(), DefaultSerializer.Instance, from,
+                    new IPEndPoint(context.Connection.RemoteIpAddress, context.Connection.RemotePort));
+                links.Links.Add(link);
+                if (service().AddClient(link))
+                {
+                    await link.Closed;
+                }
+            });
+            await app.StartAsync();
+            return app;
+        }
+
+        private static async Task WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// Two members on loopback websockets: the first listed is primary and pushes its settings file to the other;
+        /// an action it performs reaches the other member's handler, whose ack takes the message out of the durable queue.
+        /// </summary>
+        [Fact]
+        public async Task PrimaryPushesConfigAndAckedAction()
+        {
+            string dir = Directory.CreateTempSubdirectory("distributed").FullName;
+            LinkFactory links = new();
+            MemoryQueue queueA = new();
+            DistributedService a = null, b = null;
+            WebApplication hostA = await StartMemberHostAsync(() => a, links);
+            WebApplication hostB = await StartMemberHostAsync(() => b, links);
+            try
+            {
+                Uri Address(WebApplication host) => new(host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()
+                    .Addresses.First().Replace("http://", "ws://") + "/");
+                Uri uriA = Address(hostA), uriB = Address(hostB);
+                string Settings(string member) => "{\"DistributedClients\":[{\"Uri\":\"" + uriA + "\",\"IPAddress\":\"127.0.0.1\"},{\"Uri\":\"" +
+                    uriB + "\",\"IPAddress\":\"127.0.0.1\"}],\"Member\":\"" + member + "\"}";
+                string fileA = Path.Combine(dir, "a.json"), fileB = Path.Combine(dir, "b.json");
+                File.WriteAllText(fileA, Settings("a"));
+                File.WriteAllText(fileB, Settings("b"));
+                a = new DistributedService(null, new ConfigurationBuilder().AddJsonFile(fileA).Build(), DefaultSerializer.Instance, links, queueA, uriA, fileA);
+                b = new DistributedService(null, new ConfigurationBuilder().AddJsonFile(fileB).Build(), DefaultSerializer.Instance, links, new MemoryQueue(), uriB, fileB);
+
+                // b first, so that it admits the primary's link when a connects
+                b.NotifyConfigChanged();
+                a.NotifyConfigChanged();
+                Assert.True(a.IsPrimary);
+                Assert.False(b.IsPrimary);
+                await WaitUntil(() => File.ReadAllText(fileB) == Settings("a"));
+
+                string received = null;
+                TaskCompletionSource<Message> acked = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                a.AckReceived += (connection, message) => acked.TrySetResult(message);
+                b.RegisterActionHandler<string>("restart", (ack, data) =>
+                {
+                    received = data;
+                    ack.QueueAck("done");
+                });
+                await a.StartAsync();
+                await a.PerformAction("restart", () => Task.FromResult<IQueueActionDataSource>(new ActionData()), runOnSelf: false);
+                Assert.Equal(uriB.ToString(), Assert.Single(queueA.GetMessages()).Destination);
+                Message ackMessage = await acked.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                Assert.Equal("done", ackMessage.Data);
+                Assert.Equal("now", received);
+                Assert.Equal(0, queueA.GetCount());
+                await a.StopAsync();
+            }
+            finally
+            {
+                a?.Dispose();
+                b?.Dispose();
+                foreach (Link link in links.Links)
+                {
+                    link.Dispose();
+                }
+                await hostA.DisposeAsync();
+                await hostB.DisposeAsync();
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
