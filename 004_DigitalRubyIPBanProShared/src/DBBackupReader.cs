@@ -100,21 +100,46 @@ namespace DigitalRuby.IPBanProShared
                                     items[i] = reader.ReadBytes(reader.Read7BitEncodedInt32());
                                     break;
                                 case "system.byte":
-                                case "system.sbyte":
-                                case "system.boolean":
                                     items[i] = reader.ReadByte();
                                     break;
+                                case "system.sbyte":
+                                    items[i] = unchecked((sbyte)reader.ReadByte());
+                                    break;
+                                case "system.boolean":
+                                    items[i] = reader.ReadByte() != 0;
+                                    break;
                                 case "system.int16":
-                                case "system.uint16":
                                     items[i] = reader.ReadInt16();
                                     break;
+                                case "system.uint16":
+                                    items[i] = unchecked((ushort)reader.ReadInt16());
+                                    break;
                                 case "system.int32":
-                                case "system.uint32":
                                     items[i] = reader.Read7BitEncodedInt32();
                                     break;
+                                case "system.uint32":
+                                    items[i] = unchecked((uint)reader.Read7BitEncodedInt32());
+                                    break;
                                 case "system.int64":
-                                case "system.uint64":
                                     items[i] = reader.Read7BitEncodedInt64();
+                                    break;
+                                case "system.uint64":
+                                    items[i] = unchecked((ulong)reader.Read7BitEncodedInt64());
+                                    break;
+                                case "system.single":
+                                    items[i] = reader.ReadSingle();
+                                    break;
+                                case "system.double":
+                                    items[i] = reader.ReadDouble();
+                                    break;
+                                case "system.decimal":
+                                    items[i] = reader.ReadDecimal();
+                                    break;
+                                case "system.char":
+                                    items[i] = reader.ReadChar();
+                                    break;
+                                case "system.datetimeoffset":
+                                    items[i] = new DateTimeOffset(reader.ReadInt64(), new TimeSpan(reader.ReadInt64()));
                                     break;
                                 case "system.guid":
                                     items[i] = new Guid(reader.ReadBytes(16));

@@ -82,23 +82,37 @@ namespace DigitalRuby.IPBanProShared
                 case "system.byte":
                 case "system.sbyte":
                 case "system.boolean":
-                    // Booleans and sbytes are stored as one byte; the reader returns them as byte,
-                    // not their original type.
-                    writer.Write((byte)Convert.ChangeType(obj, typeof(byte)));
+                    // Booleans and sbytes are stored as one byte, unsigned values as the signed type of their
+                    // size, keeping their bits; the reader turns them back into the column's type.
+                    writer.Write(unchecked((byte)Convert.ToInt64(obj)));
                     break;
                 case "system.int16":
                 case "system.uint16":
-                    writer.Write((short)Convert.ChangeType(obj, typeof(short)));
+                    writer.Write(unchecked((short)Convert.ToInt64(obj)));
                     break;
                 case "system.int32":
                 case "system.uint32":
-                    // Unsigned values are converted to the signed type; values above the signed
-                    // maximum throw in Convert.ChangeType.
-                    writer.Write7BitEncodedInt32((int)Convert.ChangeType(obj, typeof(int)));
+                    writer.Write7BitEncodedInt32(unchecked((int)Convert.ToInt64(obj)));
                     break;
                 case "system.int64":
                 case "system.uint64":
-                    writer.Write7BitEncodedInt64((long)Convert.ChangeType(obj, typeof(long)));
+                    writer.Write7BitEncodedInt64(obj is ulong u ? unchecked((long)u) : Convert.ToInt64(obj));
+                    break;
+                case "system.single":
+                    writer.Write((float)obj);
+                    break;
+                case "system.double":
+                    writer.Write((double)obj);
+                    break;
+                case "system.decimal":
+                    writer.Write((decimal)obj);
+                    break;
+                case "system.char":
+                    writer.Write((char)obj);
+                    break;
+                case "system.datetimeoffset":
+                    writer.Write(((DateTimeOffset)obj).Ticks);
+                    writer.Write(((DateTimeOffset)obj).Offset.Ticks);
                     break;
                 case "system.guid":
                     writer.Write(((Guid)obj).ToByteArray());

@@ -13,7 +13,7 @@ namespace DigitalRuby.IPBanProShared
         /// <summary>
         /// Transaction id
         /// </summary>
-        public System.Guid TransactionId => System.Guid.NewGuid();
+        public System.Guid TransactionId { get; } = System.Guid.NewGuid();
 
         /// <summary>
         /// Commit
