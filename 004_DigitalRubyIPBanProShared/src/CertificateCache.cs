@@ -124,9 +124,10 @@ namespace DigitalRuby.IPBanProShared
         private static RSACryptoServiceProvider GetRSAProviderForPrivateKey(string pemPrivateKey)
         {
             RSACryptoServiceProvider csp = new RSACryptoServiceProvider();
-            // Expects an RSA private key in PEM form; other key types give a null cast and fail on
-            // import.
-            var rsaParams = DotNetUtilities.ToRSAParameters(new PemReader(new StringReader(pemPrivateKey)).ReadObject() as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
+            // Expects an RSA private key in PEM form: PKCS#8 (PRIVATE KEY) reads as the key, PKCS#1
+            // (RSA PRIVATE KEY) as a key pair; other key types give a null cast and fail on import.
+            object pem = new PemReader(new StringReader(pemPrivateKey)).ReadObject();
+            var rsaParams = DotNetUtilities.ToRSAParameters(((pem as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)?.Private ?? pem) as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
             csp.ImportParameters(rsaParams);
             return csp;
         }
