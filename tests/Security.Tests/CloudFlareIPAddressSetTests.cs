@@ -1,0 +1,54 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+using DigitalRuby.IPBanCore;
+using DigitalRuby.IPBanProShared;
+
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+
+using Xunit;
+
+namespace Security.Tests
+{
+    public class CloudFlareIPAddressSetTests
+    {
+        /// <summary>
+        /// The caller's request maker where the published lists can't be had
+        /// </summary>
+        private sealed class UnreachableRequestMaker : IHttpRequestMaker
+        {
+            public int Requests { get; private set; }
+
+            public Task<byte[]> MakeRequestAsync(Uri uri)
+            {
+                Requests++;
+                throw new HttpRequestException("no route to " + uri.Host);
+            }
+        }
+
+        /// <summary>
+        /// In production, when the download fails, the ranges are the built-in list, IPv4 and IPv6; outside production
+        /// nothing is fetched and the set is empty.
+        /// </summary>
+        [Fact]
+        public async Task FallbackRangesWhenDownloadFails()
+        {
+            var requests = new UnreachableRequestMaker();
+            using var production = new CloudFlareIPAddressSet(new HostingEnvironment { EnvironmentName = Environments.Production }, requests);
+            var ranges = await production.GetIPAddressRanges();
+            Assert.Equal(21, ranges.Count);
+            Assert.Contains(ranges, r => r.Contains(IPAddress.Parse("104.16.1.1")));
+            Assert.Contains(ranges, r => r.Contains(IPAddress.Parse("2606:4700::1")));
+            Assert.DoesNotContain(ranges, r => r.Contains(IPAddress.Loopback));
+            Assert.Equal(1, requests.Requests);
+
+            using var development = new CloudFlareIPAddressSet(new HostingEnvironment { EnvironmentName = Environments.Development }, requests);
+            Assert.Empty(await development.GetIPAddressRanges());
+            Assert.Equal(1, requests.Requests);
+        }
+    }
+}
