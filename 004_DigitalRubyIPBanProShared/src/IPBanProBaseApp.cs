@@ -65,7 +65,7 @@ namespace DigitalRuby.IPBanProShared
             services.AddResponseCaching();
             // installs a software update the app has downloaded once its status is READY
             services.AddSingletonHostedServiceTypes<SoftwareUpdateService>();
-            services.AddControllersWithViews().AddApplicationParts();
+            services.AddControllersWithViews(options => options.ModelMetadataDetailsProviders.Add(new EmptyStringMetadataProvider())).AddApplicationParts();
             services.AddAuthorization();
             services.AddAuthentication()
                 .AddCookie(options =>

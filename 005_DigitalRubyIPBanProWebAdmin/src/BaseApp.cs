@@ -108,6 +108,9 @@ namespace DigitalRuby.IPBanProWebAdmin
 
         protected override void OnConfigure(IApplicationBuilder app)
         {
+            // pages show errors and missing urls on the Error page; the api keeps its own status codes
+            app.UseWhen(context => !context.Request.Path.StartsWithSegments("/api"), pages => pages.UseExceptionHandler("/Error")
+                .UseStatusCodePagesWithReExecute("/Error", "?statusCode={0}"));
             base.OnConfigure(app);
             AddWebSocketMiddleware(app);
         }

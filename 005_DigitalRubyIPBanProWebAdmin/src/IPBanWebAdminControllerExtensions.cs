@@ -160,7 +160,9 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
             if (model.Error)
             {
-                return error is null ? controller.View(model) : error(model);
+                // an api call has no view to show the model in: it gets the model (message and error flag) as json
+                return error is not null ? error(model) : controller.ControllerContext.ActionDescriptor.ControllerName == "API" ?
+                    controller.BadRequest(model) : controller.View(model);
             }
             return success(model);
         }

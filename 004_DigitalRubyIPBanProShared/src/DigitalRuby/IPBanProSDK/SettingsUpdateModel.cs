@@ -133,12 +133,12 @@ namespace DigitalRuby.IPBanProSDK
         /// <summary>
         /// Windows event viewer expressions that lead to a ban
         /// </summary>
-        public EventViewerExpressions EventViewerExpressionsBlock { get; set; }
+        public EventViewerExpressions EventViewerExpressionsBlock { get; set; } = new EventViewerExpressions();
 
         /// <summary>
         /// Windows event viewer expressions that only notify
         /// </summary>
-        public EventViewerExpressions EventViewerExpressionsNotify { get; set; }
+        public EventViewerExpressions EventViewerExpressionsNotify { get; set; } = new EventViewerExpressions();
 
         /// <summary>
         /// Count of blocked ip ranges of the blacklisted countries (display only)
