@@ -771,7 +771,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             doc.LoadXml(settings.ConfigXml);
             string curWhitelist = IPBanConfig.GetConfigAppSetting(doc.PrettyPrint(), "Whitelist");
             HashSet<string> newWhitelist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string ipAddress in curWhitelist.Split(','))
+            foreach (string ipAddress in curWhitelist.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
                 newWhitelist.Add(ipAddress.Trim());
             }

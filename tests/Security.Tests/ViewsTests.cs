@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -19,14 +20,43 @@ namespace Security.Tests
     /// The views of part 002 (Settings tabs, Tools, IP address events, About, Error) and the site's files, through the
     /// running program
     /// </summary>
+    /// <summary>
+    /// The program of AppFixture; the client config beside it, which the blocking service rewrites from the settings
+    /// these tests save, is put back once the program has stopped, for the tests that run after
+    /// </summary>
+    public sealed class ViewsFixture : IAsyncLifetime
+    {
+        private readonly string configFile = Path.Combine(AppContext.BaseDirectory, "DigitalRuby.IPBan.dll.config");
+        private string config;
+
+        /// <summary>
+        /// The running program
+        /// </summary>
+        public AppFixture App { get; } = new AppFixture();
+
+        /// <inheritdoc />
+        public Task InitializeAsync()
+        {
+            config = File.ReadAllText(configFile);
+            return App.InitializeAsync();
+        }
+
+        /// <inheritdoc />
+        public async Task DisposeAsync()
+        {
+            await App.DisposeAsync();
+            File.WriteAllText(configFile, config);
+        }
+    }
+
     [Collection("App")]
-    public class ViewsTests : IClassFixture<AppFixture>
+    public class ViewsTests : IClassFixture<ViewsFixture>
     {
         private readonly string url;
 
-        public ViewsTests(AppFixture app)
+        public ViewsTests(ViewsFixture fixture)
         {
-            url = app.Url;
+            url = fixture.App.Url;
         }
 
         /// <summary>
@@ -154,7 +184,9 @@ namespace Security.Tests
         {
             using HttpClient api = TestApp.Client(url, TestApp.Password);
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/api/UnbanIPAddresses?ipAddresses=127.0.0.6&whitelist=true")).StatusCode);
-            Assert.StartsWith("127.0.0.6?", AppSetting(await ConfigAsync(api), "Whitelist").Split(',').Single(e => e.StartsWith("127.0.0.6")));
+            string[] whitelist = AppSetting(await ConfigAsync(api), "Whitelist").Split(',');
+            Assert.StartsWith("127.0.0.6?", whitelist.Single(e => e.StartsWith("127.0.0.6")));
+            Assert.DoesNotContain(string.Empty, whitelist);
         }
     }
 }
