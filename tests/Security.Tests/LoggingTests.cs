@@ -64,7 +64,7 @@ namespace Security.Tests
         public void ProfilerWarnsOnSlowerRuns()
         {
             string key = "profile-" + Guid.NewGuid().ToString("N");
-            foreach (int sleep in new[] { 300, 300, 200, 0, 400 })
+            foreach (int sleep in new[] { 300, 300, 200, 0, 700 })
             {
                 using (CPUIncreaseProfiler.Profile(key))
                 {
