@@ -78,7 +78,7 @@ namespace Security.Tests
             string url = "http://127.0.0.1:" + FreePort();
             try
             {
-                Assert.Null(RunProgram(home, "-install", "-d=" + destination, "-s=" + name, "-v=" + url, "-user=admin", "-password=secret"));
+                Assert.Null(RunProgram(folder, "-install", "-d=" + destination, "-s=" + name, "-v=" + url, "-user=admin", "-password=secret"));
                 Assert.Equal(new[] { "admin", "secret".ToSHA256String() }, File.ReadAllLines(Path.Combine(destination, "creds.txt")));
                 Assert.Contains(url + "/api/ClientStart?", File.ReadAllText(Path.Combine(destination, "DigitalRuby.IPBan.dll.config")));
                 Assert.Contains("ExecStart=\"" + destination + "/DigitalRuby.IPBanProService\" \"--server.urls\" \"" + url + "\"", File.ReadAllText(unit));
@@ -89,13 +89,14 @@ namespace Security.Tests
                 string settings = Path.Combine(destination, "appsettings.json");
                 Assert.True(File.Exists(Path.Combine(programFolder, "appsettings.json")));
                 File.WriteAllText(settings, "{ \"Kept\": true }");
-                Assert.Null(RunProgram(home, "-install", "-update", "-d=" + destination, "-s=" + name));
+                Assert.Null(RunProgram(folder, "-install", "-update", "-d=" + destination, "-s=" + name));
                 Assert.Equal("{ \"Kept\": true }", File.ReadAllText(settings));
                 Assert.True(Answers(url, 60), "the updated service does not answer at " + url);
 
-                Assert.Null(RunProgram(home, "-u", "-d=" + destination, "-s=" + name));
+                Assert.Null(RunProgram(folder, "-u", "-d=" + destination, "-s=" + name));
                 Assert.False(Directory.Exists(destination));
                 Assert.False(File.Exists(unit));
+                Assert.False(Directory.Exists(Path.Combine(folder, "ipban_preserve")));
                 Assert.Empty(Directory.GetFiles("/etc/systemd/system", name + ".service", SearchOption.AllDirectories));
                 Assert.False(Answers(url, 0), "the service still answers after the uninstall");
             }
@@ -103,16 +104,17 @@ namespace Security.Tests
             {
                 if (File.Exists(unit))
                 {
-                    RunProgram(home, "-u", "-d=" + destination, "-s=" + name);
+                    RunProgram(folder, "-u", "-d=" + destination, "-s=" + name);
                 }
                 Directory.Delete(folder, true);
             }
         }
 
         /// <summary>
-        /// Run the program with these arguments; null if it ended well, else what it printed.
+        /// Run the program with these arguments, its home and temp folder in this folder; null if it ended well, else what
+        /// it printed.
         /// </summary>
-        private static string RunProgram(string home, params string[] args)
+        private static string RunProgram(string folder, params string[] args)
         {
             var info = new ProcessStartInfo("dotnet")
             {
@@ -125,7 +127,8 @@ namespace Security.Tests
             {
                 info.ArgumentList.Add(arg);
             }
-            info.Environment["HOME"] = home;
+            info.Environment["HOME"] = Path.Combine(folder, "home");
+            info.Environment["TMPDIR"] = folder;
             info.Environment.Remove("XDG_CONFIG_HOME");
             info.Environment["PATH"] = Path.Combine(repoFolder, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             using Process process = Process.Start(info);
