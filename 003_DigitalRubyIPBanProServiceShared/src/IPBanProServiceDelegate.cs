@@ -182,7 +182,7 @@ namespace DigitalRuby.IPBanProServiceShared
             // ask for the blacklists, then send again what the last connection did not get acked
             using CancellationTokenSource sendToken = CancellationTokenSource.CreateLinkedTokenSource(token);
             using CancellationTokenSource receiveToken = new CancellationTokenSource();
-            await Send(socket, new Message { Name = "subscribe", Data = new { Id = 2000 } }, sendToken.Token);
+            await Send(socket, new Message { Name = "subscribe", Data = new { Id = MessagePriority.low } }, sendToken.Token);
             foreach (string id in unacked.Keys.ToArray())
             {
                 if (unacked.TryRemove(id, out Message message))

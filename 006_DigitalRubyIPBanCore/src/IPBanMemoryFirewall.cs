@@ -43,39 +43,6 @@ namespace DigitalRuby.IPBanCore
         }
 
         /// <summary>
-        /// Add one ip address to a rule, creating the rule if needed
-        /// </summary>
-        /// <param name="ruleName">Rule name</param>
-        /// <param name="ipAddress">Ip address</param>
-        public void BlockIPAddress(string ruleName, string ipAddress)
-        {
-            IPAddressRange range = IPAddressRange.Parse(ipAddress);
-            lock (rules)
-            {
-                if (!rules.TryGetValue(ruleName, out HashSet<IPAddressRange> set))
-                {
-                    rules[ruleName] = set = new HashSet<IPAddressRange>();
-                }
-                set.Add(range);
-            }
-        }
-
-        /// <summary>
-        /// Remove one ip address from a rule
-        /// </summary>
-        /// <param name="ruleName">Rule name</param>
-        /// <param name="ipAddress">Ip address</param>
-        /// <returns>True if the rule held the address</returns>
-        public bool UnblockIPAddress(string ruleName, string ipAddress)
-        {
-            IPAddressRange range = IPAddressRange.Parse(ipAddress);
-            lock (rules)
-            {
-                return rules.TryGetValue(ruleName, out HashSet<IPAddressRange> set) && set.Remove(range);
-            }
-        }
-
-        /// <summary>
         /// Delete a rule; nothing happens if it does not exist
         /// </summary>
         /// <param name="ruleName">Rule name</param>

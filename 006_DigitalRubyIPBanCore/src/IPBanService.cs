@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -232,19 +231,7 @@ namespace DigitalRuby.IPBanCore
         /// <returns>Header value or null if none</returns>
         public string GetAuthorizationHeader()
         {
-            if (Authorization == null)
-            {
-                return null;
-            }
-            IntPtr ptr = Marshal.SecureStringToGlobalAllocUnicode(Authorization);
-            try
-            {
-                return Marshal.PtrToStringUni(ptr);
-            }
-            finally
-            {
-                Marshal.ZeroFreeGlobalAllocUnicode(ptr);
-            }
+            return (Authorization == null ? null : new NetworkCredential(string.Empty, Authorization).Password);
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -37,7 +36,7 @@ namespace Security.Tests
         public async Task InitializeAsync()
         {
             string dir = AppContext.BaseDirectory;
-            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { TestApp.UserName, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(TestApp.Password))).ToLowerInvariant() });
+            File.WriteAllLines(Path.Combine(dir, "creds.txt"), new[] { TestApp.UserName, TestApp.Password.ToSHA256String() });
             foreach (string file in Directory.GetFiles(dir, "IPBanProWebAdmin.sqlite*"))
             {
                 File.Delete(file);
@@ -160,6 +159,29 @@ namespace Security.Tests
         /// Text as a page shows it
         /// </summary>
         public static string Html(string text) => HtmlEncoder.Default.Encode(text);
+
+        /// <summary>
+        /// Start a stand-in of stubs/ (python3 SCRIPT ARGS) and read the address it prints once it listens ("listening ADDRESS")
+        /// </summary>
+        public static Process StartStandIn(string script, out string address, params string[] args)
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", script)))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            ProcessStartInfo info = new("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(dir, "stubs", script));
+            foreach (string arg in args)
+            {
+                info.ArgumentList.Add(arg);
+            }
+            Process process = Process.Start(info);
+            process.ErrorDataReceived += (_, _) => { };
+            process.BeginErrorReadLine();
+            address = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)).GetAwaiter().GetResult()["listening ".Length..];
+            return process;
+        }
 
         /// <summary>
         /// Poll until a condition holds, for at most 90 seconds

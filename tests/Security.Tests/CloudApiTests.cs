@@ -47,20 +47,13 @@ namespace Security.Tests
         public CloudApiStandIn()
         {
             string dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "cloudapi.py")))
+            while (!File.Exists(Path.Combine(dir, "stubs", "cloudapi-data.json")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             }
             File.Copy(Path.Combine(dir, "stubs", "cloudapi-data.json"), dataPath);
-            ProcessStartInfo info = new("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in new[] { Path.Combine(dir, "stubs", "cloudapi.py"), "--port", "0", "--data", dataPath, "--public-key", PublicKey, "--private-key", PrivateKey })
-            {
-                info.ArgumentList.Add(arg);
-            }
-            process = Process.Start(info);
-            process.ErrorDataReceived += (_, _) => { };
-            process.BeginErrorReadLine();
-            Url = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)).GetAwaiter().GetResult()["listening ".Length..];
+            process = TestApp.StartStandIn("cloudapi.py", out string url, "--port", "0", "--data", dataPath, "--public-key", PublicKey, "--private-key", PrivateKey);
+            Url = url;
         }
 
         /// <summary>

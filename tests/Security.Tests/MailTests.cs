@@ -34,17 +34,8 @@ namespace Security.Tests
         /// <inheritdoc />
         public async Task InitializeAsync()
         {
-            string stubs = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(stubs, "stubs", "whois.py")))
-            {
-                stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            ProcessStartInfo info = new("python3") { RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(stubs, "stubs", "whois.py"));
-            info.ArgumentList.Add("--port=0");
-            whois = Process.Start(info);
-            string listening = await whois.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30));
-            Environment.SetEnvironmentVariable("WhoisServer", listening.Split(' ')[1]);
+            whois = TestApp.StartStandIn("whois.py", out string address, "--port=0");
+            Environment.SetEnvironmentVariable("WhoisServer", address);
             try
             {
                 await app.InitializeAsync();

@@ -15,7 +15,7 @@ namespace Security.Tests
         {
             var firewall = new IPBanMemoryFirewall();
             firewall.BlockIPAddresses("CB_FR", new[] { IPAddressRange.Parse("5.1.0.0/16"), IPAddressRange.Parse("2a01::/16") }).Wait();
-            firewall.BlockIPAddress("IPBan_Block", "9.9.9.9");
+            firewall.BlockIPAddresses("IPBan_Block", new[] { IPAddressRange.Parse("9.9.9.9") }).Wait();
 
             Assert.Equal(new[] { "CB_FR" }, firewall.GetRuleNames("CB_"));
             Assert.True(firewall.IsIPAddressBlocked("2a01:e0a::1", out string ruleName));
@@ -32,7 +32,7 @@ namespace Security.Tests
             Assert.Null(ruleName);
             Assert.Empty(firewall.GetRuleNames("CB_"));
 
-            Assert.True(firewall.UnblockIPAddress("IPBan_Block", "9.9.9.9"));
+            firewall.BlockIPAddresses("IPBan_Block", new IPAddressRange[0]).Wait();
             Assert.False(firewall.IsIPAddressBlocked("9.9.9.9", out _));
         }
     }
