@@ -305,8 +305,16 @@ namespace DigitalRuby.IPBanProShared
             foreach (UriAndIPAddress newClientUri in newClientUris)
             {
                 IPEndPoint remoteEndPoint = new(newClientUri.IPAddress, newClientUri.Uri.Port);
-                IDistributedServiceClient conn = await connectionFactory.CreateClient(ServerUri, newClientUri.Uri, remoteEndPoint,
-                    serializer, MessageHandler, ReconnectInterval);
+                IDistributedServiceClient conn = null;
+                try
+                {
+                    conn = await connectionFactory.CreateClient(ServerUri, newClientUri.Uri, remoteEndPoint,
+                        serializer, MessageHandler, ReconnectInterval);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex);
+                }
                 // PrimaryClient is only set here, so it keeps pointing to a disposed connection if
                 // the primary entry is later removed. When we are the primary, our own Uri was
                 // filtered out above and this never matches.
@@ -314,6 +322,12 @@ namespace DigitalRuby.IPBanProShared
                 {
                     Logger.Debug("Uri {0} is the primary client", primaryUri);
                     PrimaryClient = conn; // may be null if we are the primary
+                }
+                if (conn is null)
+                {
+                    // A member that can't be linked is skipped; once up it links to us, and AddClient
+                    // pushes it the settings if we are primary.
+                    continue;
                 }
                 conn.QueueMessage(new Message { Name = "push_heartbeat", Data = ServerUri.ToString() });
                 lock (this.connectionsToClients)

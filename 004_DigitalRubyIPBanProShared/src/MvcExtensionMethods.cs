@@ -239,18 +239,18 @@ namespace DigitalRuby.IPBanProShared
 
             var addressesFeature = builder.ServerFeatures.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>();
             var addresses = addressesFeature.Addresses;
-            // Without listen addresses or a range set, only the forwarded headers step below is
-            // registered.
-            if (addresses != null && addresses.Count != 0 && cloudFlareIP != null)
+            // Without a range set, only the forwarded headers step below is registered. The listen
+            // addresses are filled only when the server starts, so they are read per request.
+            if (cloudFlareIP != null)
             {
-                // only check for invalid source ip addresses if this server listens on an url and CloudFlare ip address ranges are set
                 builder.Use(async (context, next) =>
                 {
                     var clientIP = context.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.RealIP);
                     // The ranges are fetched on every request rather than captured once, so
                     // updates to the range set apply to later requests.
                     var ranges = await cloudFlareIP.GetIPAddressRanges();
-                    if (!ranges.Any(r => r.Contains(clientIP)))
+                    // only check for invalid source ip addresses if this server listens on an url
+                    if (addresses != null && addresses.Count != 0 && !ranges.Any(r => r.Contains(clientIP)))
                     {
                         Logger.Warn("Non cloudflare request from ip {0}", clientIP);
                         context.Response.StatusCode = StatusCodes.Status400BadRequest;

@@ -114,10 +114,10 @@ namespace DigitalRuby.IPBanProShared
         /// </summary>
         public override async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
-            // When no RateLimitParameters service is registered, or limiting is switched off, the
-            // action runs without any counting.
+            // When no RateLimitParameters service is registered, limiting is switched off or either
+            // window is 0, the action runs without any counting.
             RateLimitParameters parameters = context.HttpContext.RequestServices.GetService<RateLimitParameters>();
-            if (parameters != null && parameters.RateLimitingEnabled)
+            if (parameters != null && parameters.RateLimitingEnabled && publicWindow != TimeSpan.Zero && privateWindow != TimeSpan.Zero)
             {
                 var httpContext = context.HttpContext;
                 // A blacklisted request returns without calling next. The action never runs, and

@@ -7,8 +7,12 @@ using System.Threading.Tasks;
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProShared;
 
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging;
 
 using Xunit;
 
@@ -32,13 +36,15 @@ namespace Security.Tests
 
         /// <summary>
         /// In production, when the download fails, the ranges are the built-in list, IPv4 and IPv6; outside production
-        /// nothing is fetched and the set is empty.
+        /// nothing is fetched and the set is empty. A production web app given the set answers 400 to a source outside
+        /// them.
         /// </summary>
         [Fact]
         public async Task FallbackRangesWhenDownloadFails()
         {
             var requests = new UnreachableRequestMaker();
-            using var production = new CloudFlareIPAddressSet(new HostingEnvironment { EnvironmentName = Environments.Production }, requests);
+            var productionHost = new HostingEnvironment { EnvironmentName = Environments.Production };
+            using var production = new CloudFlareIPAddressSet(productionHost, requests);
             var ranges = await production.GetIPAddressRanges();
             Assert.Equal(21, ranges.Count);
             Assert.Contains(ranges, r => r.Contains(IPAddress.Parse("104.16.1.1")));
@@ -49,6 +55,18 @@ namespace Security.Tests
             using var development = new CloudFlareIPAddressSet(new HostingEnvironment { EnvironmentName = Environments.Development }, requests);
             Assert.Empty(await development.GetIPAddressRanges());
             Assert.Equal(1, requests.Requests);
+
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            await using WebApplication app = builder.Build();
+            app.UseCloudflareForwardHeaderOptions(production, productionHost);
+            app.Run(context => context.Response.WriteAsync("ok"));
+            await app.StartAsync();
+            using var client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/")).StatusCode);
+            client.DefaultRequestHeaders.Add("X-Real-IP", "104.16.1.1");
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/")).StatusCode);
         }
     }
 }

@@ -143,6 +143,12 @@ namespace Security.Tests
             app.UseWebSockets();
             app.Run(async context =>
             {
+                if (service() is null)
+                {
+                    // member down
+                    context.Response.StatusCode = 503;
+                    return;
+                }
                 Uri.TryCreate(context.Request.Query["from"].ToString(), UriKind.Absolute, out Uri from);
                 Link link = new(await context.WebSockets.AcceptWebSocketAsync(), DefaultSerializer.Instance, from,
                     new IPEndPoint(context.Connection.RemoteIpAddress, context.Connection.RemotePort));
@@ -166,15 +172,16 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Two members on loopback websockets: the first listed is primary and pushes its settings file to the other;
-        /// an action it performs reaches the other member's handler, whose ack takes the message out of the durable queue.
+        /// Two members on loopback websockets: the first listed is primary, started while the other is down, and pushes its
+        /// settings file to the other once it is up; an action the other performs reaches the primary's handler, whose ack
+        /// takes the message out of the durable queue.
         /// </summary>
         [Fact]
         public async Task PrimaryPushesConfigAndAckedAction()
         {
             string dir = Directory.CreateTempSubdirectory("distributed").FullName;
             LinkFactory links = new();
-            MemoryQueue queueA = new();
+            MemoryQueue queueB = new();
             DistributedService a = null, b = null;
             WebApplication hostA = await StartMemberHostAsync(() => a, links);
             WebApplication hostB = await StartMemberHostAsync(() => b, links);
@@ -188,32 +195,30 @@ namespace Security.Tests
                 string fileA = Path.Combine(dir, "a.json"), fileB = Path.Combine(dir, "b.json");
                 File.WriteAllText(fileA, Settings("a"));
                 File.WriteAllText(fileB, Settings("b"));
-                a = new DistributedService(null, new ConfigurationBuilder().AddJsonFile(fileA).Build(), DefaultSerializer.Instance, links, queueA, uriA, fileA);
-                b = new DistributedService(null, new ConfigurationBuilder().AddJsonFile(fileB).Build(), DefaultSerializer.Instance, links, new MemoryQueue(), uriB, fileB);
-
-                // b first, so that it admits the primary's link when a connects
-                b.NotifyConfigChanged();
+                a = new DistributedService(null, new ConfigurationBuilder().AddJsonFile(fileA).Build(), DefaultSerializer.Instance, links, new MemoryQueue(), uriA, fileA);
                 a.NotifyConfigChanged();
                 Assert.True(a.IsPrimary);
+                b = new DistributedService(null, new ConfigurationBuilder().AddJsonFile(fileB).Build(), DefaultSerializer.Instance, links, queueB, uriB, fileB);
+                b.NotifyConfigChanged();
                 Assert.False(b.IsPrimary);
                 await WaitUntil(() => File.ReadAllText(fileB) == Settings("a"));
 
                 string received = null;
                 TaskCompletionSource<Message> acked = new(TaskCreationOptions.RunContinuationsAsynchronously);
-                a.AckReceived += (connection, message) => acked.TrySetResult(message);
-                b.RegisterActionHandler<string>("restart", (ack, data) =>
+                b.AckReceived += (connection, message) => acked.TrySetResult(message);
+                a.RegisterActionHandler<string>("restart", (ack, data) =>
                 {
                     received = data;
                     ack.QueueAck("done");
                 });
-                await a.StartAsync();
-                await a.PerformAction("restart", () => Task.FromResult<IQueueActionDataSource>(new ActionData()), runOnSelf: false);
-                Assert.Equal(uriB.ToString(), Assert.Single(queueA.GetMessages()).Destination);
+                await b.StartAsync();
+                await b.PerformAction("restart", () => Task.FromResult<IQueueActionDataSource>(new ActionData()), runOnSelf: false);
+                Assert.Equal(uriA.ToString(), Assert.Single(queueB.GetMessages()).Destination);
                 Message ackMessage = await acked.Task.WaitAsync(TimeSpan.FromSeconds(20));
                 Assert.Equal("done", ackMessage.Data);
                 Assert.Equal("now", received);
-                Assert.Equal(0, queueA.GetCount());
-                await a.StopAsync();
+                Assert.Equal(0, queueB.GetCount());
+                await b.StopAsync();
             }
             finally
             {

@@ -32,6 +32,9 @@ namespace Security.Tests
         [HttpGet("limited"), RateLimit(60, 2, 60, 3)]
         public IActionResult Limited() => Content("ok");
 
+        [HttpGet("unlimited"), RateLimit(0, 0, 60, 0)]
+        public IActionResult Unlimited() => Content("ok");
+
         [HttpGet("key"), APIKey(true)]
         public IActionResult Key() => Content("ok");
 
@@ -121,7 +124,8 @@ namespace Security.Tests
 
         /// <summary>
         /// Past the public count a caller gets 429 with the X-RateLimit headers, a signed-in caller has the private
-        /// budget, a white listed one is never counted and a black listed one never reaches the action.
+        /// budget, a white listed one is never counted and a black listed one never reaches the action; a window of 0
+        /// counts nothing.
         /// </summary>
         [Fact]
         public async Task RateLimitCountsPerCaller()
@@ -158,6 +162,7 @@ namespace Security.Tests
                     Assert.Null(Header(white, "X-RateLimit-Limit"));
                     var black = await GetAsync(client, "library/limited", ("X-Test-Black", "1"), ("X-Forwarded-For", "127.0.0.3"));
                     Assert.Equal(string.Empty, await black.Content.ReadAsStringAsync());
+                    Assert.Equal(HttpStatusCode.OK, (await GetAsync(client, "library/unlimited")).StatusCode);
                 }
             }
         }
