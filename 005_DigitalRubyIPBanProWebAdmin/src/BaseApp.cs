@@ -86,6 +86,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             services.AddSingleton<IWhoisQuery>(new DefaultWhoisQuery(State.Configuration["WhoisServer"]));
             services.AddSingleton<ICountryPicker>(new CountryPickerService());
             IPBanProAPI.BaseUrl = State.Configuration["CloudApiUrl"];
+            HomeController.UpdateServerUrl = State.Configuration["UpdateServerUrl"] ?? HomeController.UpdateServerUrl;
             services.AddSingleton<IIPAddressLookup>(new IPBanProIPAddressLookup(() => IPBanProWebAdminDB.CurrentSettings));
             services.AddSingleton<IDnsLookup, DefaultDnsLookup>();
 

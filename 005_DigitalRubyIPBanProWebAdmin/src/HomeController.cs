@@ -30,6 +30,12 @@ namespace DigitalRuby.IPBanProWebAdmin
         private readonly IServiceProviderSingleton provider;
 
         /// <summary>
+        /// Address of the update server the clients ask for a version's download url, set by the host from its
+        /// configuration (appsettings.json, UpdateServerUrl)
+        /// </summary>
+        public static string UpdateServerUrl { get; set; } = "https://updates.example";
+
+        /// <summary>
         /// Issues the auth cookie. Remember-me makes it persistent for one month; otherwise it
         /// expires after one day and is not persistent.
         /// </summary>
@@ -384,7 +390,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             var server = provider.GetRequiredService<WebSocketServer>();
             // The version is appended unencoded; {0} and {1} stay literal placeholders for each
             // client to fill with its operating system and CPU architecture.
-            string url = "https://updates.example/Products/GetDownloadUrl?version=" + version +
+            string url = UpdateServerUrl + "/Products/GetDownloadUrl?version=" + version +
                 "&productName=ipbanprodatacenterclient&operatingSystem={0}&cpuArchitecture={1}";
             // The update message is queued on the websocket server for connected clients; the view
             // only confirms it was queued.

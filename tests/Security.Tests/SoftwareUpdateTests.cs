@@ -1,16 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
+using DigitalRuby.IPBanProServiceShared;
 using DigitalRuby.IPBanProShared.Services;
-
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 using Xunit;
 
@@ -19,59 +17,69 @@ namespace Security.Tests
     [Collection("App")]
     public class SoftwareUpdateTests
     {
-        private static byte[] Package(string packageId)
+        private static void Package(string file, string packageId)
         {
-            using MemoryStream ms = new MemoryStream();
-            using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            using (StreamWriter writer = new StreamWriter(zip.CreateEntry("PackageId.txt").Open()))
-            {
-                writer.Write(packageId);
-            }
-            return ms.ToArray();
+            using ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Create);
+            using StreamWriter writer = new(zip.CreateEntry("PackageId.txt").Open());
+            writer.Write(packageId);
         }
 
         /// <summary>
-        /// From an update server on loopback: a 400 means no update, a package of another PackageId is refused and
-        /// removed, one of this program's PackageId is unpacked beside the program and marked READY.
+        /// Tools → Update clients pushes a version to the blocking service, which asks the update server stand-in
+        /// (UpdateServerUrl): a version it holds no package of, or a package of another PackageId, installs nothing; a
+        /// package of this program's PackageId is unpacked beside the program and marked READY.
         /// </summary>
         [Fact]
-        public async Task DownloadsOnlyThisProgramsPackage()
+        public async Task ToolsUpdateClientsEndsReadyOnlyForThisProgramsPackage()
         {
             string packageId = SoftwareUpdateService.PackageId;
             Assert.False(string.IsNullOrWhiteSpace(packageId), "PackageId.txt is beside the program");
-            string baseUrl = null, requested = null;
-            var builder = WebApplication.CreateBuilder();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            builder.Logging.ClearProviders();
-            await using WebApplication app = builder.Build();
-            app.MapGet("/update/{os}/{arch}", (HttpRequest request, string package) =>
-            {
-                requested = request.Path;
-                return package == "none" ? Results.BadRequest() : Results.Json(new { url = baseUrl + "/package/" + package });
-            });
-            app.MapGet("/package/{name}", (string name) => Results.File(Package(name == "same" ? packageId : "another-program"), "application/zip"));
-            await app.StartAsync();
-            baseUrl = app.Urls.First();
-            string url = baseUrl + "/update/{0}/{1}?package=";
+            string packages = Directory.CreateTempSubdirectory("updates").FullName;
+            Package(Path.Combine(packages, "2.0.zip"), packageId);
+            Package(Path.Combine(packages, "other.zip"), "another-program");
+            using Process standIn = TestApp.StartStandIn("updateserver.py", out string address, "--port=0", "--packages=" + packages);
+            Environment.SetEnvironmentVariable("UpdateServerUrl", address);
+            AppFixture app = new();
+            string log = Path.Combine(AppContext.BaseDirectory, "logfile.txt"), status = SoftwareUpdateService.UpdateStatusFileUpdateDir;
             try
             {
-                var none = await Assert.ThrowsAsync<IOException>(() => SoftwareUpdateService.DownloadAndInstallSoftwareUpdate(url + "none"));
-                Assert.IsType<OperationCanceledException>(none.InnerException);
-                Assert.Equal("/update/" + OSUtility.Instance.Name + "/" + OSUtility.Instance.CpuArchitecture, requested);
+                await app.InitializeAsync();
+                using HttpClient api = TestApp.Client(app.Url, TestApp.Password);
+                using HttpClient browser = await TestApp.SignInAsync(app.Url);
+                // the update goes to the clients linked at the time: wait for the blocking service's heartbeat
+                await TestApp.WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
+                    (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
+                long logged = new FileInfo(log).Length;
+                async Task UpdateAsync(string version, Func<bool> done)
+                {
+                    (await browser.PostAsync("/UpdateClients", new FormUrlEncodedContent(new Dictionary<string, string> { ["version"] = version }))).EnsureSuccessStatusCode();
+                    await TestApp.WaitAsync(() => Task.FromResult(done()));
+                }
+                bool Logged(string text)
+                {
+                    using FileStream file = new(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    file.Position = logged;
+                    return new StreamReader(file).ReadToEnd().Contains(text);
+                }
 
-                await Assert.ThrowsAsync<InvalidOperationException>(() => SoftwareUpdateService.DownloadAndInstallSoftwareUpdate(url + "other"));
+                await UpdateAsync("1.0", () => Logged("No software update available, request error"));
+                Assert.Equal(SoftwareUpdateService.StatusDownloading, File.ReadAllText(status));
+                await UpdateAsync("other", () => Logged("new package id 'another-program'"));
                 Assert.False(Directory.Exists(SoftwareUpdateService.UpdateDirectory));
-
-                await SoftwareUpdateService.DownloadAndInstallSoftwareUpdate(url + "same");
-                Assert.Equal(SoftwareUpdateService.StatusReady, File.ReadAllText(SoftwareUpdateService.UpdateStatusFileUpdateDir));
+                // within 5 seconds the program runs the package's copy of its executable (here dotnet, which the package
+                // lacks) to install it: the status goes on to INSTALLING and nothing is run
+                await UpdateAsync("2.0", () => File.Exists(status) && File.ReadAllText(status) is SoftwareUpdateService.StatusReady or SoftwareUpdateService.StatusInstalling);
                 Assert.Equal(packageId, File.ReadAllText(Path.Combine(SoftwareUpdateService.UpdateDirectory, "PackageId.txt")));
                 Assert.False(File.Exists(SoftwareUpdateService.UpdateDirectory + ".zip"));
             }
             finally
             {
+                Environment.SetEnvironmentVariable("UpdateServerUrl", null);
+                await app.DisposeAsync();
+                standIn.Kill();
                 // a READY update left beside the program would be installed by the next program the tests start
                 SoftwareUpdateService.UpdateDirectory.DirectoryDeleteWithRetry(200, 10);
-                await app.StopAsync();
+                Directory.Delete(packages, true);
             }
         }
     }
