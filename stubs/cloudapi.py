@@ -83,7 +83,8 @@ def geography(data, ip):
             if address.version == network.version and address in network:
                 return {"Geography": {"City": r.get("city"), "Region": r.get("region"),
                                       "Country": country["code"], "ISP": r.get("isp")}}
-    return {"Geography": None}
+    # an address no range holds is answered too, with its fields empty
+    return {"Geography": {"City": None, "Region": None, "Country": None, "ISP": None}}
 
 
 class Handler(BaseHTTPRequestHandler):

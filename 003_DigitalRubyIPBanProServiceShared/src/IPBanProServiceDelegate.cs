@@ -124,7 +124,7 @@ namespace DigitalRuby.IPBanProServiceShared
                     IPAddress = ipAddress,
                     Source = source,
                     UserName = userName,
-                    UserNameMatch = false,
+                    UserNameMatch = service?.Config?.IsUserNameWhitelisted(userName) == true,
                     MachineGuid = service?.MachineGuid,
                     OSName = service?.OSName,
                     OSVersion = service?.OSVersion,

@@ -239,6 +239,8 @@ namespace DigitalRuby.IPBanProWebAdmin
             Machine m = await db.Machines.FirstOrDefaultAsync(mm => mm.MachineGuid == machineGuid);
             if (m != null)
             {
+                db.FailedLoginAttempts.RemoveRange(db.FailedLoginAttempts.Where(f => f.MachineId == m.Id));
+                db.SuccessLoginAttempts.RemoveRange(db.SuccessLoginAttempts.Where(s => s.MachineId == m.Id));
                 db.Machines.Remove(m);
                 await db.SaveChangesAsync();
             }

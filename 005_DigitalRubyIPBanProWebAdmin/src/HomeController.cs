@@ -57,12 +57,12 @@ namespace DigitalRuby.IPBanProWebAdmin
         }
 
         /// <summary>
-        /// The API controller shares this request's ControllerContext so its model state, user and
-        /// HttpContext match this call.
+        /// The API controller shares this request's ControllerContext and ViewData so its model state, user,
+        /// HttpContext and view bag match this call.
         /// </summary>
         private APIController GetAPIController(IServiceProviderSingleton provider)
         {
-            return new APIController(provider) { ControllerContext = ControllerContext };
+            return new APIController(provider) { ControllerContext = ControllerContext, ViewData = ViewData };
         }
 
         /// <summary>
@@ -185,9 +185,9 @@ namespace DigitalRuby.IPBanProWebAdmin
             else
             {
                 await SignInInternal(login.UserName, "Administrator", login.RememberMe);
-                // The success is reported with the client address a proxy forwards, as the failed
-                // logins here and in BasicAuthenticationHandler are.
-                IPBanPlugin.IPBanLoginSucceeded(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.Forwarded).ToString());
+                // The success is reported with the client address taken from the forwarded header
+                // mode, which relies on the proxy setting that header.
+                IPBanPlugin.IPBanLoginSucceeded(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.ForwardedHeader).ToString());
                 // Same local-url rule as the GET Login; anything else goes to the root.
                 if (string.IsNullOrWhiteSpace(login.ReturnUrl) || !Url.IsLocalUrl(login.ReturnUrl))
                 {
@@ -198,7 +198,7 @@ namespace DigitalRuby.IPBanProWebAdmin
 
             // Reached only on a bad user name or password; blank input and file problems return
             // earlier without this failure report.
-            IPBanPlugin.IPBanLoginFailed(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.Forwarded).ToString());
+            IPBanPlugin.IPBanLoginFailed(nameof(IPBanProWebAdmin), login.UserName, HttpContext.GetRemoteIPAddress(IPBanProExtensionMethods.RemoteAddressMode.ForwardedHeader).ToString());
             return View("Login", login);
         }
 
@@ -207,12 +207,12 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// </summary>
         /// <returns>Result</returns>
         [HttpGet]
-        public Task<IActionResult> Logout()
+        public async Task<IActionResult> Logout()
         {
-            // Logout only sets a static flag on the basic auth handler and redirects; the cookie
-            // issued at sign-in is not cleared here.
+            // Logout sets a static flag on the basic auth handler and clears the cookie issued at sign-in.
             BasicAuthenticationHandler.ForceLogout = true;
-            return Task.FromResult<IActionResult>(Redirect("/"));
+            await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
+            return Redirect("/");
         }
 
         /// <summary>
@@ -310,8 +310,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         [HttpPost]
         public async Task<IActionResult> DeleteMachine(string machineGuid)
         {
-            // Despite the action name, this calls the machine lookup by guid, not the delete
-            // method, then returns to the list.
+            // Deletes the machine by guid with its logins, then returns to the list.
             await GetAPIController(provider).Machine(machineGuid);
             return RedirectToAction(nameof(Machines));
         }

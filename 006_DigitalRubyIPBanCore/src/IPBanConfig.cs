@@ -22,6 +22,7 @@ namespace DigitalRuby.IPBanCore
         private readonly List<IPBanLogFileToParse> logFilesToParse = new List<IPBanLogFileToParse>();
         private readonly List<IPAddressRange> whitelist = new List<IPAddressRange>();
         private readonly List<IPAddressRange> blacklist = new List<IPAddressRange>();
+        private readonly HashSet<string> userNameWhitelist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         private IPBanConfig()
         {
@@ -258,6 +259,10 @@ namespace DigitalRuby.IPBanCore
             {
                 FailedLoginAttemptsBeforeBan = count;
             }
+            if (int.TryParse(GetAppSetting(nameof(FailedLoginAttemptsBeforeBanUserNameWhitelist)), NumberStyles.Integer, CultureInfo.InvariantCulture, out count) && count > 0)
+            {
+                FailedLoginAttemptsBeforeBanUserNameWhitelist = count;
+            }
             BanTimes = (GetAppSetting("BanTime") ?? string.Empty).Split(',', ';', '|')
                 .Select(t => ParseTimeSpan(t, TimeSpan.Zero)).Where(t => t > TimeSpan.Zero).ToArray();
             if (BanTimes.Length == 0)
@@ -276,6 +281,8 @@ namespace DigitalRuby.IPBanCore
             ParseIPList(GetAppSetting("Blacklist"), blacklist);
             WhitelistRegex = TryParseRegex(GetAppSetting(nameof(WhitelistRegex)), nameof(WhitelistRegex));
             BlacklistRegex = TryParseRegex(GetAppSetting(nameof(BlacklistRegex)), nameof(BlacklistRegex));
+            userNameWhitelist.UnionWith((GetAppSetting("UserNameWhitelist") ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            UserNameWhitelistRegex = TryParseRegex(GetAppSetting(nameof(UserNameWhitelistRegex)), nameof(UserNameWhitelistRegex));
         }
 
         private static bool ListMatches(string ipAddress, IEnumerable<IPAddressRange> ranges, Regex regex)
@@ -323,6 +330,14 @@ namespace DigitalRuby.IPBanCore
         public bool IsBlacklisted(string ipAddress) => ListMatches(ipAddress, blacklist, BlacklistRegex);
 
         /// <summary>
+        /// Whether a user name is one of UserNameWhitelist (exact, ignoring case) or matches UserNameWhitelistRegex
+        /// </summary>
+        /// <param name="userName">User name</param>
+        /// <returns>True if whitelisted</returns>
+        public bool IsUserNameWhitelisted(string userName) =>
+            userName != null && (userNameWhitelist.Contains(userName) || (UserNameWhitelistRegex != null && UserNameWhitelistRegex.IsMatch(userName)));
+
+        /// <summary>
         /// Log files to parse
         /// </summary>
         public IEnumerable<IPBanLogFileToParse> LogFilesToParse => logFilesToParse;
@@ -341,6 +356,11 @@ namespace DigitalRuby.IPBanCore
         /// Failed logins from one address before it is banned
         /// </summary>
         public int FailedLoginAttemptsBeforeBan { get; private set; } = 5;
+
+        /// <summary>
+        /// Failed logins from one address with a whitelisted user name before it is banned
+        /// </summary>
+        public int FailedLoginAttemptsBeforeBanUserNameWhitelist { get; private set; } = 20;
 
         /// <summary>
         /// Ban times (BanTime, comma separated): the first ban of an address lasts the first, a later ban the next
@@ -386,5 +406,10 @@ namespace DigitalRuby.IPBanCore
         /// Blacklist regex, null if none
         /// </summary>
         public Regex BlacklistRegex { get; private set; }
+
+        /// <summary>
+        /// User name whitelist regex, null if none
+        /// </summary>
+        public Regex UserNameWhitelistRegex { get; private set; }
     }
 }

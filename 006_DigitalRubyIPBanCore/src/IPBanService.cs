@@ -550,8 +550,9 @@ namespace DigitalRuby.IPBanCore
                 state.FailedLoginCount++;
                 state.LastCountedFailedLogin = timestamp;
             }
-            Logger.Info("Failed login {0} of {1} from {2}, source {3}, user {4}", state.FailedLoginCount, Config.FailedLoginAttemptsBeforeBan, ip, source, userName);
-            if (state.FailedLoginCount >= Config.FailedLoginAttemptsBeforeBan || Config.IsBlacklisted(ip))
+            int maxFailedLogins = (Config.IsUserNameWhitelisted(userName) ? Config.FailedLoginAttemptsBeforeBanUserNameWhitelist : Config.FailedLoginAttemptsBeforeBan);
+            Logger.Info("Failed login {0} of {1} from {2}, source {3}, user {4}", state.FailedLoginCount, maxFailedLogins, ip, source, userName);
+            if (state.FailedLoginCount >= maxFailedLogins || Config.IsBlacklisted(ip))
             {
                 TimeSpan banTime = Config.BanTimes[Math.Min(state.BanCount, Config.BanTimes.Length - 1)];
                 state.BanCount++;

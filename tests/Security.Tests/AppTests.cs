@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProServiceShared;
+using DigitalRuby.IPBanShared;
 
 using Xunit;
 
@@ -140,7 +141,7 @@ namespace Security.Tests
             };
             if (forwardedFor != null)
             {
-                request.Headers.Add("X-Forwarded-For", forwardedFor);
+                request.Headers.Add("Forwarded", "for=" + forwardedFor);
             }
             return client.SendAsync(request);
         }
@@ -235,6 +236,9 @@ namespace Security.Tests
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             Assert.Equal("/Machines", response.Headers.Location.OriginalString);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Machines")).StatusCode);
+
+            Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Logout")).StatusCode);
+            Assert.StartsWith("/Login", (await client.GetAsync("/")).Headers.Location.PathAndQuery);
         }
 
         [Fact]
@@ -274,10 +278,23 @@ namespace Security.Tests
                 ["Machine.ConfigXml"] = configXml,
                 ["Machine.Notes"] = "edited by test"
             }));
-            Assert.Contains(TestApp.Html(IPBanResources.Success), await response.Content.ReadAsStringAsync());
+            string applied = await response.Content.ReadAsStringAsync();
+            Assert.Contains(TestApp.Html(IPBanResources.Success), applied);
+            // the personal edition's menu has no Machines button
+            Assert.DoesNotContain("<a href=\"/Machines\" class=\"button", applied);
             JsonElement machine = JsonDocument.Parse(await api.GetStringAsync("/api/Machine/" + id)).RootElement.GetProperty("machine");
             Assert.Equal("edited by test", machine.GetProperty("notes").GetString());
             Assert.Equal(configXml, machine.GetProperty("configXml").GetString());
+
+            // Delete on the machine's page takes its logins with it: Recent Activity's summary and totals agree
+            using (CloudApiPage page = await CloudApiPage.OpenAsync(url))
+            {
+                await page.SendAndAckAsync("push_ipaddress_event", new IPAddressEvent { IPAddress = "192.0.2.44", MachineGuid = guid, Type = IPAddressEventType.FailedLogin, Timestamp = DateTime.UtcNow });
+            }
+            Assert.Contains("192.0.2.44", await api.GetStringAsync("/api/RecentActivity"));
+            Assert.Equal(HttpStatusCode.Redirect, (await browser.PostAsync("/DeleteMachine", new FormUrlEncodedContent(new Dictionary<string, string> { ["machineGuid"] = guid }))).StatusCode);
+            JsonElement summary = JsonDocument.Parse(await api.GetStringAsync("/api/RecentActivity")).RootElement.GetProperty("summary");
+            Assert.Equal(summary.GetProperty("sumRecentFailedLogins").GetInt32(), summary.GetProperty("countrySummaries").EnumerateArray().Sum(c => c.GetProperty("failedLoginCount").GetInt32()));
         }
 
         [Fact]

@@ -106,9 +106,9 @@ namespace Security.Tests
 
         /// <summary>
         /// Save Settings through the api as the settings page does: SMTP server, global address and every event's mail on,
-        /// and bans that end after five seconds
+        /// and bans that end after five seconds; a user name given is whitelisted, banned after three failed logins
         /// </summary>
-        private async Task EnableMailAsync(HttpClient api)
+        private async Task EnableMailAsync(HttpClient api, string userNameWhitelist = null)
         {
             JsonNode model = JsonNode.Parse(await api.GetStringAsync("/api/Settings"));
             JsonNode settings = model["settings"];
@@ -119,6 +119,11 @@ namespace Security.Tests
             settings["smtpTo"] = globalTo;
             settings["notificationFlags"] = 15;
             model["banTime"] = "00:00:00:05";
+            if (userNameWhitelist != null)
+            {
+                model["userNameWhitelist"] = "someone, " + userNameWhitelist.ToUpperInvariant();
+                model["failedLoginAttemptsBeforeBanUserNameWhitelist"] = "3";
+            }
             HttpResponseMessage response = await api.PostAsync("/api/Settings", new StringContent(model.ToJsonString(), Encoding.UTF8, "application/json"));
             Assert.Equal("/api/Settings?Message=Success", response.Headers.Location?.OriginalString);
         }
@@ -178,6 +183,29 @@ namespace Security.Tests
             Mail whois = (await MailsAsync(m => m.To == "abuse@hosting.example" && m.Body.Contains("Attempted user name: " + userName))).First();
             Assert.Equal("Your IP Address " + ip + " is Hacking, Please Investigate", whois.Subject);
             Assert.Contains("- Hack attempt failed at ", whois.Body);
+        }
+
+        [Fact]
+        public async Task WhitelistedUserNameMailsItsSignInAndIsBannedAtItsOwnCount()
+        {
+            const string ip = "203.0.113.78";
+            using HttpClient api = TestApp.Client(url, TestApp.Password);
+            await EnableMailAsync(api, TestApp.UserName);
+            Func<Mail, bool> Sent(string type) => m => m.Subject.StartsWith("[IPBAN] IP Address " + ip + " Was " + type + " on Machine ") && m.To.Contains(globalTo);
+
+            // the service reads new log lines only once it has the new config
+            await TestApp.WaitAsync(async () =>
+            {
+                await TestApp.LoginAsync(TestApp.Client(url), TestApp.UserName, TestApp.Password, forwardedFor: ip);
+                return (await MailsAsync(Sent("SuccessfulLogin"), 0)).Count != 0;
+            });
+            using HttpClient attacker = TestApp.Client(url);
+            for (int i = 0; i < 3; i++)
+            {
+                await TestApp.LoginAsync(attacker, TestApp.UserName, "guess" + i, forwardedFor: ip);
+                await Task.Delay(1100);
+            }
+            await MailsAsync(Sent("Blocked"));
         }
 
         [Fact]
