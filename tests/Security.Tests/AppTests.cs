@@ -64,6 +64,22 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Start the program as InitializeAsync does, with one setting of appsettings.json given in its environment
+        /// </summary>
+        public async Task InitializeAsync(string setting, string value)
+        {
+            Environment.SetEnvironmentVariable(setting, value);
+            try
+            {
+                await InitializeAsync();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(setting, null);
+            }
+        }
+
+        /// <summary>
         /// Start the program beside the tests with these arguments
         /// </summary>
         public static Process Start(params string[] args)
@@ -185,6 +201,17 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Wait until the blocking service beside the program has sent its heartbeat to the web admin
+        /// </summary>
+        /// <returns>The blocking service's machine guid</returns>
+        public static async Task<string> WaitForServiceAsync(HttpClient api)
+        {
+            await WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
+                (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
+            return File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim();
+        }
+
+        /// <summary>
         /// Poll until a condition holds, for at most 90 seconds
         /// </summary>
         public static async Task WaitAsync(Func<Task<bool>> condition)
@@ -301,8 +328,7 @@ namespace Security.Tests
         public async Task BlockingServiceReportsItsHeartbeat()
         {
             using HttpClient api = TestApp.Client(url, TestApp.Password);
-            await TestApp.WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
-                (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
+            await TestApp.WaitForServiceAsync(api);
         }
 
         [Fact]

@@ -87,15 +87,7 @@ namespace Security.Tests
 
         public async Task InitializeAsync()
         {
-            Environment.SetEnvironmentVariable("CloudApiUrl", StandIn.Url);
-            try
-            {
-                await App.InitializeAsync();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("CloudApiUrl", null);
-            }
+            await App.InitializeAsync("CloudApiUrl", StandIn.Url);
         }
 
         public async Task DisposeAsync()

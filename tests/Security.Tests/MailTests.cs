@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProServiceShared;
 using Microsoft.Data.Sqlite;
 
 using Xunit;
@@ -35,15 +34,7 @@ namespace Security.Tests
         public async Task InitializeAsync()
         {
             whois = TestApp.StartStandIn("whois.py", out string address, "--port=0");
-            Environment.SetEnvironmentVariable("WhoisServer", address);
-            try
-            {
-                await app.InitializeAsync();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WhoisServer", null);
-            }
+            await app.InitializeAsync("WhoisServer", address);
         }
 
         /// <inheritdoc />
@@ -148,9 +139,7 @@ namespace Security.Tests
         {
             using HttpClient api = TestApp.Client(url, TestApp.Password);
             await EnableMailAsync(api);
-            await TestApp.WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
-                (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
-            string guid = File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim();
+            string guid = await TestApp.WaitForServiceAsync(api);
             JsonNode machine = JsonNode.Parse(await api.GetStringAsync("/api/Machines"))["machines"].AsArray().First(m => m["machineGuid"].GetValue<string>() == guid);
             string id = machine["id"].ToString();
             machine = JsonNode.Parse(await api.GetStringAsync("/api/Machine/" + id))["machine"];

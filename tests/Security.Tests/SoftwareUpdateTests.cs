@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 
 using DigitalRuby.IPBanCore;
-using DigitalRuby.IPBanProServiceShared;
 using DigitalRuby.IPBanProShared.Services;
 
 using Xunit;
@@ -38,17 +37,15 @@ namespace Security.Tests
             Package(Path.Combine(packages, "2.0.zip"), packageId);
             Package(Path.Combine(packages, "other.zip"), "another-program");
             using Process standIn = TestApp.StartStandIn("updateserver.py", out string address, "--port=0", "--packages=" + packages);
-            Environment.SetEnvironmentVariable("UpdateServerUrl", address);
             AppFixture app = new();
             string log = Path.Combine(AppContext.BaseDirectory, "logfile.txt"), status = SoftwareUpdateService.UpdateStatusFileUpdateDir;
             try
             {
-                await app.InitializeAsync();
+                await app.InitializeAsync("UpdateServerUrl", address);
                 using HttpClient api = TestApp.Client(app.Url, TestApp.Password);
                 using HttpClient browser = await TestApp.SignInAsync(app.Url);
                 // the update goes to the clients linked at the time: wait for the blocking service's heartbeat
-                await TestApp.WaitAsync(async () => File.Exists(IPBanProServiceUtility.MachineGuidFileName) &&
-                    (await api.GetStringAsync("/api/Machines")).Contains(File.ReadAllText(IPBanProServiceUtility.MachineGuidFileName).Trim()));
+                await TestApp.WaitForServiceAsync(api);
                 long logged = new FileInfo(log).Length;
                 async Task UpdateAsync(string version, Func<bool> done)
                 {
@@ -74,7 +71,6 @@ namespace Security.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("UpdateServerUrl", null);
                 await app.DisposeAsync();
                 standIn.Kill();
                 // a READY update left beside the program would be installed by the next program the tests start
