@@ -338,6 +338,8 @@ namespace Security.Tests
             using HttpClient api = TestApp.Client(url, TestApp.Password);
             using HttpClient browser = await TestApp.SignInAsync(url);
             using HttpClient attacker = TestApp.Client(url);
+            // the blocking service reads the sign-in log from the end it finds when it loads its config, after the start
+            await TestApp.WaitForServiceAsync(api);
             for (int i = 0; i < 5; i++)
             {
                 await TestApp.LoginAsync(attacker, TestApp.UserName, "guess" + i, forwardedFor: ip);

@@ -247,8 +247,10 @@ namespace Security.Tests
             Assert.Equal("Paris", addresses[0].GetProperty("geography").GetProperty("city").GetString());
             Assert.Equal("US", addresses[1].GetProperty("geography").GetProperty("country").GetString());
 
-            // the country picker took the names from the API at the start, without keys
-            Assert.Contains("\"FR\"", await api.GetStringAsync("/api/CountryNamesList?languageCode=de&query=frank"));
+            // the country picker takes the names from the API in the background after the start, without keys: ask until they are there
+            HttpResponseMessage names = null;
+            await TestApp.WaitAsync(async () => (names = await api.GetAsync("/api/CountryNamesList?languageCode=de&query=frank")).IsSuccessStatusCode);
+            Assert.Contains("\"FR\"", await names.Content.ReadAsStringAsync());
         }
 
         /// <summary>
