@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -15,6 +16,10 @@ using System.Threading.Tasks;
 using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProServiceShared;
 using DigitalRuby.IPBanShared;
+
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 
 using Xunit;
 
@@ -132,6 +137,18 @@ namespace Security.Tests
         /// Password whose SHA-256 hex is in creds.txt
         /// </summary>
         public const string Password = "test-password";
+
+        /// <summary>
+        /// Before the project's Logger is first used, the tests' own process logs to testlog.txt, so that logfile.txt
+        /// beside the tests is written by the started program alone
+        /// </summary>
+        [ModuleInitializer]
+        internal static void LogToOwnFile()
+        {
+            LoggingConfiguration config = new();
+            config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, new FileTarget("file") { FileName = Path.Combine(AppContext.BaseDirectory, "testlog.txt") });
+            LogManager.Configuration = config;
+        }
 
         /// <summary>
         /// A client like a browser that follows no redirects, optionally with the Basic header of a password
