@@ -14,7 +14,7 @@ namespace DigitalRuby.IPBanProServiceShared
     {
         public IPBanProService()
         {
-            // Any failure here is swallowed, so the service still constructs, possibly without a
+            // Any failure here is logged, and the service still constructs, possibly without a
             // machine id or authorization.
             try
             {
@@ -47,8 +47,9 @@ namespace DigitalRuby.IPBanProServiceShared
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Error(ex);
             }
         }
 

@@ -132,9 +132,12 @@ namespace DigitalRuby.IPBanProShared
                     await Task.Delay(20, stoppingToken);
                 }
 
-                // If cancellation or disposal ends the wait without the lock, OnUpdate still runs
-                // without it; cancellation during the delay throws and is logged instead.
-                await OnUpdate();
+                // If cancellation or disposal ends the wait without the lock, OnUpdate does not run;
+                // cancellation during the delay throws and is logged instead.
+                if (acquiredLock)
+                {
+                    await OnUpdate();
+                }
             }
             catch (Exception ex)
             {
@@ -248,6 +251,8 @@ namespace DigitalRuby.IPBanProShared
                 disposed = true;
                 Active = false;
                 OnDispose();
+                // cancels the stopping token, so ExecuteAsync leaves its wait
+                base.Dispose();
             }
         }
 
@@ -268,8 +273,15 @@ namespace DigitalRuby.IPBanProShared
                     {
                         await Update();
                         // Unlike ExecuteAsync, the full Interval is waited after each update, not
-                        // reduced by the update's run time.
-                        await Task.Delay(Interval, cancelToken);
+                        // reduced by the update's run time. A cancel ends the wait and the loop, and
+                        // the service is stopped below.
+                        try
+                        {
+                            await Task.Delay(Interval, cancelToken);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                        }
                     }
                     await StopAsync(cancelToken);
                 }

@@ -21,16 +21,17 @@ namespace DigitalRuby.IPBanProShared
 
         protected BaseDbContext(DbContextOptions options, DatabaseType dbType, bool readOnly = true, bool migrate = false) : base(options)
         {
+            // DbType must be set before DisableChangeTracking, whose first touch of the change
+            // tracker runs OnConfiguring, which reads it, and before
+            // HandlePlatformSpecificDatabaseOptions, which branches on it.
+            DbType = dbType;
+
             // Assignment inside the condition stores the flag and tests it in one step; ReadOnly
             // is get-only so it can only be set here.
             if (ReadOnly = readOnly)
             {
                 DisableChangeTracking();
             }
-
-            // DbType must be set before HandlePlatformSpecificDatabaseOptions, which branches on
-            // it, and before OnConfiguring reads it.
-            DbType = dbType;
 
             // per db type changes
             HandlePlatformSpecificDatabaseOptions();

@@ -42,6 +42,10 @@ namespace DigitalRuby.IPBanProShared
                         last = false;
                         break;
 
+                    case System.Globalization.UnicodeCategory.NonSpacingMark:
+                        // the accents that FormD splits off their letters are dropped
+                        break;
+
                     default:
                         if (!last)
                         {

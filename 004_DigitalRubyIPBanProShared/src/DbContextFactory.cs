@@ -137,9 +137,9 @@ namespace DigitalRuby.IPBanProShared
             {
                 dbType = DatabaseType.Sqlite;
             }
-            // The connection string is looked up with the untrimmed original name, so "MySQL "
-            // finds no entry and uses the default string.
-            string connectionString = configuration.GetConnectionString(dbTypeString);
+            // The connection string is looked up with the trimmed name, so "MySQL " finds the
+            // entry "MySQL".
+            string connectionString = configuration.GetConnectionString(dbTypeString?.Trim());
             if (string.IsNullOrWhiteSpace(connectionString))
             {
                 connectionString = defaultConnectionString;

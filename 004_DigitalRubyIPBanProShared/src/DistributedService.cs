@@ -148,7 +148,7 @@ namespace DigitalRuby.IPBanProShared
         {
             // Accepts http(s) forms by rewriting them to ws(s). The trailing slash is trimmed so
             // configured Uris compare equal to client Uris and to queue destination keys.
-            return Uri.TryCreate(hostAndPath.Replace("https://", "wss://")
+            return Uri.TryCreate(hostAndPath?.Replace("https://", "wss://")
                 .Replace("http://", "ws://").Trim('/'), UriKind.Absolute, out uri);
         }
 
@@ -241,7 +241,6 @@ namespace DigitalRuby.IPBanProShared
             {
                 return false;
             }
-            this.appSettingsHash = appSettingsHash;
             var clients = ParseClients(out UriAndIPAddress primaryUri);
             IDistributedServiceClient[] connectionsToClients;
             // Swapping in the new set before tearing down connections means AddClient and
@@ -300,6 +299,9 @@ namespace DigitalRuby.IPBanProShared
                 }
             }
 
+            // the primary may now be a member linked before, or this server, which has no link
+            PrimaryClient = GetClient(primaryUri?.Uri);
+
             // add new clients
             var newClientUris = allowedClients.Except(previousClients).Where(c => !c.Uri.Equals(ServerUri)).ToArray();
             foreach (UriAndIPAddress newClientUri in newClientUris)
@@ -315,9 +317,8 @@ namespace DigitalRuby.IPBanProShared
                 {
                     Logger.Error(ex);
                 }
-                // PrimaryClient is only set here, so it keeps pointing to a disposed connection if
-                // the primary entry is later removed. When we are the primary, our own Uri was
-                // filtered out above and this never matches.
+                // A new link to the primary becomes PrimaryClient. When we are the primary, our own
+                // Uri was filtered out above and this never matches.
                 if (newClientUri.Uri.Equals(primaryUri?.Uri))
                 {
                     Logger.Debug("Uri {0} is the primary client", primaryUri);
@@ -350,6 +351,8 @@ namespace DigitalRuby.IPBanProShared
                 SendConfig(connectionsToClients);
             }
             wasPrimary = IsPrimary;
+            // stored only once the settings are applied, so a failed parse is retried with the same text
+            this.appSettingsHash = appSettingsHash;
 
             // A true result means this instance is active and lets ConfigChanged signal
             // WaitForConfigChange. An unchanged hash returns false earlier and does not signal.
@@ -419,8 +422,13 @@ namespace DigitalRuby.IPBanProShared
             Logger.Debug("Uri {0} received action {1}, data: {2}", ServerUri, actionName, message.Data);
             if (actionName is not null && registeredActionHandlers.TryGetValue(actionName, out RegisteredActionHandler handlers))
             {
-                // invoke the handlers
-                foreach (var handler in handlers.Handlers)
+                // invoke the handlers, a copy taken under the lock that registrations take
+                KeyValuePair<object, Action<IQueueMessageAck, object>>[] handlersCopy;
+                lock (handlers.Handlers)
+                {
+                    handlersCopy = handlers.Handlers.ToArray();
+                }
+                foreach (var handler in handlersCopy)
                 {
                     // Each handler gets its own AckSender bound to the message Id. When connection
                     // is null, an ack goes straight to AckReceived instead of over the network.
@@ -595,8 +603,9 @@ namespace DigitalRuby.IPBanProShared
                 {
                     SendMessageToClient(msg, connectionsToClients);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.Error(ex);
                 }
             }
         }
@@ -624,6 +633,16 @@ namespace DigitalRuby.IPBanProShared
             // Cancelling makes a pending writer wait end with cancellation, which ConfigChanged
             // ignores instead of retrying.
             cancelToken.Cancel();
+            lock (connectionsFromClients)
+            {
+                connectionsFromClients.ForEach(c => c.Dispose());
+                connectionsFromClients.Clear();
+            }
+            lock (connectionsToClients)
+            {
+                connectionsToClients.ForEach(c => c.Dispose());
+                connectionsToClients.Clear();
+            }
         }
 
         protected override Task OnUpdate()
@@ -709,18 +728,17 @@ namespace DigitalRuby.IPBanProShared
                 return false;
             }
 
-            lock (connectionsFromClients)
-            {
-                connectionsFromClients.Add(client);
-            }
-
-            // A connection without a handshake Uri has already been added to
-            // connectionsFromClients above, and it stays in that list after the reject.
+            // A connection without a handshake Uri is rejected before it is tracked.
             if (client.Uri == null)
             {
                 // client didn't hand shake, no uri
                 client.Reject();
                 return false;
+            }
+
+            lock (connectionsFromClients)
+            {
+                connectionsFromClients.Add(client);
             }
 
             client.Accept(MessageHandler);
@@ -742,20 +760,20 @@ namespace DigitalRuby.IPBanProShared
         /// <param name="handler">Handler</param>
         public void RegisterActionHandler<T>(string actionName, Action<IQueueMessageAck, T> handler)
         {
-            if (!registeredActionHandlers.TryGetValue(actionName, out RegisteredActionHandler registeredHandlers))
-            {
-                registeredActionHandlers[actionName] = registeredHandlers = new RegisteredActionHandler(typeof(T));
-            }
+            RegisteredActionHandler registeredHandlers = registeredActionHandlers.GetOrAdd(actionName, _ => new RegisteredActionHandler(typeof(T)));
             // Duplicate registrations of the same delegate are ignored, so one action does not run
             // twice for one message.
-            if (!registeredHandlers.Handlers.Any(h => h.Key as Action<IQueueMessageAck, T> == handler))
+            lock (registeredHandlers.Handlers)
             {
-                registeredHandlers.Handlers.Add(new KeyValuePair<object, Action<IQueueMessageAck, object>>(handler, (ack, obj) =>
+                if (!registeredHandlers.Handlers.Any(h => h.Key as Action<IQueueMessageAck, T> == handler))
                 {
-                    // The cast throws InvalidCastException if the payload is not a T. After a trip
-                    // through a serializer this depends on how ISerializer restores the object.
-                    handler(ack, (T)obj);
-                }));
+                    registeredHandlers.Handlers.Add(new KeyValuePair<object, Action<IQueueMessageAck, object>>(handler, (ack, obj) =>
+                    {
+                        // The cast throws InvalidCastException if the payload is not a T. After a trip
+                        // through a serializer this depends on how ISerializer restores the object.
+                        handler(ack, (T)obj);
+                    }));
+                }
             }
         }
 
@@ -776,11 +794,18 @@ namespace DigitalRuby.IPBanProShared
             }
             else if (registeredActionHandlers.TryGetValue(actionName, out RegisteredActionHandler registeredHandlers))
             {
-                // Removing one matching handler drops the whole action entry, including any other
-                // handlers registered for that name.
-                if (handler is null || registeredHandlers.Handlers.Any(h => h.Key as Action<IQueueMessageAck, T> == handler))
+                // A null handler drops the whole action entry; otherwise only that handler goes,
+                // and the others registered for that name stay.
+                if (handler is null)
                 {
                     registeredActionHandlers.TryRemove(actionName, out _);
+                }
+                else
+                {
+                    lock (registeredHandlers.Handlers)
+                    {
+                        registeredHandlers.Handlers.RemoveAll(h => h.Key as Action<IQueueMessageAck, T> == handler);
+                    }
                 }
                 return true;
             }

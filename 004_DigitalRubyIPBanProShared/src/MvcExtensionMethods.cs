@@ -80,7 +80,8 @@ namespace DigitalRuby.IPBanProShared
             // they are using dot syntax, we must walk through the properties
             List<string> properties = propertyPath.Split('.').ToList();
             object lastObject = obj;
-            while (properties.Count > 0)
+            // a null value on the way ends the walk with null
+            while (properties.Count > 0 && lastObject != null)
             {
                 string property = properties.First();
                 // The first element is the one being removed, so the list shrinks from the front
@@ -266,6 +267,13 @@ namespace DigitalRuby.IPBanProShared
                     Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedHost |
                     Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto
             };
+            if (cloudFlareIP != null)
+            {
+                // the source check above lets only CloudFlare's addresses through, so their forwarded headers are
+                // taken, not only those of a loopback proxy
+                forwardedOptions.KnownIPNetworks.Clear();
+                forwardedOptions.KnownProxies.Clear();
+            }
             builder.UseForwardedHeaders(forwardedOptions);
         }
         /// <summary>

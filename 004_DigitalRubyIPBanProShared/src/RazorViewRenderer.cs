@@ -51,7 +51,7 @@ namespace DigitalRuby.IPBanProShared
         private void ConfigureDefaultServices(IServiceCollection services, IWebHostEnvironment environment, string customApplicationBasePath)
         {
             string applicationName = System.Reflection.Assembly.GetEntryAssembly().GetName().Name;
-            IFileProvider defaultFileProvider = new PhysicalFileProvider(AppContext.BaseDirectory);
+            IFileProvider defaultFileProvider = new PhysicalFileProvider(customApplicationBasePath);
             services.AddSingleton<IWebHostEnvironment>(environment ?? new FakeEnvironment
             {
                 ApplicationName = applicationName,

@@ -90,7 +90,7 @@ namespace DigitalRuby.IPBanProShared
                 // add the token
                 queryString = queryString.Add(Key, newToken);
 
-                string url = context.HttpContext.Request.Path + queryString;
+                string url = context.HttpContext.Request.PathBase + context.HttpContext.Request.Path + queryString;
                 // The redirect must not be cached, or a browser could replay an expired token URL.
                 context.HttpContext.Response.Headers["Cache-Control"] = "no-cache,no-store";
                 context.Result = new RedirectResult(url);

@@ -125,8 +125,8 @@ namespace DigitalRuby.IPBanProShared
                 {
                     // A fresh timeout per read gives each receive up to two minutes, linked with
                     // the server-wide token so Dispose also ends a pending read.
-                    CancellationTokenSource timeoutTokenSource = new CancellationTokenSource(readTimeout);
-                    CancellationTokenSource cancelTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken.Token, timeoutTokenSource.Token);
+                    using CancellationTokenSource timeoutTokenSource = new CancellationTokenSource(readTimeout);
+                    using CancellationTokenSource cancelTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken.Token, timeoutTokenSource.Token);
 
                     try
                     {

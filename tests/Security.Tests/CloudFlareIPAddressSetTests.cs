@@ -37,7 +37,7 @@ namespace Security.Tests
         /// <summary>
         /// In production, when the download fails, the ranges are the built-in list, IPv4 and IPv6; outside production
         /// nothing is fetched and the set is empty. A production web app given the set answers 400 to a source outside
-        /// them.
+        /// them, and takes the client address that an edge in them forwards.
         /// </summary>
         [Fact]
         public async Task FallbackRangesWhenDownloadFails()
@@ -60,13 +60,24 @@ namespace Security.Tests
             builder.WebHost.UseUrls("http://127.0.0.1:0");
             builder.Logging.ClearProviders();
             await using WebApplication app = builder.Build();
+            app.Use((context, next) =>
+            {
+                if (context.Request.Headers.ContainsKey("X-Forwarded-For"))
+                {
+                    // an edge of the range set connects
+                    context.Connection.RemoteIpAddress = IPAddress.Parse("104.16.1.1");
+                }
+                return next(context);
+            });
             app.UseCloudflareForwardHeaderOptions(production, productionHost);
-            app.Run(context => context.Response.WriteAsync("ok"));
+            app.Run(context => context.Response.WriteAsync(context.Connection.RemoteIpAddress.ToString()));
             await app.StartAsync();
             using var client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
             Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/")).StatusCode);
             client.DefaultRequestHeaders.Add("X-Real-IP", "104.16.1.1");
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/")).StatusCode);
+            client.DefaultRequestHeaders.Add("X-Forwarded-For", "203.0.113.9");
+            Assert.Equal("203.0.113.9", await client.GetStringAsync("/"));
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 
+using DigitalRuby.IPBanCore;
 using DigitalRuby.IPBanProSDK;
 using DigitalRuby.IPBanProShared;
 
@@ -134,6 +135,35 @@ namespace Security.Tests
             public object GetData() => "now";
         }
 
+        /// <summary>
+        /// The program's services as a member sees them: an external address lookup that fails once, then finds loopback
+        /// </summary>
+        private sealed class FlakyLookup : IServiceProviderSingleton, ILocalMachineExternalIPAddressLookup, IHttpRequestMaker
+        {
+            private int calls;
+
+            public IServiceProvider ServiceProvider => this;
+            public object GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+            public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task<System.Net.IPAddress> LookupExternalIPAddressAsync(IHttpRequestMaker requestMaker) =>
+                ++calls == 1 ? throw new System.Net.Http.HttpRequestException("lookup down") : Task.FromResult(System.Net.IPAddress.Loopback);
+            public Task<byte[]> MakeRequestAsync(Uri uri) => throw new NotSupportedException();
+        }
+
+        private sealed class Worker : BackgroundWorkerService
+        {
+            public TaskCompletionSource Stopped { get; } = new();
+
+            public Worker() : base(null) { }
+
+            protected override Task OnStop()
+            {
+                Stopped.TrySetResult();
+                return Task.CompletedTask;
+            }
+        }
+
         private static async Task<WebApplication> StartMemberHostAsync(Func<DistributedService> service, LinkFactory links)
         {
             var builder = WebApplication.CreateBuilder();
@@ -172,9 +202,41 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// A member whose settings fail to apply, here because its external address can't be looked up yet, applies
+        /// them on the retry and so finds itself primary by its address.
+        /// </summary>
+        [Fact]
+        public async Task FailedSettingsAreAppliedOnRetry()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "{\"DistributedClients\":[{\"Uri\":\"ws://127.0.0.1:9/\",\"IPAddress\":\"127.0.0.1\"}]}");
+            using DistributedService service = new(new FlakyLookup(), new ConfigurationBuilder().AddJsonFile(file).Build(), DefaultSerializer.Instance,
+                new LinkFactory(), new MemoryQueue(), new Uri("ws://127.0.0.1:8/"), file);
+            service.NotifyConfigChanged();
+            Assert.False(service.IsPrimary);
+            await WaitUntil(() => service.IsPrimary);
+            File.Delete(file);
+        }
+
+        /// <summary>
+        /// A worker run in the background is stopped when its token is cancelled while it waits between updates.
+        /// </summary>
+        [Fact]
+        public async Task BackgroundWorkerStopsOnCancel()
+        {
+            using CancellationTokenSource cancel = new();
+            Worker worker = new();
+            worker.RunInBackground(cancel.Token);
+            await WaitUntil(() => worker.Active);
+            cancel.Cancel();
+            await worker.Stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        /// <summary>
         /// Two members on loopback websockets: the first listed is primary, started while the other is down, and pushes its
         /// settings file to the other once it is up; an action the other performs reaches the primary's handler, whose ack
-        /// takes the message out of the durable queue.
+        /// takes the message out of the durable queue, though another handler of that action was unregistered; once listed
+        /// first in its settings, the other member is the primary.
         /// </summary>
         [Fact]
         public async Task PrimaryPushesConfigAndAckedAction()
@@ -190,8 +252,8 @@ namespace Security.Tests
                 Uri Address(WebApplication host) => new(host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()
                     .Addresses.First().Replace("http://", "ws://") + "/");
                 Uri uriA = Address(hostA), uriB = Address(hostB);
-                string Settings(string member) => "{\"DistributedClients\":[{\"Uri\":\"" + uriA + "\",\"IPAddress\":\"127.0.0.1\"},{\"Uri\":\"" +
-                    uriB + "\",\"IPAddress\":\"127.0.0.1\"}],\"Member\":\"" + member + "\"}";
+                string Settings(string member, Uri primary = null) => "{\"DistributedClients\":[{\"Uri\":\"" + (primary ?? uriA) + "\",\"IPAddress\":\"127.0.0.1\"},{\"Uri\":\"" +
+                    (primary == uriB ? uriA : uriB) + "\",\"IPAddress\":\"127.0.0.1\"}],\"Member\":\"" + member + "\"}";
                 string fileA = Path.Combine(dir, "a.json"), fileB = Path.Combine(dir, "b.json");
                 File.WriteAllText(fileA, Settings("a"));
                 File.WriteAllText(fileB, Settings("b"));
@@ -206,11 +268,14 @@ namespace Security.Tests
                 string received = null;
                 TaskCompletionSource<Message> acked = new(TaskCreationOptions.RunContinuationsAsynchronously);
                 b.AckReceived += (connection, message) => acked.TrySetResult(message);
+                Action<IQueueMessageAck, string> other = (ack, data) => { };
+                a.RegisterActionHandler("restart", other);
                 a.RegisterActionHandler<string>("restart", (ack, data) =>
                 {
                     received = data;
                     ack.QueueAck("done");
                 });
+                Assert.True(a.UnregisterActionHandler("restart", other));
                 await b.StartAsync();
                 await b.PerformAction("restart", () => Task.FromResult<IQueueActionDataSource>(new ActionData()), runOnSelf: false);
                 Assert.Equal(uriA.ToString(), Assert.Single(queueB.GetMessages()).Destination);
@@ -218,6 +283,14 @@ namespace Security.Tests
                 Assert.Equal("done", ackMessage.Data);
                 Assert.Equal("now", received);
                 Assert.Equal(0, queueB.GetCount());
+
+                // the other member listed first makes it the primary, and it links to no primary
+                Assert.Equal(uriA, b.PrimaryClient.Uri);
+                File.WriteAllText(fileB, Settings("b", uriB));
+                b.Configuration.Reload();
+                b.NotifyConfigChanged();
+                Assert.True(b.IsPrimary);
+                Assert.Null(b.PrimaryClient);
                 await b.StopAsync();
             }
             finally

@@ -203,12 +203,17 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A request without the token is redirected, uncached, to the same url with a fresh token, which then passes.
+        /// A request without the token is redirected, uncached, to the same url with a fresh token, which then passes;
+        /// under a path base the url keeps it.
         /// </summary>
         [Fact]
         public async Task TokenRedirectsToFreshToken()
         {
-            var (app, client) = await StartAsync(s => s.AddSingleton<ITokenService>(new HourTokenService()));
+            var (app, client) = await StartAsync(s => s.AddSingleton<ITokenService>(new HourTokenService()), a =>
+            {
+                a.UsePathBase("/base");
+                a.UseRouting();
+            });
             await using (app)
             {
                 using (client)
@@ -220,6 +225,7 @@ namespace Security.Tests
                     Assert.StartsWith("/library/token?page=2&token=", location);
                     Assert.DoesNotContain("old", location);
                     Assert.Equal("ok", await (await GetAsync(client, location)).Content.ReadAsStringAsync());
+                    Assert.StartsWith("/base/library/token?token=", (await GetAsync(client, "base/library/token")).Headers.Location.OriginalString);
                 }
             }
         }

@@ -72,7 +72,7 @@ namespace DigitalRuby.IPBanProShared.Services
             {
                 await ExtensionMethods.RetryAsync(async () =>
                 {
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     if (!string.IsNullOrWhiteSpace(authorization))
                     {
                         client.DefaultRequestHeaders.Add("Authorization", authorization);
@@ -81,7 +81,7 @@ namespace DigitalRuby.IPBanProShared.Services
                     string cpuArch = OSUtility.Instance.CpuArchitecture;
                     string newUrl = string.Format(url, osName, cpuArch);
                     Logger.Warn("Acquiring software update url from " + newUrl);
-                    HttpResponseMessage response = await client.GetAsync(newUrl);
+                    using HttpResponseMessage response = await client.GetAsync(newUrl);
                     if (response.StatusCode == HttpStatusCode.BadRequest)
                     {
                         // no update available
