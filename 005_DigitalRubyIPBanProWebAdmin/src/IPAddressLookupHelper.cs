@@ -19,10 +19,10 @@ namespace DigitalRuby.IPBanProWebAdmin
         {
             if (result is null || result.Geography is null)
             {
-                // "?" marks an address with no lookup result, while "??" marks one that was looked
-                // up but had an empty field; the database service uses that split to decide which
-                // rows to try first.
-                address.City = address.Region = address.Country = address.HostName = "?";
+                // "?" marks an address never looked up, while "??" marks one that was looked up
+                // with no result or an empty field; the database service uses that split to decide
+                // which rows to try first.
+                address.City = address.Region = address.Country = address.HostName = "??";
             }
             else
             {

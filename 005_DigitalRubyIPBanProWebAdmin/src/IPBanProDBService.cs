@@ -59,8 +59,8 @@ DELETE FROM ""SuccessLoginAttempts"" WHERE ""CreatedAt"" < {0};";
                     using (var db = Provider.GetIPBanProWebAdminDB())
                     {
                         // Never-resolved rows ("" or "?") go first; rows whose last lookup came
-                        // back partial ("??") are retried only when none remain. Ten per run keeps
-                        // each pass to a small lookup batch.
+                        // back empty or partial ("??") are retried only when none remain. Ten per
+                        // run keeps each pass to a small lookup batch.
                         var ipAddresses = db.IPAddresses.Where(i => i.Country == string.Empty || i.Country == "?").Take(10).ToArray();
                         if (ipAddresses.Length == 0)
                         {

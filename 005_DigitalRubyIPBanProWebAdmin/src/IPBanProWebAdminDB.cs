@@ -189,7 +189,8 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
             ip.UpdatedAt = IPBanService.UtcNow;
             // A concurrent caller can insert the same IPString first and trip the unique index.
-            // The error is logged and the stored row is re-read, which may be null if none exists.
+            // The error is logged, the failed row is let go so later saves on this context don't
+            // repeat it, and the stored row is re-read, which may be null if none exists.
             try
             {
                 await SaveChangesAsync();
@@ -197,6 +198,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                Entry(ip).State = EntityState.Detached;
                 ip = await IPAddresses.FirstOrDefaultAsync(i => i.IPString == ipString);
             }
             return ip;
@@ -435,7 +437,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// This overwrites the first settings row. Because the entity is Modified, the save also
         /// notifies settings listeners.
         /// </summary>
-        public static Task AddTestApiKeys(IServiceProviderSingleton provider)
+        public static async Task AddTestApiKeys(IServiceProviderSingleton provider)
         {
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false))
             {
@@ -444,7 +446,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                 settings.PublicAPIKey = "PUBLIC_API_KEY_PLACEHOLDER";
                 settings.PrivateAPIKey = "PRIVATE_API_KEY_PLACEHOLDER";
                 db.Update(settings);
-                return db.SaveChangesAsync();
+                await db.SaveChangesAsync();
             }
         }
     }

@@ -63,6 +63,7 @@ namespace Security.Tests
             services.AddSingleton<IServiceProviderSingleton>(provider);
             services.AddSingleton<UserSettingsService>();
             services.AddSingleton<WebSocketServer>();
+            services.AddSingleton<IIPAddressLookup>(new IPBanProIPAddressLookup(() => IPBanProWebAdminDB.CurrentSettings));
             typeof(ServiceProviderSingleton).GetProperty(nameof(provider.ServiceProvider)).SetValue(provider, services.BuildServiceProvider());
             IPBanProWebAdminDBExtensions.DatabaseFactory = DbContextFactory<IPBanProWebAdminDB>.CreateFromConfiguration(configuration, "Data Source=unused.sqlite");
             serverDatabase = engine != "sqlite";
@@ -171,6 +172,59 @@ namespace Security.Tests
                 Assert.Empty(db.SuccessLoginAttempts);
                 Assert.Equal(new[] { "198.51.100.1" }, await db.GetBlackListedIPAddresses(10));
                 Assert.Equal(2, db.IPAddresses.Count());
+            }
+        }
+
+        /// <summary>
+        /// Without API keys the lookup has no result for any address: each run takes the next addresses, not the same ten
+        /// </summary>
+        [Fact]
+        public async Task AddressesWithoutLookupResultGiveWayToOthers()
+        {
+            Open("sqlite");
+            using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB())
+            {
+                for (int i = 1; i <= 11; i++)
+                {
+                    await db.UpsertIPAddress("10.0.0." + i);
+                }
+            }
+            using (var service = new IPBanProDBService(provider) { RequireManualUpdate = true })
+            {
+                await service.StartAsync();
+                await service.Update();
+                await service.Update();
+                await service.StopAsync();
+            }
+            using IPBanProWebAdminDB readDb = provider.GetIPBanProWebAdminDB(true);
+            Assert.DoesNotContain(readDb.IPAddresses, i => i.Country == "?");
+        }
+
+        [Theory, MemberData(nameof(Engines))]
+        public async Task AddTestApiKeysSavesTheKeys(string engine)
+        {
+            Open(engine);
+            await IPBanProWebAdminDB.AddTestApiKeys(provider);
+            using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true);
+            Assert.Equal("PUBLIC_API_KEY_PLACEHOLDER", db.Settings.First().PublicAPIKey);
+        }
+
+        /// <summary>
+        /// Another context stores the same new address while this one records a failed login from it
+        /// </summary>
+        [Theory, MemberData(nameof(Engines))]
+        public async Task FailedLoginIsStoredWhenItsAddressIsInsertedConcurrently(string engine)
+        {
+            Open(engine);
+            using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(), other = provider.GetIPBanProWebAdminDB();
+            await db.UpsertMachine("127.0.0.1", null, "host.local", "guid-1", "1.0", "Linux", "6.1", null);
+            using (var transaction = await other.Database.BeginTransactionAsync())
+            {
+                await other.UpsertIPAddress("198.51.100.9");
+                Task<FailedLoginAttempt> fail = Task.Run(() => db.AddFailedLoginAttempt("guid-1", "198.51.100.9", "root", "SSH", IPBanService.UtcNow));
+                await Task.Delay(1000);
+                await transaction.CommitAsync();
+                Assert.Equal("198.51.100.9", (await fail).IPAddress.IPString);
             }
         }
     }
