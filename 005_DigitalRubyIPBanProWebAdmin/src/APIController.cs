@@ -131,7 +131,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// </summary>
         /// <param name="guid">Machine GUID</param>
         /// <returns>White list IP addresses</returns>
-        [HttpGet, ResponseCache(Duration = 60, Location = ResponseCacheLocation.Any)]
+        [HttpGet, ResponseCache(Duration = 60, Location = ResponseCacheLocation.Any, VaryByQueryKeys = new[] { "guid" })]
         public async Task<WhitelistedIPAddressesModel> WhiteList(string guid)
         {
             var db = provider.GetIPBanProWebAdminDB(true);
@@ -206,7 +206,10 @@ namespace DigitalRuby.IPBanProWebAdmin
                 if (m != null)
                 {
                     XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(model.Machine.ConfigXml);
+                    if (model.Machine.ConfigXml != null)
+                    {
+                        doc.LoadXml(model.Machine.ConfigXml);
+                    }
                     string whiteList = this.CleanIPString(model.Machine.MachineWhitelist);
                     if (whiteList != null)
                     {
@@ -679,7 +682,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// <returns>Country ranges</returns>
         // 1 day
         [HttpGet, HttpPost, ResponseCache(Duration = 86400, Location = ResponseCacheLocation.Any, VaryByQueryKeys = new string[] { "id", "callback" })]
-        public Task<IPAddressCountryRangesModel> IPCountryRanges(string id)
+        public async Task<IPAddressCountryRangesModel> IPCountryRanges(string id)
         {
             var settings = IPBanProWebAdminDB.CurrentSettings;
             var publicKey = settings.PublicAPIKey.ToSecureString();
@@ -687,7 +690,7 @@ namespace DigitalRuby.IPBanProWebAdmin
 
             using IPBanProAPI api = new IPBanProAPI();
             api.SetKeys(publicKey, privateKey);
-            return api.GetIPAddressCountryRangesAsync(id);
+            return await api.GetIPAddressCountryRangesAsync(id);
         }
 
         /// <summary>

@@ -329,6 +329,12 @@ namespace Security.Tests
             JsonElement machine = JsonDocument.Parse(await api.GetStringAsync("/api/Machine/" + id)).RootElement.GetProperty("machine");
             Assert.Equal("edited by test", machine.GetProperty("notes").GetString());
             Assert.Equal(configXml, machine.GetProperty("configXml").GetString());
+            // notes alone keep the config; each machine gets its own whitelist, not the one answered for another guid
+            response = await browser.PostAsync("/Machine/" + id, new FormUrlEncodedContent(new Dictionary<string, string> { ["Machine.Id"] = id, ["Machine.Notes"] = "notes only" }));
+            Assert.Contains(TestApp.Html(IPBanResources.Success), await response.Content.ReadAsStringAsync());
+            Assert.Contains(TestApp.Html(configXml), await browser.GetStringAsync("/Machine/" + id));
+            await browser.GetStringAsync("/api/WhiteList?guid=none");
+            Assert.Contains("127.0.0.9", await browser.GetStringAsync("/api/WhiteList?guid=" + guid));
 
             // Delete on the machine's page takes its logins with it: Recent Activity's summary and totals agree
             using (CloudApiPage page = await CloudApiPage.OpenAsync(url))
