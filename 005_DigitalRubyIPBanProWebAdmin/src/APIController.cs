@@ -134,7 +134,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         [HttpGet, ResponseCache(Duration = 60, Location = ResponseCacheLocation.Any, VaryByQueryKeys = new[] { "guid" })]
         public async Task<WhitelistedIPAddressesModel> WhiteList(string guid)
         {
-            var db = provider.GetIPBanProWebAdminDB(true);
+            using IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(true);
             return new WhitelistedIPAddressesModel
             {
                 WhitelistedIPAddresses = await db.GetWhitelistedIPAddresses(guid)
@@ -465,7 +465,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// <param name="maxCount">Max count</param>
         /// <param name="machine">Limit to this machine</param>
         /// <returns>Recent activity</returns>
-        [HttpGet, ResponseCache(Duration = 5, Location = ResponseCacheLocation.Any, VaryByQueryKeys = new string[] { "maxCount" })]
+        [HttpGet, ResponseCache(Duration = 5, Location = ResponseCacheLocation.Any, VaryByQueryKeys = new string[] { "maxCount", "machine" })]
         public async Task<RecentActivityModel> RecentActivity(int maxCount = 1000, long machine = 0)
         {
             RecentActivityModel model = new RecentActivityModel();

@@ -207,6 +207,10 @@ namespace DigitalRuby.IPBanProWebAdmin
         public async Task<BlacklistedIPAddress> UpsertBlackListedIPAddress(string ipString)
         {
             IPAddress dbIp = await UpsertIPAddress(ipString);
+            if (dbIp == null)
+            {
+                return null;
+            }
             // The match goes through the IPAddress navigation by string, so an existing block
             // entry is found even though dbIp came from a separate upsert.
             BlacklistedIPAddress ip = await BlacklistedIPAddresses.FirstOrDefaultAsync(b => b.IPAddress.IPString == ipString);
@@ -225,6 +229,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                Entry(ip).State = EntityState.Detached;
                 ip = await BlacklistedIPAddresses.FirstOrDefaultAsync(b => b.IPAddress.IPString == ipString);
             }
             return ip;
@@ -268,8 +273,11 @@ namespace DigitalRuby.IPBanProWebAdmin
             {
                 return null;
             }
-            // UpsertIPAddress can return null here, and its Id is read without a check.
             IPAddress ipAddress = await UpsertIPAddress(remoteIp);
+            if (ipAddress == null)
+            {
+                return null;
+            }
             SuccessLoginAttempt success = new SuccessLoginAttempt
             {
                 CreatedAt = timestamp,
@@ -360,6 +368,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                Entry(machine).State = EntityState.Detached;
                 machine = await Machines.FirstOrDefaultAsync(m => m.MachineGuid == guid);
             }
             return machine;
