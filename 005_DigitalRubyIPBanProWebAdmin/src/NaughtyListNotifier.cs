@@ -117,8 +117,9 @@ namespace DigitalRuby.IPBanProWebAdmin
                         (addBans.Count != 0 || removeBans.Count != 0))
                     {
                         Message m;
-                        // Taken so the delta message pairs addBans and removeBans from the same
-                        // fetch.
+                        // Taken so the delta message pairs copies of addBans and removeBans from the
+                        // same fetch; once sent they are cleared, so a later update without a new
+                        // fetch sends no delta again.
                         lock (addBans)
                         {
                             m = new Message
@@ -126,10 +127,12 @@ namespace DigitalRuby.IPBanProWebAdmin
                                 Name = "push_naughty_blacklist_delta",
                                 Data = new
                                 {
-                                    bansAdded = addBans,
-                                    bansRemoved = removeBans
+                                    bansAdded = addBans.ToList(),
+                                    bansRemoved = removeBans.ToList()
                                 }
                             };
+                            addBans.Clear();
+                            removeBans.Clear();
                         }
                         // A null connection list sends to every client; otherwise only to the
                         // given connection.
@@ -160,13 +163,15 @@ namespace DigitalRuby.IPBanProWebAdmin
 
         void ISettingsChangedListener.SettingsChanged(Settings newSettings)
         {
-            // Refresh only when a value affecting the fetch changes; settings is replaced
-            // afterwards either way.
+            // Refresh only when a value affecting the fetch changes, from the new settings and not
+            // the cached list; settings is replaced either way.
             if (settings is null ||
                 settings.NaughtyListCount != newSettings.NaughtyListCount ||
                 settings.PrivateAPIKey != newSettings.PrivateAPIKey ||
                 settings.PublicAPIKey != newSettings.PublicAPIKey)
             {
+                settings = newSettings;
+                Provider.GetService<IMemoryCache>()?.Remove("SendNaughtyList");
                 _ = Task.Run(Update).GetAwaiter();
             }
             settings = newSettings;

@@ -54,8 +54,11 @@ namespace DigitalRuby.IPBanProWebAdmin
                 settings.PublicAPIKey != newSettings.PublicAPIKey)
             {
                 // Only a change to the list length or either API key triggers an immediate
-                // refresh; other setting changes wait for the next timed update. The task is not
-                // awaited, so the caller is not blocked.
+                // refresh, from the new settings and not the cached list; other setting changes
+                // wait for the next timed update. The task is not awaited, so the caller is not
+                // blocked.
+                settings = newSettings;
+                Provider.GetService<IMemoryCache>()?.Remove("SendRecentBannedList");
                 _ = Task.Run(async () => { await base.Update(); }).GetAwaiter();
             }
             settings = newSettings;
@@ -159,10 +162,13 @@ namespace DigitalRuby.IPBanProWebAdmin
                             Name = "push_recent_blacklist_delta",
                             Data = new
                             {
-                                Add = addBans,
-                                Remove = removeBans
+                                Add = addBans.ToList(),
+                                Remove = removeBans.ToList()
                             }
                         };
+                        // sent once: a later update without a new fetch sends no delta again
+                        addBans.Clear();
+                        removeBans.Clear();
                         // A null target list addresses all clients; otherwise only the given
                         // connection receives the message.
                         server.QueueMessageForClients(MessagePriority.low, message2, connection == null ? null : new IQueueMessage[] { connection });
