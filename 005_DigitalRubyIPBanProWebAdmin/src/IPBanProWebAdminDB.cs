@@ -189,7 +189,8 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
             ip.UpdatedAt = IPBanService.UtcNow;
             // A concurrent caller can insert the same IPString first and trip the unique index.
-            // The error is logged and the stored row is re-read, which may be null if none exists.
+            // The error is logged, the failed row is let go so later saves on this context don't
+            // repeat it, and the stored row is re-read, which may be null if none exists.
             try
             {
                 await SaveChangesAsync();
@@ -197,6 +198,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                Entry(ip).State = EntityState.Detached;
                 ip = await IPAddresses.FirstOrDefaultAsync(i => i.IPString == ipString);
             }
             return ip;
@@ -205,6 +207,10 @@ namespace DigitalRuby.IPBanProWebAdmin
         public async Task<BlacklistedIPAddress> UpsertBlackListedIPAddress(string ipString)
         {
             IPAddress dbIp = await UpsertIPAddress(ipString);
+            if (dbIp == null)
+            {
+                return null;
+            }
             // The match goes through the IPAddress navigation by string, so an existing block
             // entry is found even though dbIp came from a separate upsert.
             BlacklistedIPAddress ip = await BlacklistedIPAddresses.FirstOrDefaultAsync(b => b.IPAddress.IPString == ipString);
@@ -223,6 +229,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                Entry(ip).State = EntityState.Detached;
                 ip = await BlacklistedIPAddresses.FirstOrDefaultAsync(b => b.IPAddress.IPString == ipString);
             }
             return ip;
@@ -266,8 +273,11 @@ namespace DigitalRuby.IPBanProWebAdmin
             {
                 return null;
             }
-            // UpsertIPAddress can return null here, and its Id is read without a check.
             IPAddress ipAddress = await UpsertIPAddress(remoteIp);
+            if (ipAddress == null)
+            {
+                return null;
+            }
             SuccessLoginAttempt success = new SuccessLoginAttempt
             {
                 CreatedAt = timestamp,
@@ -358,6 +368,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                Entry(machine).State = EntityState.Detached;
                 machine = await Machines.FirstOrDefaultAsync(m => m.MachineGuid == guid);
             }
             return machine;
@@ -435,7 +446,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// This overwrites the first settings row. Because the entity is Modified, the save also
         /// notifies settings listeners.
         /// </summary>
-        public static Task AddTestApiKeys(IServiceProviderSingleton provider)
+        public static async Task AddTestApiKeys(IServiceProviderSingleton provider)
         {
             using (IPBanProWebAdminDB db = provider.GetIPBanProWebAdminDB(false))
             {
@@ -444,7 +455,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                 settings.PublicAPIKey = "PUBLIC_API_KEY_PLACEHOLDER";
                 settings.PrivateAPIKey = "PRIVATE_API_KEY_PLACEHOLDER";
                 db.Update(settings);
-                return db.SaveChangesAsync();
+                await db.SaveChangesAsync();
             }
         }
     }
