@@ -165,16 +165,16 @@ namespace DigitalRuby.IPBanProWebAdmin
         {
             // Refresh only when a value affecting the fetch changes, from the new settings and not
             // the cached list; settings is replaced either way.
-            if (settings is null ||
+            bool refresh = settings is null ||
                 settings.NaughtyListCount != newSettings.NaughtyListCount ||
                 settings.PrivateAPIKey != newSettings.PrivateAPIKey ||
-                settings.PublicAPIKey != newSettings.PublicAPIKey)
+                settings.PublicAPIKey != newSettings.PublicAPIKey;
+            settings = newSettings;
+            if (refresh)
             {
-                settings = newSettings;
                 Provider.GetService<IMemoryCache>()?.Remove("SendNaughtyList");
                 _ = Task.Run(Update).GetAwaiter();
             }
-            settings = newSettings;
         }
     }
 }

@@ -48,20 +48,20 @@ namespace DigitalRuby.IPBanProWebAdmin
 
         void ISettingsChangedListener.SettingsChanged(Settings newSettings)
         {
-            if (settings == null ||
+            bool refresh = settings == null ||
                 settings.RecentListCount != newSettings.RecentListCount ||
                 settings.PrivateAPIKey != newSettings.PrivateAPIKey ||
-                settings.PublicAPIKey != newSettings.PublicAPIKey)
+                settings.PublicAPIKey != newSettings.PublicAPIKey;
+            settings = newSettings;
+            if (refresh)
             {
                 // Only a change to the list length or either API key triggers an immediate
                 // refresh, from the new settings and not the cached list; other setting changes
                 // wait for the next timed update. The task is not awaited, so the caller is not
                 // blocked.
-                settings = newSettings;
                 Provider.GetService<IMemoryCache>()?.Remove("SendRecentBannedList");
                 _ = Task.Run(async () => { await base.Update(); }).GetAwaiter();
             }
-            settings = newSettings;
         }
 
         private async Task<Message> RetrieveRecentListInternal(ICacheEntry entry)

@@ -200,6 +200,9 @@ namespace Security.Tests
             Assert.DoesNotContain(readDb.IPAddresses, i => i.Country == "?");
         }
 
+        /// <summary>
+        /// The test API keys are in the settings row once the call has finished
+        /// </summary>
         [Theory, MemberData(nameof(Engines))]
         public async Task AddTestApiKeysSavesTheKeys(string engine)
         {
