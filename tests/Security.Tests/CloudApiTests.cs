@@ -297,10 +297,12 @@ namespace Security.Tests
                 await notifier.Update();
                 await notifier.StopAsync();
             }
-            Assert.EndsWith("\"Data\":{\"bansAdded\":[{\"IPAddress\":\"203.0.113.77\"}],\"bansRemoved\":[]},\"Parameters\":null}",
-                (await page.ReceiveAsync("push_naughty_blacklist_delta", "203.0.113.77"))[^1]);
-            Assert.EndsWith("\"Data\":{\"Add\":[{\"IPAddress\":\"203.0.113.77\"}],\"Remove\":[]},\"Parameters\":null}",
-                (await page.ReceiveAsync("push_recent_blacklist_delta", "203.0.113.77"))[^1]);
+            List<string> received = await page.ReceiveAsync("push_naughty_blacklist_delta", "203.0.113.77");
+            Assert.EndsWith("\"Data\":{\"bansAdded\":[{\"IPAddress\":\"203.0.113.77\"}],\"bansRemoved\":[]},\"Parameters\":null}", received[^1]);
+            // each delta is sent once: the recent list's, sent by the refresh its settings started, may come first
+            string recent = received.LastOrDefault(m => CloudApiPage.Is(m, "push_recent_blacklist_delta") && m.Contains("203.0.113.77")) ??
+                (await page.ReceiveAsync("push_recent_blacklist_delta", "203.0.113.77"))[^1];
+            Assert.EndsWith("\"Data\":{\"Add\":[{\"IPAddress\":\"203.0.113.77\"}],\"Remove\":[]},\"Parameters\":null}", recent);
         }
     }
 
