@@ -52,8 +52,8 @@ namespace DigitalRuby.IPBanProService
                 {
                     // Config URLs are rewritten only once the site is running, because the actual
                     // server URL is known only then.
-                    string iPBanConfigPath = Path.Combine(AppContext.BaseDirectory, "DigitalRuby.IPBan.dll.config");
-                    IPBanProInstallerBase.ReplaceConfigUrls(iPBanConfigPath, _app.State.ServerUrl);
+                    string ipBanConfigPath = Path.Combine(AppContext.BaseDirectory, "DigitalRuby.IPBan.dll.config");
+                    IPBanProInstallerBase.ReplaceConfigUrls(ipBanConfigPath, _app.State.ServerUrl);
                     // Blocks the Running handler until the service has started.
                     service.StartAsync(CancellationToken.None).Sync();
                 };
