@@ -30,7 +30,7 @@ namespace DigitalRuby.IPBanProServiceShared
                 {
                     // create a new guid and save it
                     MachineGuid = Guid.NewGuid().ToString("N");
-                    // Retries the write, the two numbers being passed straight to the helper.
+                    // retry the write up to 10 times, 200 milliseconds apart
                     IPBanProServiceUtility.MachineGuidFileName.FileWriteAllTextWithRetry(MachineGuid, 200, 10);
                 }
 
@@ -62,7 +62,7 @@ namespace DigitalRuby.IPBanProServiceShared
             }
 
             // When the delegate is not this type, nothing is queued but true is still returned.
-            IPBanProServiceDelegate serviceDelegate = (IPBanDelegate as IPBanProServiceDelegate);
+            IPBanProServiceDelegate serviceDelegate = IPBanDelegate as IPBanProServiceDelegate;
             if (serviceDelegate != null)
             {
                 if (urlType == UrlType.Start)
