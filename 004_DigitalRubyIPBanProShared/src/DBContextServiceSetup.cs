@@ -108,8 +108,7 @@ namespace DigitalRuby.IPBanProShared
             // must expose one; the type follows the provider ConfigureOptions picks, and readOnly is false so
             // migrations can write.
             DatabaseType dbType = (config["DatabaseProvider"] ?? "sqlite").ToLowerInvariant() switch { "sqlserver" => DatabaseType.SqlServer, "mysql" => DatabaseType.MySql, "postgres" => DatabaseType.PostgreSql, _ => DatabaseType.Sqlite };
-            var dbContext = Activator.CreateInstance(typeof(T), ConfigureDB(config, "Data Source=tmpdb.sqlite"), dbType, false, false) as T;
-            return dbContext;
+            return Activator.CreateInstance(typeof(T), ConfigureDB(config, "Data Source=tmpdb.sqlite"), dbType, false, false) as T;
         }
     }
 
