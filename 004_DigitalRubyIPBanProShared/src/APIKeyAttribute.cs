@@ -25,7 +25,7 @@ namespace DigitalRuby.IPBanProShared
 
         private static readonly TimeSpan fiveMinutes = TimeSpan.FromMinutes(5.0);
 
-        private readonly bool requirePrivateKey;
+        private readonly bool requireAPIKey;
 
         /// <summary>
         /// Constructor
@@ -34,7 +34,7 @@ namespace DigitalRuby.IPBanProShared
         public APIKeyAttribute(bool requireAPIKey)
             : base()
         {
-            requirePrivateKey = requireAPIKey;
+            this.requireAPIKey = requireAPIKey;
             base.Order = 0;
         }
 
@@ -46,7 +46,7 @@ namespace DigitalRuby.IPBanProShared
         /// <returns>Awaitable task</returns>
         public async override Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
-            if (await ValidateAPIKey(context.HttpContext, requirePrivateKey))
+            if (await ValidateAPIKey(context.HttpContext, requireAPIKey))
             {
                 // continue onward
                 await base.OnActionExecutionAsync(context, next);
