@@ -51,17 +51,17 @@ namespace DigitalRuby.IPBanProShared
         public async Task<X509Certificate2> LoadSslCertificateAsync(string publicKeyFile, string privateKeyFile, SecureString password = null, CancellationToken cancelToken = default)
         {
             // Cache key joins both file names; null names count as empty.
-            string hash = (publicKeyFile ?? string.Empty) + "_" + (privateKeyFile ?? string.Empty);
+            string cacheKey = (publicKeyFile ?? string.Empty) + "_" + (privateKeyFile ?? string.Empty);
             X509Certificate2 cert = null;
             await locker.WaitAsync();
             try
             {
                 // A cached certificate is reloaded when it expires within a day; a cached null is
                 // returned as is without reloading.
-                if (!certCache.TryGetValue(hash, out cert) ||
+                if (!certCache.TryGetValue(cacheKey, out cert) ||
                     (cert != null && cert.NotAfter <= DateTime.Now.Add(TimeSpan.FromDays(1))))
                 {
-                    certCache[hash] = cert = await LoadSslCertificateInternalAsync(publicKeyFile, privateKeyFile, password);
+                    certCache[cacheKey] = cert = await LoadSslCertificateInternalAsync(publicKeyFile, privateKeyFile, password);
                 }
             }
             catch (Exception ex)

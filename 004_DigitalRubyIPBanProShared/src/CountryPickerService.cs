@@ -65,7 +65,7 @@ namespace DigitalRuby.IPBanProShared
             return sb.ToString();
         }
 
-        private void AddCountryNameToList(Trie<IList<IPAddressCountryName>> countryNamesList, string key, IPAddressCountryName obj)
+        private void AddCountryNameToList(Trie<IList<IPAddressCountryName>> countryNamesList, string key, IPAddressCountryName countryName)
         {
             // Blank keys are skipped so an empty key never matches every prefix query.
             if (string.IsNullOrWhiteSpace(key))
@@ -75,11 +75,11 @@ namespace DigitalRuby.IPBanProShared
             key = NormalizeQuery(key);
             if (!countryNamesList.TryGetValue(key, out IList<IPAddressCountryName> list))
             {
-                countryNamesList.Add(key, new List<IPAddressCountryName>() { obj });
+                countryNamesList.Add(key, new List<IPAddressCountryName>() { countryName });
             }
-            else if (!list.Contains(obj))
+            else if (!list.Contains(countryName))
             {
-                list.Add(obj);
+                list.Add(countryName);
             }
         }
 
@@ -102,7 +102,7 @@ namespace DigitalRuby.IPBanProShared
             // code shorter than four characters throws here.
             countryCode = countryCode.Substring(4);
 
-            var obj = new IPAddressCountryName
+            var countryName = new IPAddressCountryName
             {
                 Id = id,
                 CountryCode = countryCode,
@@ -110,7 +110,7 @@ namespace DigitalRuby.IPBanProShared
                 LanguageCode = languageCode
             };
 
-            AddCountryNameToList(countryNamesList, name, obj);
+            AddCountryNameToList(countryNamesList, name, countryName);
 
             // remove designations
             string removeRepublic = System.Text.RegularExpressions.Regex.Replace(name, "^(democratic )?republic of( the)? ", string.Empty, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
@@ -118,11 +118,11 @@ namespace DigitalRuby.IPBanProShared
             // redundant lookup.
             if (removeRepublic.Length != name.Length)
             {
-                AddCountryNameToList(countryNamesList, removeRepublic, obj);
+                AddCountryNameToList(countryNamesList, removeRepublic, countryName);
             }
 
 
-            AddCountryNameToList(countryNamesList, countryCode, obj);
+            AddCountryNameToList(countryNamesList, countryCode, countryName);
         }
 
         /// <summary>
@@ -185,14 +185,14 @@ namespace DigitalRuby.IPBanProShared
                 foreach (var item in possibleCountries)
                 {
                     // find all country names that match
-                    foreach (var obj in item.Value)
+                    foreach (var countryName in item.Value)
                     {
-                        if (obj.LanguageCode.Equals(languageCode, StringComparison.OrdinalIgnoreCase) ||
-                            (languageCodeOnly != null && obj.LanguageCode.Equals(languageCodeOnly, StringComparison.OrdinalIgnoreCase)))
+                        if (countryName.LanguageCode.Equals(languageCode, StringComparison.OrdinalIgnoreCase) ||
+                            (languageCodeOnly != null && countryName.LanguageCode.Equals(languageCodeOnly, StringComparison.OrdinalIgnoreCase)))
                         {
-                            if (addedIds.Add(obj.Id))
+                            if (addedIds.Add(countryName.Id))
                             {
-                                list.Add(obj);
+                                list.Add(countryName);
                             }
                         }
                     }
@@ -257,19 +257,19 @@ namespace DigitalRuby.IPBanProShared
                     var possibleCountries = countryNamesList.GetByPrefix(codeLower);
                     foreach (var countryNameMapping in possibleCountries)
                     {
-                        foreach (var obj in countryNameMapping.Value.Where(n => n.CountryCode == codeUpper))
+                        foreach (var countryName in countryNameMapping.Value.Where(n => n.CountryCode == codeUpper))
                         {
-                            if (obj.LanguageCode.Equals(languageCode, StringComparison.OrdinalIgnoreCase) ||
-                                (languageCodeOnly != null && obj.LanguageCode.Equals(languageCodeOnly, StringComparison.OrdinalIgnoreCase)))
+                            if (countryName.LanguageCode.Equals(languageCode, StringComparison.OrdinalIgnoreCase) ||
+                                (languageCodeOnly != null && countryName.LanguageCode.Equals(languageCodeOnly, StringComparison.OrdinalIgnoreCase)))
                             {
-                                name = obj.Name;
+                                name = countryName.Name;
                                 // A name in the requested language wins; this break only leaves
                                 // the inner loop, so a later key's match may still overwrite it.
                                 break;
                             }
                             else if (name == "?")
                             {
-                                name = obj.Name;
+                                name = countryName.Name;
                             }
                         }
                     }

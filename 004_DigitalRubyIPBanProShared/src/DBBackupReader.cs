@@ -56,7 +56,7 @@ namespace DigitalRuby.IPBanProShared
                 using FileStream fs = File.OpenRead(tablePath);
                 using GZipStream gzip = new GZipStream(fs, CompressionMode.Decompress, false);
                 using BinaryReader reader = new BinaryReader(gzip, Encoding.UTF8, false);
-                string table2 = reader.ReadString();
+                string tableName = reader.ReadString();
                 int count = reader.ReadInt32();
                 List<object> items = new List<object>(count);
                 List<string> names = new List<string>();
@@ -70,7 +70,7 @@ namespace DigitalRuby.IPBanProShared
                 string notes = reader.ReadString();
                 // The same entry object is yielded for the header, every row and the end marker;
                 // Items is overwritten in place, so callers must copy values before advancing.
-                var entry = new DBBackupReaderEntry(table2, names, items, types) { StartTable = true };
+                var entry = new DBBackupReaderEntry(tableName, names, items, types) { StartTable = true };
                 yield return entry;
                 entry.StartTable = false;
                 // Rows carry no count; reading stops at the end of the stream.
