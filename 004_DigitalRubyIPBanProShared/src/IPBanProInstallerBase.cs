@@ -286,7 +286,7 @@ namespace DigitalRuby.IPBanProShared
             if (File.Exists(SoftwareUpdateService.UpdateStatusFileRootDir))
             {
                 Logger.Warn("Software update complete, marking status as completed");
-                File.WriteAllText(SoftwareUpdateService.UpdateStatusFileRootDir, "COMPLETED");
+                File.WriteAllText(SoftwareUpdateService.UpdateStatusFileRootDir, SoftwareUpdateService.StatusCompleted);
             }
         }
 

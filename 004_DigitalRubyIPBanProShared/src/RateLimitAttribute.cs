@@ -38,8 +38,8 @@ namespace DigitalRuby.IPBanProShared
         {
             // A null function is replaced by one that always returns false, so callers never need
             // a null check.
-            this.isBlacklistedFunc = isBlacklistedFunc ?? (ip => Task.FromResult(false));
-            this.isWhitelistedFunc = isWhitelistedFunc ?? (ip => Task.FromResult(false));
+            this.isBlacklistedFunc = isBlacklistedFunc ?? (context => Task.FromResult(false));
+            this.isWhitelistedFunc = isWhitelistedFunc ?? (context => Task.FromResult(false));
             // A null set becomes empty, so no path is silent.
             this.silentPaths = silentPaths ?? new HashSet<string>();
         }
@@ -134,7 +134,7 @@ namespace DigitalRuby.IPBanProShared
                     // The counter is kept per action and per client IP. One client therefore gets
                     // a separate budget for each action.
                     string key = "RateLimit_" + context.ActionDescriptor.DisplayName + "_" + remoteIP;
-                    httpContext.Items.TryGetValue("PUBLIC_API_KEY", out object privateAccessKey);
+                    httpContext.Items.TryGetValue(APIKeyAttribute.KeyPublicAPIKey, out object privateAccessKey);
                     // A request is treated as private when the user is authenticated or a
                     // SecureString is stored under the PUBLIC_API_KEY item. Private requests use
                     // the private window and count.
@@ -172,7 +172,7 @@ namespace DigitalRuby.IPBanProShared
                         Logger.Warn("Rate limited {0}, url {1}{2}, {3}/{4}", remoteIP, httpContext.Request.Path, httpContext.Request.QueryString, requests, maxCount);
                         if (!silent)
                         {
-                            httpContext.Response.StatusCode = 429;
+                            httpContext.Response.StatusCode = StatusCodes.Status429TooManyRequests;
                         }
                         return;
                     }
