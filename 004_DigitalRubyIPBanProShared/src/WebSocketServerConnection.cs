@@ -291,7 +291,7 @@ namespace DigitalRuby.IPBanProShared
             {
                 // Groups 0, 2000 and negative ids skip the subscription check; any other group is
                 // delivered only to subscribers.
-                if (groupId > 0 && groupId != 2000)
+                if (groupId > 0 && groupId != MessagePriority.low)
                 {
                     lock (subscriptions)
                     {
