@@ -73,8 +73,7 @@ namespace DigitalRuby.IPBanProShared
             // no dot syntax, value is single property of the object
             if (propertyPath.IndexOf(".") < 0)
             {
-                value = obj.GetType().GetProperty(propertyPath).GetValue(obj, null);
-                return value;
+                return obj.GetType().GetProperty(propertyPath).GetValue(obj, null);
             }
 
             // they are using dot syntax, we must walk through the properties
@@ -202,8 +201,8 @@ namespace DigitalRuby.IPBanProShared
         public static bool SetEnumFlagsPropertyValue<TModel, TEnum>(this TModel model, Expression<Func<TModel, TEnum>> expression, IEnumerable<KeyValuePair<string, StringValues>> keyValuePairs)
             where TEnum : Enum
         {
-            Type ty = typeof(TEnum);
-            Type underlyingType = ty.GetEnumUnderlyingType();
+            Type enumType = typeof(TEnum);
+            Type underlyingType = enumType.GetEnumUnderlyingType();
             if (!TryGetPropertyValue<TModel, TEnum>(model, expression, out TEnum value, out string propertyPath))
             {
                 return false;
@@ -211,7 +210,7 @@ namespace DigitalRuby.IPBanProShared
             // Widened to long so that enums of any underlying integral type can be combined. The
             // result is converted back to the underlying type before it is assigned.
             long newValue = Convert.ToInt64(value);
-            foreach (TEnum enumValue in Enum.GetValues(ty))
+            foreach (TEnum enumValue in Enum.GetValues(enumType))
             {
                 string key = propertyPath + '.' + enumValue.ToString();
                 KeyValuePair<string, StringValues> kv = keyValuePairs.FirstOrDefault(k => k.Key == key);
