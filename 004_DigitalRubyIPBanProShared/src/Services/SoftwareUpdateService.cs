@@ -172,8 +172,8 @@ namespace DigitalRuby.IPBanProShared.Services
                 // extraction drops the execute bit; the installer's copy keeps the one set here
                 File.SetUnixFileMode(tempExecutableFile, File.GetUnixFileMode(tempExecutableFile) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
             }
-            string tempExecutableDirectory = AppContext.BaseDirectory.TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
-            string args = "-install -update \"-d=" + tempExecutableDirectory + "\" \"-lockfile=" + executable + "\"";
+            string destinationDirectory = AppContext.BaseDirectory.TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
+            string args = "-install -update \"-d=" + destinationDirectory + "\" \"-lockfile=" + executable + "\"";
             Logger.Warn("Running process {0} {1}", tempExecutableFile, args);
             ProcessUtility.CreateDetachedProcess(tempExecutableFile, args);
         }
