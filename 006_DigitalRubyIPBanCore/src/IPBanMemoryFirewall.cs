@@ -29,15 +29,15 @@ namespace DigitalRuby.IPBanCore
         /// <summary>
         /// Create or replace a rule so that it blocks exactly the given ranges
         /// </summary>
-        /// <param name="ruleNamePrefix">Rule name</param>
+        /// <param name="ruleName">Rule name</param>
         /// <param name="ranges">Ranges to block</param>
         /// <returns>Task</returns>
-        public Task BlockIPAddresses(string ruleNamePrefix, IEnumerable<IPAddressRange> ranges)
+        public Task BlockIPAddresses(string ruleName, IEnumerable<IPAddressRange> ranges)
         {
             var set = new HashSet<IPAddressRange>(ranges);
             lock (rules)
             {
-                rules[ruleNamePrefix] = set;
+                rules[ruleName] = set;
             }
             return Task.CompletedTask;
         }
