@@ -382,7 +382,7 @@ namespace DigitalRuby.IPBanProShared
             }
 
             // Ids below 1 fall back to group 2000.
-            groupId = (groupId < 1 ? 2000 : groupId);
+            groupId = (groupId < 1 ? MessagePriority.low : groupId);
             WebSocketMessageGroup group;
             lock (messageGroups)
             {
@@ -398,7 +398,7 @@ namespace DigitalRuby.IPBanProShared
             }
             // Group 2000 without a registered group still broadcasts to every client, ignoring the
             // clients argument, yet the method returns false.
-            if (groupId == 2000)
+            if (groupId == MessagePriority.low)
             {
                 // 2000 is allowed for all clients
                 SendMessageToClients(null, message);
