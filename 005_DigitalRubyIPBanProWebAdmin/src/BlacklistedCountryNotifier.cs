@@ -146,7 +146,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                 var msg = new Message { Name = "push_ipaddress_event", Parameters = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("Message", "IPBan Pro web admin country block, ip: " + ipString + ", rule: " + existingRuleName) }, Data = new IPAddressEvent { IPAddress = ipString, Type = IPAddressEventType.Attempt } };
                 // The event goes out as an attempt carrying the matching country rule name, so
                 // admin pages can show which country block caught it.
-                server.QueueMessageForClients(2000, msg, null);
+                server.QueueMessageForClients(MessagePriority.low, msg, null);
             }
             return Task.CompletedTask;
         }

@@ -66,7 +66,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                     NaughtyListCount = 50000,
                     PrivateAPIKey = string.Empty,
                     PublicAPIKey = string.Empty,
-                    NotificationFlags = (IPAddressEventFlags)11,
+                    NotificationFlags = IPAddressEventFlags.FailedLogin | IPAddressEventFlags.SuccessfulLogin | IPAddressEventFlags.Blocked,
                     SmtpFrom = string.Empty,
                     SmtpPassword = string.Empty,
                     SmtpPort = 587,

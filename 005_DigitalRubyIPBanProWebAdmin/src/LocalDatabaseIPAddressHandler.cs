@@ -69,7 +69,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                     }
                 };
 
-                server.QueueMessageForClients(2000, message2);
+                server.QueueMessageForClients(MessagePriority.low, message2);
             }
         }
 
@@ -96,7 +96,7 @@ namespace DigitalRuby.IPBanProWebAdmin
 
             // A null connection sends the list to all clients; otherwise only the given connection
             // receives it.
-            server.QueueMessageForClients(2000, message, connection == null ? null : new IQueueMessage[] { connection });
+            server.QueueMessageForClients(MessagePriority.low, message, connection == null ? null : new IQueueMessage[] { connection });
         }
 
         internal static async Task ProcessIPAddressEvent(IServiceProviderSingleton serviceProvider, WebSocketServer webSocketServer, Message result, IEnumerable<IIPAddressEventHandler> handlers)

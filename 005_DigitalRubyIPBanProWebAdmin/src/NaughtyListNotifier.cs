@@ -136,12 +136,12 @@ namespace DigitalRuby.IPBanProWebAdmin
                         }
                         // A null connection list sends to every client; otherwise only to the
                         // given connection.
-                        server.QueueMessageForClients(2000, m, connection is null ? null : new[] { connection });
+                        server.QueueMessageForClients(MessagePriority.low, m, connection is null ? null : new[] { connection });
                     }
                 }
                 else
                 {
-                    server.QueueMessageForClients(2000, message, connection is null ? null : new[] { connection });
+                    server.QueueMessageForClients(MessagePriority.low, message, connection is null ? null : new[] { connection });
                 }
                 return true;
             }
