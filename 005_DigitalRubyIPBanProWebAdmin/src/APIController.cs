@@ -348,7 +348,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         {
             return await this.AttempModelUpdate(provider, model, (db) =>
             {
-                return Task.FromResult<object>(((SettingsModel)model).Settings);
+                return Task.FromResult<object>(model.Settings);
             },
             (db) =>
             {

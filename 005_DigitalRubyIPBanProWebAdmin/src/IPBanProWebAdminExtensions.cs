@@ -31,7 +31,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                 HttpUtility.HtmlEncode(IPBanResources.Notes),
                 HttpUtility.HtmlEncode(IPBanResources.Delete), propertyName);
             // Throws if propertyValue is null; empty entries are skipped.
-            string[] ipInfo = propertyValue.Split(',', StringSplitOptions.RemoveEmptyEntries).ToArray();
+            string[] ipInfo = propertyValue.Split(',', StringSplitOptions.RemoveEmptyEntries);
             int rowIndex = 0;
             foreach (string s in ipInfo)
             {

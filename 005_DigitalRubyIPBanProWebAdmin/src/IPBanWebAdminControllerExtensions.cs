@@ -117,7 +117,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             {
                 return null;
             }
-            return new Func<BaseModel, IActionResult>(jsonErrorHandler);
+            return jsonErrorHandler;
 
             IActionResult jsonErrorHandler(BaseModel _model)
             {
