@@ -25,7 +25,7 @@ namespace DigitalRuby.IPBanProWebAdmin
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="serviceProvider">Serice provider</param>
+        /// <param name="serviceProvider">Service provider</param>
         /// <param name="serializer">Serializer to use, or null to use default</param>
         public IPBanProWebAdminWebSocketHandler(IServiceProviderSingleton serviceProvider, ISerializer serializer = null)
         {
@@ -94,8 +94,8 @@ namespace DigitalRuby.IPBanProWebAdmin
             // This first message has no Name and carries the serializer description as a raw JSON
             // string, so the agent learns the compression format before any config or list
             // arrives.
-            Message result = new Message { Data = "{\"compression\":\"" + serializer.Description + "\"}" };
-            connection.QueueMessage(result);
+            Message message = new Message { Data = "{\"compression\":\"" + serializer.Description + "\"}" };
+            connection.QueueMessage(message);
 
             // Config is queued after the compression notice, so on a new connection the agent gets
             // it as its second and third messages.
@@ -145,19 +145,19 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
         }
 
-        private async System.Threading.Tasks.Task HandleMessagePullNaughtyBlackList(WebSocketServerConnection connection, Message result)
+        private async System.Threading.Tasks.Task HandleMessagePullNaughtyBlackList(WebSocketServerConnection connection, Message message)
         {
             var naughtyList = serviceProvider.GetRequiredService<NaughtyListNotifier>();
             await naughtyList.SendNaughtyList(false, serviceProvider, webSocketServer, connection);
         }
 
-        private async System.Threading.Tasks.Task HandleMessagePullRecentBlackList(WebSocketServerConnection connection, Message result)
+        private async System.Threading.Tasks.Task HandleMessagePullRecentBlackList(WebSocketServerConnection connection, Message message)
         {
             var recentList = serviceProvider.GetRequiredService<RecentBannedListNotifier>();
             await recentList.SendRecentBannedList(false, serviceProvider, webSocketServer, connection);
         }
 
-        private async System.Threading.Tasks.Task HandleMessagePushIPAddressEvent(WebSocketServerConnection connection, Message result)
+        private async System.Threading.Tasks.Task HandleMessagePushIPAddressEvent(WebSocketServerConnection connection, Message message)
         {
             // The event handlers are resolved once, on the first pushed event, and reused after
             // that; concurrent first events may each resolve them, and the last assignment wins.
@@ -165,13 +165,13 @@ namespace DigitalRuby.IPBanProWebAdmin
             {
                 ipAddressEventHandlers = serviceProvider.GetServices<IIPAddressEventHandler>().ToArray();
             }
-            await LocalDatabaseIPAddressHandler.ProcessIPAddressEvent(serviceProvider, webSocketServer, result, ipAddressEventHandlers);
+            await LocalDatabaseIPAddressHandler.ProcessIPAddressEvent(serviceProvider, webSocketServer, message, ipAddressEventHandlers);
         }
 
-        private async System.Threading.Tasks.Task HandleMessagePushHeartbeat(WebSocketServerConnection connection, Message result)
+        private async System.Threading.Tasks.Task HandleMessagePushHeartbeat(WebSocketServerConnection connection, Message message)
         {
             // update ip, fqdn, machine id, version, os name, os version and status
-            dynamic data = result.Data;
+            dynamic data = message.Data;
             using IPBanProWebAdminDB db = serviceProvider.GetIPBanProWebAdminDB();
             // Each heartbeat field is read by key and converted with ?.ToString(), so a field the
             // agent omits or sends as null reaches UpsertMachine as null instead of throwing.

@@ -57,7 +57,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             {
                 var server = provider.GetService<WebSocketServer>();
 
-                Message message2 = new Message
+                Message eventMessage = new Message
                 {
                     Name = "push_ipaddress_event",
                     Parameters = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("Message", message ?? "IPBan Web Admin Utility IP Event") },
@@ -69,7 +69,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                     }
                 };
 
-                server.QueueMessageForClients(MessagePriority.low, message2);
+                server.QueueMessageForClients(MessagePriority.low, eventMessage);
             }
         }
 
@@ -99,9 +99,9 @@ namespace DigitalRuby.IPBanProWebAdmin
             server.QueueMessageForClients(MessagePriority.low, message, connection == null ? null : new IQueueMessage[] { connection });
         }
 
-        internal static async Task ProcessIPAddressEvent(IServiceProviderSingleton serviceProvider, WebSocketServer webSocketServer, Message result, IEnumerable<IIPAddressEventHandler> handlers)
+        internal static async Task ProcessIPAddressEvent(IServiceProviderSingleton serviceProvider, WebSocketServer webSocketServer, Message message, IEnumerable<IIPAddressEventHandler> handlers)
         {
-            dynamic data = result.Data;
+            dynamic data = message.Data;
             // Enum.Parse throws on an unknown type name, which aborts processing before any
             // handler runs.
             IPAddressEventType type = Enum.Parse<IPAddressEventType>(data["Type"].ToString());

@@ -157,7 +157,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                 {
                     lock (addBans)
                     {
-                        Message message2 = new Message
+                        Message deltaMessage = new Message
                         {
                             Name = "push_recent_blacklist_delta",
                             Data = new
@@ -171,7 +171,7 @@ namespace DigitalRuby.IPBanProWebAdmin
                         removeBans.Clear();
                         // A null target list addresses all clients; otherwise only the given
                         // connection receives the message.
-                        server.QueueMessageForClients(MessagePriority.low, message2, connection == null ? null : new IQueueMessage[] { connection });
+                        server.QueueMessageForClients(MessagePriority.low, deltaMessage, connection == null ? null : new IQueueMessage[] { connection });
                     }
                 }
             }
