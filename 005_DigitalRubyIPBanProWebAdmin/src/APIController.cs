@@ -330,10 +330,10 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
 
             var countryNotifier = provider.GetRequiredService<BlacklistedCountryNotifier>();
-            var blacklistNotifier = provider.GetRequiredService<RecentBannedListNotifier>();
+            var recentListNotifier = provider.GetRequiredService<RecentBannedListNotifier>();
             var naughtyNotifier = provider.GetRequiredService<NaughtyListNotifier>();
             model.CountryBlockRangeEntryCount = countryNotifier.CurrentCountries.Values.Sum(c => c.CountryRanges.Ranges.Count());
-            model.RecentListEntryCount = blacklistNotifier.Count;
+            model.RecentListEntryCount = recentListNotifier.Count;
             model.NaughtyListEntryCount = naughtyNotifier.Count;
 
             return Task.FromResult<SettingsModel>(model);
@@ -782,7 +782,7 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
             foreach (string ip in ipAddresses)
             {
-                if (!newWhitelist.Any(_ip => _ip == ip || _ip.StartsWith(ip + "?")))
+                if (!newWhitelist.Any(entry => entry == ip || entry.StartsWith(ip + "?")))
                 {
                     newWhitelist.Add(ip.Trim() + "?" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ",
                         CultureInfo.InvariantCulture).Replace(",", string.Empty) + "?Whitelisted from Web Admin");

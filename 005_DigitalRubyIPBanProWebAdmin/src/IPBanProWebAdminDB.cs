@@ -151,12 +151,12 @@ namespace DigitalRuby.IPBanProWebAdmin
 
         public override async Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
         {
-            var settings = ChangeTracker.Entries<Settings>().FirstOrDefault();
-            Settings newSettings = settings?.Entity;
+            var settingsEntry = ChangeTracker.Entries<Settings>().FirstOrDefault();
+            Settings newSettings = settingsEntry?.Entity;
             Settings oldSettings = null;
             // Notification runs only when an existing Settings row is modified. A newly added row
             // has state Added and notifies nobody here; the seeding path does that itself.
-            if (newSettings != null && settings.State == EntityState.Modified)
+            if (newSettings != null && settingsEntry.State == EntityState.Modified)
             {
                 // The prior row is read through a separate read-only context because this
                 // context's tracked entity already holds the new values. This needs Provider to be

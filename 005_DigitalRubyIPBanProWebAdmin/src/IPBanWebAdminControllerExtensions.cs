@@ -119,9 +119,9 @@ namespace DigitalRuby.IPBanProWebAdmin
             }
             return jsonErrorHandler;
 
-            IActionResult jsonErrorHandler(BaseModel _model)
+            IActionResult jsonErrorHandler(BaseModel model)
             {
-                throw new InvalidDataException(_model.Message);
+                throw new InvalidDataException(model.Message);
             }
         }
 
