@@ -117,7 +117,7 @@ WriteAttributeValue("", 759, IPBanResources.Cancel, 759, 22, false);
             WriteLiteral("        <br />\r\n        <div");
             BeginWriteAttribute("class", " class=\"", 967, "\"", 1000, 1);
 #line 28 "/Views/Home/Settings.cshtml"
-WriteAttributeValue("", 975, this.ErrorMessageClass<SettingsUpdateModel>(), 975, 25, false);
+WriteAttributeValue("", 975, this.ErrorMessageClass(), 975, 25, false);
 
 #line default
 #line hidden
