@@ -356,10 +356,10 @@ namespace DigitalRuby.IPBanProWebAdmin
                 Settings dbSettings = db.Settings.AsNoTracking().First();
                 dbDoc.LoadXml(dbSettings.ConfigXml);
 
-                string dbNormalized = dbDoc.OuterXml.ToString().Normalize().Replace("\r", string.Empty).Replace("\n", "\r\n").Trim();
+                string dbNormalized = dbDoc.OuterXml.Normalize().Replace("\r", string.Empty).Replace("\n", "\r\n").Trim();
                 XmlDocument fileDoc = new XmlDocument();
                 fileDoc.LoadXml(model.Settings.ConfigXml);
-                string fileNormalized = fileDoc.OuterXml.ToString().Normalize().Replace("\r", string.Empty).Replace("\n", "\r\n").Trim();
+                string fileNormalized = fileDoc.OuterXml.Normalize().Replace("\r", string.Empty).Replace("\n", "\r\n").Trim();
                 bool configXmlChanged = (dbNormalized != fileNormalized);
                 model.Whitelist = this.CleanIPString(model.Whitelist);
                 model.Blacklist = this.CleanIPString(model.Blacklist);
